@@ -1,0 +1,6 @@
+namespace PelroTro.Protocol.Gateways;
+
+public sealed record RegisterGatewayRequest(
+    string ObjectName,
+    string PublishedSubnet,
+    string AgentVersion);

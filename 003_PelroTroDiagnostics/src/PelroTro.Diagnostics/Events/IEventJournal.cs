@@ -1,0 +1,10 @@
+namespace PelroTro.Diagnostics.Events;
+
+public interface IEventJournal
+{
+    IReadOnlyList<EventLogEntry> Entries { get; }
+
+    void Info(string message);
+
+    void Error(string message);
+}

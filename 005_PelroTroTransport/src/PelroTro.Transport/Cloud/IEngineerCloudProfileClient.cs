@@ -1,0 +1,9 @@
+using PelroTro.Privileged;
+
+namespace PelroTro.Transport.Cloud;
+
+public interface IEngineerCloudSyncStateStore
+{
+    EngineerCloudSyncState Load();
+    void Save(EngineerCloudSyncState state);
+}

@@ -1,0 +1,3 @@
+namespace PelroTro.Transport.Cloud;
+
+public sealed record IncomingEngineerActivity(string DeviceId, string DisplayId, string MachineName, string EngineerName, DateTimeOffset ReceivedAtUtc);

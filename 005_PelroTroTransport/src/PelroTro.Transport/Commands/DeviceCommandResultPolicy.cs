@@ -1,0 +1,8 @@
+using PelroTro.Protocol.Commands;
+
+namespace PelroTro.Transport.Commands;
+
+public static class DeviceCommandResultPolicy
+{
+    public static bool IsTerminal(DeviceCommandResult result) => result is DeviceCommandResult.Succeeded or DeviceCommandResult.Rejected or DeviceCommandResult.TimedOut or DeviceCommandResult.Cancelled;
+}

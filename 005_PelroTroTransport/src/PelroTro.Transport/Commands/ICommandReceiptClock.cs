@@ -1,0 +1,8 @@
+using PelroTro.Protocol.Commands;
+
+namespace PelroTro.Transport.Commands;
+
+public interface ICommandReceiptClock
+{
+    bool IsFresh(DeviceCommandDto command);
+}

@@ -1,0 +1,10 @@
+namespace PelroTro.Transport.Configuration;
+
+public interface IGatewayAccessPolicyStore
+{
+    GatewayAccessPolicy Current { get; }
+
+    GatewayAccessPolicy SetPassword(string password);
+
+    GatewayAccessPolicy Disable();
+}

@@ -1,0 +1,12 @@
+using PelroTro.Core.Configuration;
+
+namespace PelroTro.Transport.Configuration;
+
+public interface IGatewayRuntimeConfiguration
+{
+    GatewayOptions Current { get; }
+
+    event EventHandler? Changed;
+
+    GatewayOptions Apply(GatewayLocalSettings settings);
+}

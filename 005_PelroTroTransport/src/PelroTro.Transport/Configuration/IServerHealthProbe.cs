@@ -1,0 +1,6 @@
+namespace PelroTro.Transport.Configuration;
+
+public interface IServerHealthProbe
+{
+    Task<bool> IsHealthyAsync(Uri baseUri, CancellationToken cancellationToken = default);
+}

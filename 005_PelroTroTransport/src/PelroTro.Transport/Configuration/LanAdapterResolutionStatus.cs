@@ -1,0 +1,10 @@
+namespace PelroTro.Transport.Configuration;
+
+public enum LanAdapterResolutionStatus
+{
+    Selected,
+    InvalidRoutes,
+    NoMatch,
+    Ambiguous,
+    NeedsConfiguration
+}

@@ -1,0 +1,6 @@
+namespace PelroTro.Transport.Diagnostics;
+
+public interface IProcessResourceSampler
+{
+    ProcessResourceSnapshot Read();
+}

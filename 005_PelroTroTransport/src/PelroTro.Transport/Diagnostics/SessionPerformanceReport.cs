@@ -1,0 +1,26 @@
+namespace PelroTro.Transport.Diagnostics;
+
+public sealed record SessionPerformanceReport(
+    string SessionId,
+    string GatewayId,
+    DateTimeOffset StartedAtUtc,
+    DateTimeOffset CapturedAtUtc,
+    DateTimeOffset? EndedAtUtc,
+    string State,
+    string Reason,
+    long SentPackets,
+    long ReceivedPackets,
+    long DroppedPackets,
+    long SentBytes,
+    long ReceivedBytes,
+    long TcpClientBytes,
+    long TcpLanBytes,
+    long TcpRetransmits,
+    long TcpDroppedResponses,
+    long TcpUnknownFlows,
+    long TransportReconnects,
+    double AverageMasterToGatewayLatencyMs,
+    double AverageGatewayToMasterLatencyMs,
+    string LastWarning,
+    string LastDropReason,
+    long FilteredPackets = 0);

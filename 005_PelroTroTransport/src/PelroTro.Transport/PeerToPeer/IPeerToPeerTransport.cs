@@ -1,0 +1,6 @@
+namespace PelroTro.Transport.PeerToPeer;
+
+public interface IPeerToPeerTransport
+{
+    Task<bool> TryPrepareAsync(Guid sessionId, CancellationToken cancellationToken = default);
+}

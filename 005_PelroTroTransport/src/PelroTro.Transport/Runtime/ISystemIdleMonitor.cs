@@ -1,0 +1,6 @@
+namespace PelroTro.Transport.Runtime;
+
+public interface ISystemIdleMonitor
+{
+    SystemIdleSnapshot Sample();
+}

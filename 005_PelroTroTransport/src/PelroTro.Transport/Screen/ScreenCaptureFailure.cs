@@ -1,0 +1,8 @@
+namespace PelroTro.Transport.Screen;
+
+public enum ScreenCaptureFailureKind
+{
+    Transient,
+    Recoverable,
+    Fatal
+}

@@ -1,0 +1,6 @@
+namespace PelroTro.Transport.Updates;
+
+public interface IUpdateRestartContext
+{
+    bool ShouldRestartHidden { get; }
+}

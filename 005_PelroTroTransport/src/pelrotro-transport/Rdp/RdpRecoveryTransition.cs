@@ -1,0 +1,7 @@
+namespace PelroTro.Transport.Rdp;
+
+public sealed record RdpRecoveryTransition(
+    RdpCapabilityState State,
+    int Attempt,
+    string ChannelId,
+    string Message);

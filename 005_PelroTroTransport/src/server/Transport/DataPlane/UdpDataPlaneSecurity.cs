@@ -1,0 +1,48 @@
+using System.Buffers.Binary;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Threading.Channels;
+using Microsoft.Extensions.Logging;
+
+namespace PelroTro.Transport.DataPlane;
+
+public sealed record UdpDataPlaneStats(
+    long SentDatagrams,
+    long ReceivedDatagrams,
+    long SentBytes,
+    long ReceivedBytes,
+    long AuthenticationDrops,
+    long ReplayDrops,
+    long QueueDrops,
+    long ReassemblyDrops,
+    long EndpointRegistrations,
+    long LastRttMs,
+    long LastAuthenticatedReceiveAgeMs,
+    long StaleDataDrops,
+    long OutgoingQueueDepth,
+    long OutgoingQueueMaxDepth,
+    long IncomingQueueDepth,
+    long IncomingQueueMaxDepth,
+    long LastQueueDelayMs,
+    long MaxQueueDelayMs,
+    long CurrentPacingBytesPerSecond,
+    long OutgoingQueueDrops,
+    long IncomingQueueDrops,
+    long StaleOutgoingDataDrops,
+    long StaleIncomingDataDrops,
+    long OutgoingControlDepth,
+    long OutgoingCriticalDepth,
+    long OutgoingAcknowledgementDepth,
+    long OutgoingDataDepth,
+    long IncomingCriticalDepth,
+    long IncomingAcknowledgementDepth,
+    long IncomingDataDepth,
+    long DataQueueDelayLimitMs,
+    int SocketReceiveBufferBytes,
+    int SocketSendBufferBytes,
+    int ReceiveWorkers,
+    long SequenceGapEvents,
+    long SequenceMissingEstimate,
+    long SequenceRecoveredOutOfOrder,
+    int SequenceOutstandingRecentMissing,
+    ulong SequenceMaxReorderDistance);

@@ -1,0 +1,79 @@
+using PelroTro.Core.Configuration;
+using PelroTro.Transport.Configuration;
+using System.Net.Http;
+using System.Text;
+using System.Security.Cryptography;
+namespace PelroTro.Transport.Updates;
+
+internal static class UpdateManifestAuthentication
+{
+internal const string PublicKeySpkiBase64 =
+    "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAErhkdqrIe9klAkPeD1G0PH0Cd4gUQ+FKT4wlK3ev5mr2VfnsStauOcoJUcdxkMAQ0nvE1aG470BHQs24qHz7/og==";
+internal static string PublicKeyPem =>
+    "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAErhkdqrIe9klAkPeD1G0PH0Cd4gUQ+FKT4wlK3ev5mr2VfnsStauOcoJUcdxkMAQ0nvE1aG470BHQs24qHz7/og==\n-----END PUBLIC KEY-----";
+
+internal static Uri GetSignatureUri(Uri manifestUri) =>
+    new UriBuilder(manifestUri){Path=manifestUri.AbsolutePath+".sig",Fragment=string.Empty}.Uri;
+
+internal static bool Verify(
+    ReadOnlySpan<byte> manifestBytes,
+    ReadOnlySpan<byte> signatureBytes,
+    string verificationPublicKeyPem)
+{
+    if(manifestBytes.IsEmpty||manifestBytes.Length>1024*1024||
+        signatureBytes.IsEmpty||signatureBytes.Length>4096||
+        string.IsNullOrWhiteSpace(verificationPublicKeyPem))
+        return false;
+    foreach(var value in signatureBytes)
+        if(value>0x7f)
+            return false;
+    var signatureText=Encoding.ASCII.GetString(signatureBytes).Trim();
+    if(signatureText.Length==0)
+        return false;
+    foreach(var ch in signatureText)
+        if(!((ch>='A'&&ch<='Z')||(ch>='a'&&ch<='z')||
+            (ch>='0'&&ch<='9')||ch=='+'||ch=='/'||ch=='='))
+            return false;
+
+    try
+    {
+        var signature=Convert.FromBase64String(signatureText);
+        using var ecdsa=ECDsa.Create();
+        ecdsa.ImportFromPem(verificationPublicKeyPem);
+        var parameters=ecdsa.ExportParameters(false);
+        if(ecdsa.KeySize!=256||parameters.Curve.Oid.Value!="1.2.840.10045.3.1.7")
+            return false;
+        return ecdsa.VerifyData(
+            manifestBytes,
+            signature,
+            HashAlgorithmName.SHA256,
+            DSASignatureFormat.Rfc3279DerSequence);
+    }
+    catch(Exception exception) when(
+        exception is CryptographicException or FormatException or ArgumentException)
+    {
+        return false;
+    }
+}
+}
+
+internal sealed class UpdateManifestSourceSelector
+{
+    private IServerHttpClientFactory _factory;
+
+    public UpdateManifestSourceSelector(IServerHttpClientFactory factory)
+    {
+        _factory=factory;
+    }
+
+    private static bool TryGetRole(string? product,out string role)
+    {
+        role=product switch
+        {
+            "PelroTro Engineer"=>"engineer",
+            "PelroTro Gateway" or "PelroTro Client"=>"gateway",
+            _=>string.Empty
+        };
+        return role.Length>0;
+    }
+}

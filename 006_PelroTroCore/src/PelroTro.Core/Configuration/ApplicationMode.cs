@@ -1,0 +1,8 @@
+namespace PelroTro.Core.Configuration;
+
+public enum ApplicationMode
+{
+    Master,
+    Gateway,
+    Full
+}

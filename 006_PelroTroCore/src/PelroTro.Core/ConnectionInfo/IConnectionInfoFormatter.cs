@@ -1,0 +1,6 @@
+namespace PelroTro.Core.ConnectionInfo;
+
+public interface IConnectionInfoFormatter
+{
+    string Format(GatewayConnectionInfo connectionInfo);
+}

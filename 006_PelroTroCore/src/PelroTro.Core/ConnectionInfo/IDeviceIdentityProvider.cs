@@ -1,0 +1,6 @@
+namespace PelroTro.Core.Identity;
+
+public interface IDeviceIdentityProvider
+{
+    DeviceIdentity GetIdentity();
+}

@@ -1,0 +1,6 @@
+namespace PelroTro.Core.Identity;
+
+public sealed record DeviceIdentity(
+    string DeviceId,
+    string DisplayId,
+    string MachineName);

@@ -1,0 +1,10 @@
+namespace PelroTro.Core.Models;
+
+public enum ConnectionStatus
+{
+    Offline,
+    Connecting,
+    Online,
+    Degraded,
+    Error
+}

@@ -1,0 +1,7 @@
+namespace PelroTro.Core.Models;
+
+public enum TransportMode
+{
+    Relay,
+    PeerToPeer
+}

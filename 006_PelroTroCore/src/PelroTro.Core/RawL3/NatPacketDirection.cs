@@ -1,0 +1,7 @@
+namespace PelroTro.Core.RawL3;
+
+public enum NatPacketDirection
+{
+    EngineerToLan = 0,
+    LanToEngineer = 1
+}

@@ -1,0 +1,9 @@
+namespace PelroTro.Core.Versioning;
+
+public enum VersionCompatibilityLevel
+{
+    Exact,
+    Compatible,
+    Warning,
+    Unknown
+}

@@ -1,0 +1,8 @@
+using PelroTro.MasterApp.ViewModels;
+
+namespace PelroTro.MasterApp;
+
+public interface IClientLanSettingsWindowService
+{
+    void Show(SiteItemViewModel site);
+}

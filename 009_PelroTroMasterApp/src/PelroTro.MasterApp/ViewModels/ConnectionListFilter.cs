@@ -1,0 +1,9 @@
+namespace PelroTro.MasterApp.ViewModels;
+
+public enum ConnectionListFilter
+{
+    Online,
+    Offline,
+    All,
+    Favorites
+}

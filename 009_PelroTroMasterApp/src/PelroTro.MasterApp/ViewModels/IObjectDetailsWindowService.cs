@@ -1,0 +1,6 @@
+namespace PelroTro.MasterApp.ViewModels;
+
+public interface IObjectDetailsWindowService
+{
+    void Show(MasterMainViewModel viewModel);
+}

@@ -1,0 +1,7 @@
+namespace PelroTro.Shared.Theming;
+
+public enum AppThemeMode
+{
+    Dark,
+    Light
+}
