@@ -3,5 +3,8 @@ namespace PelroTro.Core.Models;
 public enum TransportMode
 {
     Relay,
-    PeerToPeer
+    PeerToPeer,
+    Auto,
+    Udp,
+    P2P = PeerToPeer
 }

@@ -63,13 +63,13 @@ public sealed class NatMapping
         {
             const byte FIN = 1, SYN = 2, RST = 4, ACK = 16;
             if ((tcpFlags & RST) != 0) { _tcpState = NatTcpState.Reset; return; }
-            if ((tcpFlags & SYN) != 0) _tcpState = (tcpFlags & ACK) != 0 ? NatTcpState.SynReceived : NatTcpState.SynSent;
-            else if ((tcpFlags & ACK) != 0 && _tcpState <= NatTcpState.SynSent) _tcpState = NatTcpState.Established;
             if ((tcpFlags & FIN) != 0)
             {
                 if (direction == NatPacketDirection.EngineerToLan) _finEngineer = true; else _finLan = true;
-                _tcpState = _finEngineer && _finLan ? NatTcpState.FinWait : NatTcpState.CloseWait;
+                _tcpState = _finEngineer && _finLan ? NatTcpState.Closed : NatTcpState.Finishing;
             }
+            else if ((tcpFlags & SYN) != 0 && (tcpFlags & ACK) == 0) _tcpState = NatTcpState.SynSeen;
+            else if ((tcpFlags & ACK) != 0 && _tcpState is NatTcpState.SynSeen or NatTcpState.Established) _tcpState = NatTcpState.Established;
         }
     }
     internal void MarkRemoved(NatMappingRemovalReason reason) { lock (_stateGate) _removalReason = reason; }

@@ -1,0 +1,9 @@
+namespace PelroTro.Protocol.Control;
+
+public enum LanProbeStatus
+{
+    Unknown,
+    NotRun,
+    Healthy,
+    Unhealthy
+}

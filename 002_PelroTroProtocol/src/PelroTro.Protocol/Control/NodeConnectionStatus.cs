@@ -1,0 +1,7 @@
+namespace PelroTro.Protocol.Control;
+
+public enum NodeConnectionStatus
+{
+    Offline,
+    Online
+}

@@ -1,0 +1,6 @@
+namespace PelroTro.Protocol.Control;
+
+public enum NodeRole
+{
+    Gateway
+}

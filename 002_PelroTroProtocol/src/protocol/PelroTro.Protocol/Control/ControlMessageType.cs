@@ -1,0 +1,8 @@
+namespace PelroTro.Protocol.Control;
+
+public enum ControlMessageType
+{
+    RegisterMaster,
+    RegisterGateway,
+    Heartbeat
+}

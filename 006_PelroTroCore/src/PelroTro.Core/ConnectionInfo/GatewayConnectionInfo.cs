@@ -1,0 +1,3 @@
+namespace PelroTro.Core.ConnectionInfo;
+
+public sealed record GatewayConnectionInfo(string GatewayId, string DisplayId);
