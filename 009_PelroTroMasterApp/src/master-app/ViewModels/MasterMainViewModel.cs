@@ -17,7 +17,7 @@ namespace PelroTro.MasterApp.ViewModels;
 
 public sealed partial class MasterMainViewModel : ObservableObject
 {
-    private async Task DisconnectAsync()
+    private async Task DisconnectCoreAsync()
     {
         var sessionId = CurrentSessionId == "нет" ? null : CurrentSessionId;
         var attemptId = _currentAttemptId;

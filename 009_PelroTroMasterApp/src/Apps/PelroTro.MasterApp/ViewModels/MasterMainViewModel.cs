@@ -156,54 +156,6 @@ public sealed partial class MasterMainViewModel
             $"восстановления канала {report.TransportReconnects}, средняя задержка Client→Engineer {report.AverageGatewayToMasterLatencyMs:F0} мс.";
         return report;
     }
-    private async Task SendControlCenterTelemetryAsync(bool force = false)
-    {
-        if (!Guid.TryParse(CurrentSessionId, out var sessionId))
-        {
-            return;
-        }
-
-        var snapshot = _diagnostics.CreateSupportSnapshot();
-        var signature = $"{snapshot.AppState}|{snapshot.ServerConnection}|{snapshot.HealthScore}|" +
-                        $"{snapshot.Errors.Count}|{snapshot.Warnings.Count}|{snapshot.CurrentDisplayId}|" +
-                        $"{_lastMasterAppState}|{_lastMasterTransportState}|{_lastMasterSessionState}|{_lastMasterBridgeState}";
-        if (!force && string.Equals(signature, _lastControlCenterTelemetrySignature, StringComparison.Ordinal))
-        {
-            return;
-        }
-
-        await _controlPlaneClient.ReportControlCenterStateAsync(sessionId, new MasterControlCenterStateRequest(
-            _identity.DisplayId,
-            _lastMasterAppState,
-            _lastMasterTransportState,
-            _lastMasterSessionState,
-            _lastMasterBridgeState,
-            null,
-            snapshot.AppState,
-            snapshot.ServerConnection,
-            snapshot.SessionState,
-            snapshot.TransferState,
-            snapshot.NodeDisplayId,
-            snapshot.CurrentSubnet,
-            snapshot.HealthScore,
-            snapshot.CurrentErrors,
-            snapshot.Warnings.Count,
-            snapshot.Errors.Count,
-            snapshot.EventDrops,
-            snapshot.RetransmissionRate,
-            snapshot.NodeCpuUsage,
-            snapshot.NodeMemoryUsage,
-            snapshot.NodeCpuNormalized * 100d,
-            snapshot.NodeMemoryMb,
-            snapshot.MasterCpuNormalized * 100d,
-            snapshot.MasterMemoryMb,
-            new Dictionary<string, object?>
-            {
-                ["masterVersion"] = AppBuildVersion.DisplayVersion,
-                ["nodeVersion"] = snapshot.NodeDisplayId
-            }), default);
-        _lastControlCenterTelemetrySignature = signature;
-    }
 
     private void ScheduleServerEndedSessionCleanup(Guid sessionId, string? serverState)
     {
@@ -213,43 +165,6 @@ public sealed partial class MasterMainViewModel
         }
 
         _ = ReconcileServerEndedSessionAsync(sessionId, serverState);
-    }
-    private async Task ReconcileServerEndedSessionAsync(Guid sessionId, string? serverState)
-    {
-        LastError = SessionEndReasonText.RequiresFriendlyMessage(serverState)
-            ? SessionEndReasonText.UserMessage(serverState)
-            : "Сессия завершена сервером, локальная работа остановлена";
-        SetStatusValue("Сервер", "отключён");
-        SetStatusValue("Портал", "отключён");
-        SetStatusValue("Состояние подключения", "отключено");
-        SetStatusValue("Состояние сессии", SessionEndReasonText.UserMessage(serverState));
-        SetConnectionState(false);
-        SetConnectionOperationActive(false);
-        _currentAttemptId = null;
-        _lastMasterSessionState = SessionEndReasonText.UserMessage(serverState);
-        _lastMasterBridgeState = "остановлен";
-        CurrentSessionId = UnknownValue;
-        _masterTransportCts?.Cancel();
-        _portalTransportCts?.Cancel();
-        _publishedServicesCts?.Cancel();
-        _publishedServices.Clear();
-        _publishedServicesMap.Clear();
-        PublishedServicesStatus = "Сервисы не опубликованы";
-        FooterStatus = LastError;
-        LiveConnectionStatus = LastError;
-
-        try
-        {
-            using var gracefulShutdownCancellation = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            await _masterTransportHost.StopAsync(gracefulShutdownCancellation.Token);
-            await CompleteServicesFromTransportHostAsync();
-            await _portalTransportHost.StopAsync(gracefulShutdownCancellation.Token);
-        }
-        finally
-        {
-            _portalService.Stop();
-            StopMasterBridgeServices();
-        }
     }
 
     private async Task ReportControlCenterEventAsync(

@@ -116,7 +116,7 @@ namespace PelroTro.MasterApp.ViewModels
             }
         }
 
-        private async Task SendControlCenterTelemetryAsync(bool force)
+        private async Task SendControlCenterTelemetryAsync(bool force = false)
         {
             if (_isSendingControlCenterTelemetry || (!force && DateTimeOffset.UtcNow < _nextControlCenterTelemetryAt))
             {

@@ -13,7 +13,7 @@ namespace PelroTro.MasterApp.ViewModels;
 
 public sealed partial class MasterMainViewModel : ObservableObject
 {
-    private async Task ConnectAsync(CancellationToken cancellationToken)
+    private async Task ConnectCoreAsync(CancellationToken cancellationToken)
     {
         if (SelectedSite is null || _isConnecting || _isConnected)
         {
@@ -320,7 +320,7 @@ public sealed partial class MasterMainViewModel : ObservableObject
             SetConnectionState(false);
             CompleteSessionPerformance("connect-failed");
             await SendControlCenterTelemetryAsync(force: true);
-            await SafeCleanupAfterFailedConnectAsync(attemptId!, safeSessionId!);
+            await CleanupAfterFailedConnectAsync(attemptId!, safeSessionId!);
             await QueueSessionDiagnosticsAsync(safeSessionId, attemptId, "connect_failed");
             CurrentSessionId = "нет";
             _activityState.SetSessionActive(false);
