@@ -13,6 +13,9 @@ public sealed record NetworkToolsRequest
     public string MonitorProtocol { get; init; } = "icmp";
     public int IntervalMilliseconds { get; init; } = 5000;
     public int DurationSeconds { get; init; } = 600;
+    public NetworkToolType Tool { get; init; }
+    public NetworkToolsExecutionMode Mode { get; init; }
+    public DateTimeOffset TimeoutAt { get; init; }
 }
 
 public sealed record NetworkToolsProbeResult(

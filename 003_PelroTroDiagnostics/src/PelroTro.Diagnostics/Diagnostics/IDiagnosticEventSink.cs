@@ -5,7 +5,7 @@ public interface IDiagnosticEventSink
     string AppRunId { get; }
 
     void Track(
-        string eventType,
+        string name,
         string message,
         string level = "info",
         string? role = null,
@@ -17,5 +17,18 @@ public interface IDiagnosticEventSink
         string stream = "technical",
         string? priority = null,
         string? outcome = null,
-        string? attemptId = null);
+        string? attemptId = null,
+        IReadOnlyDictionary<string, object?>? attributes = null,
+        IReadOnlyDictionary<string, object?>? data = null,
+        string? exceptionType = null,
+        string? clientGatewayId = null,
+        string? targetDeviceId = null,
+        string? category = null,
+        string? resultOutcome = null,
+        string? action = null,
+        string? operationId = null,
+        string? source = null,
+        string? dataClass = null,
+        string? result = null,
+        string? correlationId = null);
 }

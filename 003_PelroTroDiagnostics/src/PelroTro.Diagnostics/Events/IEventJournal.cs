@@ -6,5 +6,7 @@ public interface IEventJournal
 
     void Info(string message);
 
+    void Warning(string message);
+
     void Error(string message);
 }

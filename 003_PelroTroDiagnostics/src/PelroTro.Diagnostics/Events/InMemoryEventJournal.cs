@@ -25,6 +25,8 @@ public sealed class InMemoryEventJournal : IEventJournal
 
     public void Info(string message) => Append("INFO", message);
 
+    public void Warning(string message) => Append("WARNING", message);
+
     public void Error(string message) => Append("ERROR", message);
 
     private void Append(string level, string message)

@@ -96,6 +96,8 @@ public sealed class PelroTroFileLoggerProvider : ILoggerProvider
         var writer = new RotatingLogWriter(_options);
         CleanupExpiredFiles(activePath: null);
         string? maintainedPath = null;
+        var maintenanceInterval = TimeSpan.FromMinutes(Math.Clamp(_options.MaintenanceIntervalMinutes, 1, 24 * 60));
+        var nextMaintenanceUtc = DateTime.UtcNow + maintenanceInterval;
         var cleanDrain = false;
         var checkpointWritten = false;
         try
@@ -124,10 +126,11 @@ public sealed class PelroTroFileLoggerProvider : ILoggerProvider
                         Interlocked.Increment(ref _written);
                     }
 
-                    if (maintainedPath != writer.ActivePath)
+                    if (maintainedPath != writer.ActivePath || DateTime.UtcNow >= nextMaintenanceUtc)
                     {
                         CleanupExpiredFiles(writer.ActivePath);
                         maintainedPath = writer.ActivePath;
+                        nextMaintenanceUtc = DateTime.UtcNow + maintenanceInterval;
                     }
 
                     if (item.Flush is not null)
@@ -335,7 +338,7 @@ public sealed class PelroTroFileLoggerProvider : ILoggerProvider
             var maxBytes = Math.Max(1024 * 1024, _options.MaxFileSizeBytes);
             if (_writer is null || _date != DateOnly.FromDateTime(utcNow) || (_length > 0 && _length + lineBytes > maxBytes))
             {
-                await RotateAsync(utcNow, maxBytes);
+                await RotateAsync(utcNow, maxBytes, lineBytes);
             }
 
             await _writer!.WriteLineAsync(line);
@@ -346,7 +349,7 @@ public sealed class PelroTroFileLoggerProvider : ILoggerProvider
 
         public async ValueTask DisposeAsync() => await CloseAsync();
 
-        private async Task RotateAsync(DateTime utcNow, long maxBytes)
+        private async Task RotateAsync(DateTime utcNow, long maxBytes, long lineBytes)
         {
             await CloseAsync();
             _date = DateOnly.FromDateTime(utcNow);
@@ -356,7 +359,7 @@ public sealed class PelroTroFileLoggerProvider : ILoggerProvider
                 var suffix = sequence == 0 ? string.Empty : $"-{sequence:000}";
                 var path = Path.Combine(_options.LogDirectory, $"{dateBase}{suffix}.txt");
                 long length = File.Exists(path) ? new FileInfo(path).Length : 0;
-                if (length >= maxBytes)
+                if (length >= maxBytes || (length > 0 && length + lineBytes > maxBytes))
                 {
                     continue;
                 }
@@ -385,5 +388,38 @@ public sealed class PelroTroFileLoggerProvider : ILoggerProvider
                 _stream = null;
             }
         }
+    }
+}
+
+/// <summary>One category's logger: formats and redacts a line, then hands it to the provider's queue.</summary>
+public sealed class PelroTroFileLogger : ILogger
+{
+    private readonly string _category;
+    private readonly PelroTroFileLoggerOptions _options;
+    private readonly Action<string> _enqueue;
+
+    public PelroTroFileLogger(string category, PelroTroFileLoggerOptions options, Action<string> enqueue)
+    {
+        _category = category;
+        _options = options;
+        _enqueue = enqueue;
+    }
+
+    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+    public bool IsEnabled(LogLevel logLevel) => logLevel != LogLevel.None && logLevel >= _options.MinimumLevel;
+
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+    {
+        if (!IsEnabled(logLevel)) return;
+        var message = formatter(state, exception);
+        if (string.IsNullOrEmpty(message) && exception is null) return;
+        var line = new StringBuilder()
+            .Append(DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture))
+            .Append(" [").Append(logLevel).Append("] ")
+            .Append(_category).Append(": ")
+            .Append(LogRedactor.Redact(message));
+        if (exception is not null) line.AppendLine().Append(LogRedactor.Redact(exception.ToString()));
+        _enqueue(line.ToString());
     }
 }

@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using PelroTro.Core.Configuration;
-using PelroTro.Protocol.Evidence.Json;
 using Microsoft.Extensions.Options;
 
 namespace PelroTro.Diagnostics.Runtime;

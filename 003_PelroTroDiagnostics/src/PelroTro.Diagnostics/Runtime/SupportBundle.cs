@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using PelroTro.Protocol.Diagnostics;
-using PelroTro.Core.Diagnostics;
 
 namespace PelroTro.Diagnostics.Runtime;
 

@@ -4,7 +4,12 @@ public enum CommandExecutionPolicy
 {
     Denied,
     RequireConfirmation,
-    Automatic
+    Automatic,
+    Off = Denied,
+    Forbidden = Denied,
+    Manual = RequireConfirmation,
+    Confirm = RequireConfirmation,
+    Unattended = Automatic
 }
 
 public enum DistributionProfile
@@ -16,5 +21,6 @@ public enum DistributionProfile
 public enum ServerFailoverPolicy
 {
     Manual,
-    AutoFailover
+    AutoFailover,
+    OrderedPriority
 }

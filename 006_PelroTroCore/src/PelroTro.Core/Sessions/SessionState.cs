@@ -7,5 +7,10 @@ public enum SessionState
     Active,
     Disconnecting,
     Disconnected,
-    Failed
+    Failed,
+    Authenticating = Created,
+    Connecting = Preparing,
+    Connected = Active,
+    InSession = Active,
+    Ended = Disconnected
 }

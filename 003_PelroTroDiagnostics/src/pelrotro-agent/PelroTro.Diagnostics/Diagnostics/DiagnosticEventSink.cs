@@ -32,7 +32,7 @@ public sealed class DiagnosticEventSink : IDiagnosticEventSink
     public string AppRunId => _appRun.AppRunId;
 
     public void Track(
-        string eventType,
+        string name,
         string message,
         string level = "info",
         string? role = null,
@@ -44,34 +44,54 @@ public sealed class DiagnosticEventSink : IDiagnosticEventSink
         string stream = "technical",
         string? priority = null,
         string? outcome = null,
-        string? attemptId = null)
+        string? attemptId = null,
+        IReadOnlyDictionary<string, object?>? attributes = null,
+        IReadOnlyDictionary<string, object?>? data = null,
+        string? exceptionType = null,
+        string? clientGatewayId = null,
+        string? targetDeviceId = null,
+        string? category = null,
+        string? resultOutcome = null,
+        string? action = null,
+        string? operationId = null,
+        string? source = null,
+        string? dataClass = null,
+        string? result = null,
+        string? correlationId = null)
     {
         try
         {
+            role ??= source;
             var desktopRole = DesktopRole(_runtimeOptions?.Value.DiagnosticRole) ?? DesktopRole(role);
             var diagnosticEvent = new DiagnosticEventDto(
                 EventId: "evt_" + Guid.NewGuid().ToString("N"),
                 TimestampUtc: DateTimeOffset.UtcNow,
-                Module: desktopRole ?? "server",
+                Source: desktopRole ?? "server",
                 Level: NormalizeLevel(level),
-                EventType: eventType,
-                DeviceId: _identity.Value.DisplayId,
-                SourceIp: null,
+                EventType: name,
+                UserId: null,
+                OrganizationId: null,
                 Role: desktopRole ?? role,
-                LogicalDeviceId: _identity.Value.DeviceId,
+                NodeId: _identity.Value.DeviceId,
                 AppRunId: _appRun.AppRunId,
                 SessionId: sessionId,
                 SiteId: siteId,
                 GatewayId: gatewayId,
                 Message: DiagnosticRedactor.RedactText(message),
                 ErrorCode: errorCode,
-                Metadata: DiagnosticRedactor.RedactMetadata(metadata),
+                Metadata: DiagnosticRedactor.RedactMetadata(MergeMetadata(
+                    [metadata, attributes, data],
+                    ("displayId", _identity.Value.DisplayId),
+                    ("exceptionType", exceptionType),
+                    ("clientGatewayId", clientGatewayId),
+                    ("targetDeviceId", targetDeviceId),
+                    ("correlationId", correlationId))),
                 Sequence: OperationTrace.NextSequence(),
-                Stream: NormalizeStream(stream),
+                Stream: NormalizeStream(category ?? dataClass ?? stream),
                 Priority: NormalizePriority(priority, level),
-                Outcome: NormalizeOutcome(outcome),
-                AttemptId: NormalizeAttemptId(attemptId),
-                EventVersion: 2,
+                Outcome: NormalizeOutcome(outcome ?? resultOutcome ?? result ?? action),
+                AttemptId: NormalizeAttemptId(attemptId ?? operationId),
+                SchemaVersion: 2,
                 BuildVersion: OperationTrace.BuildVersion);
 
             _logger.LogInformation("DiagnosticEvent {Record}", JsonSerializer.Serialize(diagnosticEvent, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
@@ -79,8 +99,28 @@ public sealed class DiagnosticEventSink : IDiagnosticEventSink
         }
         catch (Exception error)
         {
-            _logger.LogWarning(error, "Diagnostic event was not queued. EventType={EventType}", eventType);
+            _logger.LogWarning(error, "Diagnostic event was not queued. EventType={EventType}", name);
         }
+    }
+
+    /// <summary>Joins the caller's metadata, attributes and data, then the named values that are set; the first value of a key wins.</summary>
+    private static Dictionary<string, object?> MergeMetadata(
+        IReadOnlyDictionary<string, object?>?[] parts,
+        params (string Key, string? Value)[] named)
+    {
+        var merged = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+        foreach (var part in parts)
+        {
+            if (part is null) continue;
+            foreach (var (key, value) in part) merged.TryAdd(key, value);
+        }
+
+        foreach (var (key, value) in named)
+        {
+            if (value is not null) merged.TryAdd(key, value);
+        }
+
+        return merged;
     }
 
     private static string? DesktopRole(string? role) => role?.Trim().ToLowerInvariant() switch

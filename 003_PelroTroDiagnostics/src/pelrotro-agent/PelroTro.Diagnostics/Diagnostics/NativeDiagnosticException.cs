@@ -12,6 +12,13 @@ public interface INativeDiagnosticError
 /// <summary>Stable native-call evidence; Message is never sent as diagnostics.</summary>
 public sealed class NativeDiagnosticException : Exception, INativeDiagnosticError
 {
+    public NativeDiagnosticException(string nativeCall, int nativeResult)
+        : base($"{nativeCall} failed with 0x{nativeResult:X8}.")
+    {
+        NativeCall = nativeCall;
+        NativeResult = nativeResult;
+    }
+
     public int NativeResult { get; }
     public string NativeCall { get; }
 }

@@ -7,7 +7,7 @@ public sealed class NullDiagnosticEventSink : IDiagnosticEventSink
     public string AppRunId => "run_none";
 
     public void Track(
-        string eventType,
+        string name,
         string message,
         string level = "info",
         string? role = null,
@@ -19,7 +19,20 @@ public sealed class NullDiagnosticEventSink : IDiagnosticEventSink
         string stream = "technical",
         string? priority = null,
         string? outcome = null,
-        string? attemptId = null)
+        string? attemptId = null,
+        IReadOnlyDictionary<string, object?>? attributes = null,
+        IReadOnlyDictionary<string, object?>? data = null,
+        string? exceptionType = null,
+        string? clientGatewayId = null,
+        string? targetDeviceId = null,
+        string? category = null,
+        string? resultOutcome = null,
+        string? action = null,
+        string? operationId = null,
+        string? source = null,
+        string? dataClass = null,
+        string? result = null,
+        string? correlationId = null)
     {
     }
 }

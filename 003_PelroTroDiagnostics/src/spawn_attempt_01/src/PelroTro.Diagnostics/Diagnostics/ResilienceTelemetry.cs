@@ -24,7 +24,22 @@ public enum ResilienceFailureClass
     RemoteBusy,
     StaleChannel,
     LocalDispose,
-    Unknown
+    Unknown,
+    Cancellation,
+    External,
+    GracefulCommonSessionEnd,
+    GracefulLocalDispose,
+    LocalLifecycle,
+    OperationTimeout,
+    RemoteObservedError,
+    RevokeOrdered,
+    Security,
+    ServerRevocation,
+    Success,
+    Timeout,
+    TransferHandoff,
+    User,
+    UserStop
 }
 
 public static class ResilienceTelemetry
@@ -45,8 +60,25 @@ public static class ResilienceTelemetry
         ResilienceFailureClass.RemoteBusy => "REMOTE_BUSY",
         ResilienceFailureClass.StaleChannel => "STALE_CHANNEL",
         ResilienceFailureClass.LocalDispose => "LOCAL_DISPOSE",
+        ResilienceFailureClass.Cancellation => "CANCELLATION",
+        ResilienceFailureClass.External => "EXTERNAL",
+        ResilienceFailureClass.GracefulCommonSessionEnd => "GRACEFUL_COMMON_SESSION_END",
+        ResilienceFailureClass.GracefulLocalDispose => "GRACEFUL_LOCAL_DISPOSE",
+        ResilienceFailureClass.LocalLifecycle => "LOCAL_LIFECYCLE",
+        ResilienceFailureClass.OperationTimeout => "OPERATION_TIMEOUT",
+        ResilienceFailureClass.RemoteObservedError => "REMOTE_OBSERVED_ERROR",
+        ResilienceFailureClass.RevokeOrdered => "REVOKE_ORDERED",
+        ResilienceFailureClass.Security => "SECURITY",
+        ResilienceFailureClass.ServerRevocation => "SERVER_REVOCATION",
+        ResilienceFailureClass.Success => "SUCCESS",
+        ResilienceFailureClass.Timeout => "TIMEOUT",
+        ResilienceFailureClass.TransferHandoff => "TRANSFER_HANDOFF",
+        ResilienceFailureClass.User => "USER",
+        ResilienceFailureClass.UserStop => "USER_STOP",
         _ => "UNKNOWN"
     };
+
+    public static string ToResponsibilityWireValue(this ResilienceFailureClass value) => ToWire(value);
 
     public static ResilienceFailureClass Classify(Exception error)
     {
