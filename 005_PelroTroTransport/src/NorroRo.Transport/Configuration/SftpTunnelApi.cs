@@ -75,12 +75,11 @@ public sealed class SftpTunnelApi(
         if (!endpoints.CurrentBaseUri.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) && deviceWebSockets is null)
             throw new InvalidOperationException("Для SFTP по HTTP требуется явно разрешённый compatibility origin.");
         var connector = deviceWebSockets ?? throw new DesktopDeviceAuthenticationException(
-            "AUTH_FAILED: SFTP WebSocket не получил Device-auth provider.");
+            "AUTH_FAILED: SFTP WebSocket не получил Device-auth provider.", true);
         var uri = connector.CreateFeatureUri(endpoints.CurrentBaseUri, "/ws/sftp",
             $"channelId={channelId}&role={role}");
         return await connector.ConnectAsync(
-            uri, TimeSpan.FromSeconds(15), token,
-            requireBeforeRequest: true).ConfigureAwait(false);
+            uri, TimeSpan.FromSeconds(15), token).ConfigureAwait(false);
     }
 
     private HttpClient CreateClient()

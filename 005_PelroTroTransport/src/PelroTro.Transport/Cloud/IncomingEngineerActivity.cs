@@ -1,3 +1,3 @@
-namespace PelroTro.Transport.Cloud;
+namespace PelroTro.Transport.Commands;
 
 public sealed record IncomingEngineerActivity(string DeviceId, string DisplayId, string MachineName, string EngineerName, DateTimeOffset ReceivedAtUtc);

@@ -1,4 +1,4 @@
-namespace PelroTro.Transport.Cloud;
+namespace PelroTro.Transport.Commands;
 
 public sealed class IncomingEngineerActivityStore : IIncomingEngineerActivityStore
 {

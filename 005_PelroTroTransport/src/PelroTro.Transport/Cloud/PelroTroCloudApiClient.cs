@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using PelroTro.Core.Engineer;
 using PelroTro.Diagnostics;
 
 namespace PelroTro.Transport.Cloud;

@@ -67,6 +67,26 @@ public sealed class HttpCommandAgentClient : ICommandAgentClient, ICommandReceip
         return (await response.Content.ReadFromJsonAsync<CommandResultsResponse>(JsonOptions, cancellationToken))?.Results ?? [];
     }
 
+    public async Task<IReadOnlyList<CommandResultRow>> ListResultsAsync(int page, CancellationToken cancellationToken = default)
+    {
+        ArgumentOutOfRangeException.ThrowIfLessThan(page, 1);
+        using var response = await _httpClient.GetAsync(new Uri(_baseUri, "/api/commands/results?page=" + page), cancellationToken);
+        response.EnsureSuccessStatusCode();
+        var results = (await response.Content.ReadFromJsonAsync<CommandResultsResponse>(JsonOptions, cancellationToken))?.Results ?? [];
+        return results
+            .OrderByDescending(result => result.CompletedAtUtc)
+            .Select(result => new CommandResultRow(result.CommandId, result.DeviceId, result.CompletedAtUtc, StatusName(result.Result), result.Message ?? ""))
+            .ToArray();
+    }
+
+    // The result enum has alias names (Success, Completed, Failure); name the canonical ones explicitly.
+    private static string StatusName(DeviceCommandResult result) => result switch
+    {
+        DeviceCommandResult.Succeeded => "succeeded",
+        DeviceCommandResult.Failed => "failed",
+        _ => result.ToString().ToLowerInvariant()
+    };
+
     private static JsonSerializerOptions CreateJsonOptions() { var options = new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } }; return options; }
     private static Uri CreateBaseUri(string? value) { var text = string.IsNullOrWhiteSpace(value) ? "http://localhost:8080" : value; if (!text.EndsWith("/", StringComparison.Ordinal)) text += "/"; return new Uri(text, UriKind.Absolute); }
     private sealed record CommandResultsResponse(IReadOnlyList<CommandResultRequest> Results);

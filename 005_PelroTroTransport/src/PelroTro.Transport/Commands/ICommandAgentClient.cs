@@ -10,4 +10,7 @@ public interface ICommandAgentClient
     Task<IReadOnlyList<CommandResultRequest>> GetResultsAsync(CancellationToken cancellationToken = default);
     Task<IReadOnlyList<CommandResultRequest>> GetResultsForCommandAsync(string commandId, CancellationToken cancellationToken = default) => GetResultsAsync(cancellationToken);
     Task ReportResultAsync(CommandResultRequest request, CancellationToken cancellationToken = default);
+    Task CreateCommandAsync(DeviceCommandDto command, CancellationToken cancellationToken = default) => EnqueueAsync(command, cancellationToken);
+    /// <summary>Reported results, newest first; page 1 is the newest page.</summary>
+    Task<IReadOnlyList<CommandResultRow>> ListResultsAsync(int page, CancellationToken cancellationToken = default);
 }

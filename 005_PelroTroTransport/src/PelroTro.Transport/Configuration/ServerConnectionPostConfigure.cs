@@ -1,5 +1,4 @@
 using PelroTro.Core.Configuration;
-using PelroTro.Core.Diagnostics;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 

@@ -39,6 +39,66 @@ public sealed class ServerFailoverHttpMessageHandler : DelegatingHandler
     internal static readonly HttpRequestOptionsKey<bool> PinnedHttpsOrigin = new(
         "PelroTro.PinnedHttpsOrigin");
 
+    /// <summary>
+    /// Sends a request for the configured server to the currently selected endpoint.
+    /// When the endpoint cannot be reached the selector picks a healthy alternative;
+    /// an idempotent request is then repeated there once. Requests pinned to an HTTPS
+    /// origin and requests for other hosts are sent unchanged.
+    /// </summary>
+    protected override async Task<HttpResponseMessage> SendAsync(
+        HttpRequestMessage request,
+        CancellationToken cancellationToken)
+    {
+        var originalUri = request.RequestUri
+            ?? throw new InvalidOperationException("Server request has no address.");
+        if (request.Options.TryGetValue(PinnedHttpsOrigin, out bool pinned) && pinned)
+        {
+            if (originalUri.Scheme != Uri.UriSchemeHttps)
+            {
+                throw new InvalidOperationException("Pinned server request requires HTTPS.");
+            }
+
+            return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        }
+
+        if (!SameEndpoint(originalUri, _selector.PrimaryBaseUri) && !SameEndpoint(originalUri, _selector.CurrentBaseUri))
+        {
+            return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        }
+
+        if (request.Method == HttpMethod.Post && request.Content is not null &&
+            originalUri.AbsolutePath.EndsWith("/api/gateway/register", StringComparison.OrdinalIgnoreCase))
+        {
+            return await SendGatewayRegistrationAsync(request, originalUri, cancellationToken).ConfigureAwait(false);
+        }
+
+        var endpoint = await _selector.GetCurrentBaseUriAsync(cancellationToken).ConfigureAwait(false);
+        var target = Rewrite(originalUri, endpoint);
+        request.RequestUri = target;
+        try
+        {
+            return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        }
+        catch (HttpRequestException error) when (
+            !cancellationToken.IsCancellationRequested &&
+            error is not DesktopDeviceAuthenticationException)
+        {
+            var next = await _selector.HandleTransportFailureAsync(target, cancellationToken).ConfigureAwait(false);
+            if (!CanRetry(request.Method) || SameEndpoint(endpoint, next))
+            {
+                throw;
+            }
+
+            _logger.LogWarning(
+                error,
+                "Server endpoint failed; request repeated on the selected endpoint. Failed={Failed}; Next={Next}",
+                endpoint,
+                next);
+            var retry = CloneIdempotentRequest(request, Rewrite(originalUri, next));
+            return await base.SendAsync(retry, cancellationToken).ConfigureAwait(false);
+        }
+    }
+
     private async Task<HttpResponseMessage> SendGatewayRegistrationAsync(
         HttpRequestMessage original,
         Uri originalUri,

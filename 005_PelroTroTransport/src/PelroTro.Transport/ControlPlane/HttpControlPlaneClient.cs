@@ -256,6 +256,12 @@ public sealed class HttpControlPlaneClient : IControlPlaneClient, ILatestGateway
     }
 
     /// <inheritdoc />
+    public Task CloseSessionAsync(
+        Guid sessionId,
+        CancellationToken cancellationToken = default)
+        => DisconnectSessionAsync(sessionId, cancellationToken);
+
+    /// <inheritdoc />
     public Task SendSessionTelemetryAsync(
         Guid sessionId,
         SessionTelemetryRequest request,

@@ -114,10 +114,7 @@ public sealed class StubControlPlaneClient : IControlPlaneClient
                 DateTimeOffset.UtcNow,
                 LanProbeStatus.NotRun,
                 PelroTro.Protocol.Control.TransportMode.Direct,
-                SessionId: null,
-                SessionState: null,
-                SessionStateChangedAt: null,
-                SessionBytesIn: null,
+                CurrentSessionId: null,
                 PublishedServices: []),
             new SiteStatusDto(
                 Guid.Parse("33333333-3333-3333-3333-333333333333"),
@@ -129,10 +126,7 @@ public sealed class StubControlPlaneClient : IControlPlaneClient
                 DateTimeOffset.UtcNow.AddMinutes(-5),
                 LanProbeStatus.NotRun,
                 PelroTro.Protocol.Control.TransportMode.Direct,
-                SessionId: null,
-                SessionState: null,
-                SessionStateChangedAt: null,
-                SessionBytesIn: null,
+                CurrentSessionId: null,
                 PublishedServices: [serviceAccess]),
         };
 
@@ -152,7 +146,9 @@ public sealed class StubControlPlaneClient : IControlPlaneClient
     {
         var response = new CreateSessionResponse(
             Guid.NewGuid(),
-            SessionState.Active);
+            SessionState.Active,
+            PelroTro.Core.Models.TransportMode.Relay,
+            request.GatewayId);
         return Task.FromResult(response);
     }
 

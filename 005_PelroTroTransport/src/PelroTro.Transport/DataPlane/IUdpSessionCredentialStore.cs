@@ -14,4 +14,8 @@ public interface IUdpSessionCredentialStore
         out UdpSessionCredential credential);
 
     void Remove(Guid sessionId);
+
+    /// <summary>Keeps the keys the control plane issued to this engineer for a UDP session.</summary>
+    void Store(Guid sessionId, UdpDataPlaneCredentialsDto credentials)
+        => Set(sessionId, UdpEndpointRole.Engineer, credentials);
 }

@@ -7,6 +7,22 @@ namespace PelroTro.Transport.DataPlane;
 /// <summary>AES-256-GCM codec for validated v1 data-plane datagrams.</summary>
 public static class UdpDataPlaneCodec
 {
+    public static byte[] Seal(ReadOnlySpan<byte> key, UdpDataPlaneHeader header, ReadOnlySpan<byte> plaintext)
+    {
+        if (key.Length != 32 || plaintext.Length > 1128 || header.PayloadLength != plaintext.Length)
+        {
+            throw new ArgumentException("UDP datagram key or payload length is invalid.");
+        }
+
+        var datagram = new byte[56 + plaintext.Length + 16];
+        WriteHeader(datagram.AsSpan(0, 56), header);
+        Span<byte> nonce = stackalloc byte[12];
+        WriteNonce(nonce, header.KeyId, header.Sequence);
+        using var aes = new AesGcm(key, 16);
+        aes.Encrypt(nonce, plaintext, datagram.AsSpan(56, plaintext.Length), datagram.AsSpan(56 + plaintext.Length, 16), datagram.AsSpan(0, 56));
+        return datagram;
+    }
+
     public static bool TryOpen(
         ReadOnlySpan<byte> key,
         ReadOnlySpan<byte> datagram,

@@ -13,7 +13,7 @@ public static class UdpPacketPriorityClassifier
         // ICMP Echo request/reply is a tiny latency sample. Keep it ahead of bulk data.
         if (packet[9] == 1 && (packet[ihl] == 0 || packet[ihl] == 8)) return UdpSendPriority.NetworkCritical;
         TcpSegmentInfo tcp = default;
-        if (IpPacketInspector.TryReadTcpSegment(packet, ref tcp))
+        if (IpPacketInspector.TryReadTcpSegment(packet, out tcp))
         {
             // Connection setup and teardown segments go ahead of queued bulk frames.
             if (tcp.IsSyn || tcp.IsFin || tcp.IsRst) return UdpSendPriority.NetworkCritical;

@@ -9,7 +9,9 @@ public enum DiagnosticTransferStage
     Uploading = 4,
     Delivered = 5,
     RetryScheduled = 6,
-    Blocked = 7
+    Blocked = 7,
+    SavedLocally = 8,
+    SavedOnServer = 9
 }
 
 public interface IDiagnosticTransferStatusStore

@@ -16,9 +16,9 @@ public sealed class DiagnosticUploadWorker : BackgroundService
     private readonly IOptions<DiagnosticsOptions> options;
     private readonly ILogger<DiagnosticUploadWorker> logger;
     private readonly FailureBackoffState _failureLogging = new(
-        InitialDelay: TimeSpan.FromSeconds(1),
-        MaximumDelay: TimeSpan.FromSeconds(1),
-        FailureLogInterval: TimeSpan.FromMinutes(5));
+        minimumDelay: TimeSpan.FromSeconds(1),
+        maximumDelay: TimeSpan.FromSeconds(1),
+        logInterval: TimeSpan.FromMinutes(5));
     private int _batchLimit = int.MaxValue;
 
     public DiagnosticUploadWorker(ILocalDiagnosticQueue queue,

@@ -32,12 +32,12 @@ public sealed class EngineerDiagnosticRequestWorker(ISessionManager sessions, ID
                 var request = await client.GetPendingRequestAsync(session.Id, operationCts.Token);
                 if (request == null) { _pending = null; continue; }
                 if (!IsActive(session.Id)) continue;
-                if (_pending is not (var key, var path) || key != request.Value.RequestKey || !File.Exists(path))
+                if (_pending is not (var key, var path) || key != request.Value.RequestId || !File.Exists(path))
                 {
                     var identity = identities.GetIdentity();
                     var bundle = await bundles.CreateBundleAsync(new DiagnosticsBundleRequest("master", identity.DisplayId, identity.DeviceId, null,
                         session.Id.ToString("D"), null, "server_requested"), operationCts.Token);
-                    _pending = (request.Value.RequestKey, bundle.FilePath);
+                    _pending = (request.Value.RequestId, bundle.FilePath);
                 }
                 if (IsActive(session.Id)) await client.UploadAsync(_pending.Value.FilePath, request, operationCts.Token);
             }

@@ -86,8 +86,7 @@ public sealed class PersistentDiagnosticBundleUploadQueue : IDiagnosticBundleUpl
                 }
                 else
                 {
-                    var captureRequest = request with { };
-                    captureRequest.CaptureId = id;
+                    var captureRequest = request with { CaptureId = id };
                     var capture = new Capture(captureRequest, sendImmediately, _clock.GetUtcNow(), Active: stillActive);
                     if (ReadCaptures().Count >= _limits.MaxPendingCount)
                     {

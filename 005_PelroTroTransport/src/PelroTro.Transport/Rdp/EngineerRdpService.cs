@@ -151,8 +151,8 @@ public sealed class EngineerRdpService : IDisposable
                             bridgeStarted = Stopwatch.GetTimestamp();
                             trace.Stage("bridge");
                             await RdpStreamBridge.RunAsync(tcp.GetStream(), ws, lifetime.Token, trace,
-                                sessionEndedInitiator: RdpStreamBridge.CloseInitiator.LocalSessionEnd,
-                                onFirstPeerPayload: () =>
+                                cancellationInitiator: RdpStreamBridge.CloseInitiator.LocalSessionEnd,
+                                firstPeerPayloadWritten: () =>
                                 {
                                     trace.Event("bridge.first-peer-payload", new
                                     {

@@ -9,7 +9,6 @@ using System.Net.WebSockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using PelroTro.Core.Services;
 using PelroTro.Diagnostics.Diagnostics;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -237,6 +236,8 @@ public static class RdpStreamBridge
             ? new BridgeStop(CloseInitiator.TransportError, CloseMode.WebSocketProtocolFailure, "websocket", error)
             : new BridgeStop(CloseInitiator.TransportError, CloseMode.Unknown, "transport", error);
     }
+
+    public static string ToResponsibilityWireValue(this CloseInitiator value) => ToWire(value);
 
     private static string ToWire(CloseInitiator value) => value switch {
         CloseInitiator.LocalUser => "LOCAL_USER",

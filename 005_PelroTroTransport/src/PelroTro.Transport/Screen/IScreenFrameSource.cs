@@ -33,5 +33,9 @@ public enum ScreenDesktopState
     Available,
     DesktopUnavailable,
     ElevationRequired,
-    Unsupported
+    Unsupported,
+    ProtectedSurface,
+    Interactive = Available,
+    LockedOrSecure = DesktopUnavailable,
+    UnsupportedConfiguration = Unsupported
 }

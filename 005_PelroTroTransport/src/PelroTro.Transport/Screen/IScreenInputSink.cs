@@ -26,7 +26,9 @@ public enum ScreenCapabilities
     View = 1,
     Pointer = 2,
     Keyboard = 4,
-    ClipboardText = 8
+    ClipboardText = 8,
+    Media = View,
+    Remote = Pointer | Keyboard | ClipboardText
 }
 
 public enum ScreenMessageKind : ushort
@@ -41,6 +43,7 @@ public enum ScreenMessageKind : ushort
     Settings = 8,
     Refresh = 9,
     Interaction = 16,
+    Input = Interaction,
     Clipboard = 17,
     ClipboardGrant = 18
 }
@@ -91,7 +94,15 @@ public enum ScreenCaptureFailureKind
     DesktopUnavailable,
     OutputChanged,
     FatalCaptureError,
-    FrameFormatChanged
+    FrameFormatChanged,
+    AccessDenied,
+    Unsupported,
+    AccessLost,
+    MonitorChange,
+    ProtectedDesktop,
+    SessionDisconnected,
+    Unknown,
+    UnsupportedFormat
 }
 
 public enum ScreenQualityProfile

@@ -1,6 +1,5 @@
 using PelroTro.Core.Configuration;
 using PelroTro.Protocol.Sessions;
-using PelroTro.Protocol.Serialization;
 using PelroTro.Transport.Configuration;
 using System.Net;
 using System.Net.Http.Headers;

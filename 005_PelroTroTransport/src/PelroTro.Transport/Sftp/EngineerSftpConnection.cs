@@ -101,7 +101,7 @@ public sealed class EngineerSftpConnection : IAsyncDisposable
             }
             _listener.Stop();
             tcp.NoDelay = true;
-            await RdpStreamBridge.RunAsync(tcp.GetStream(), _socket, _lifetimeToken, trace: _trace, closingInitiator: RdpStreamBridge.CloseInitiator.Unknown, finalInitiator: RdpStreamBridge.CloseInitiator.LocalDispose, finalEvent: null, orderlyWhenRequested: true, orderlyCloseRequested: _orderlyCloseRequested.Task).ConfigureAwait(false);
+            await RdpStreamBridge.RunAsync(tcp.GetStream(), _socket, _lifetimeToken, trace: _trace, localEofInitiator: RdpStreamBridge.CloseInitiator.Unknown, cancellationInitiator: RdpStreamBridge.CloseInitiator.LocalDispose, orderlyCloseRequested: _orderlyCloseRequested.Task).ConfigureAwait(false);
             if (_orderlyCloseRequested.Task.IsCompletedSuccessfully)
                 BeginClose("graceful_complete", "Файловое соединение штатно закрыто.");
         }
@@ -329,7 +329,7 @@ public sealed class EngineerSftpConnection : IAsyncDisposable
         }
         finally { _reads.Release(); }
     }
-    public Task<IReadOnlyList<SftpFileEntry>> ListAsync(string path, CancellationToken token) => UseReadOnlyAsync(async (client, ct) =>
+    public Task<IReadOnlyList<SftpFileEntry>> ListAsync(string path, CancellationToken token) => UseReadOnlyAsync<IReadOnlyList<SftpFileEntry>>(async (client, ct) =>
     {
         var normalized = SftpPaths.Normalize(path);
         var result = new List<SftpFileEntry>();

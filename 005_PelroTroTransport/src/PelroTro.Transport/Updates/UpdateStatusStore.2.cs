@@ -33,7 +33,7 @@ public sealed class UpdateStatusStore : IUpdateStatusStore
         lock (_syncRoot) _snapshot = _snapshot with { Message = message };
     }
 
-    public void SetProgress(string message)
+    public void SetProgress(string? message)
     {
         lock (_syncRoot) _snapshot = _snapshot with { Progress = message };
     }

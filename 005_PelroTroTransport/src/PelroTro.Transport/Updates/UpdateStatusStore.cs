@@ -6,7 +6,7 @@ public interface IUpdateStatusStore
     void Update(UpdateCheckResult result);
     void SetMessage(string message);
     void ReportInstallFailure(UpdateStatusSnapshot attempted, bool keepPackage, string message);
-    void SetProgress(string message) { }
+    void SetProgress(string? message) { }
     bool RequestInstall(string packagePath) => false;
 }
 

@@ -9,7 +9,7 @@ namespace PelroTro.Transport.Sftp;
 public sealed record SftpTransferResult(
     int CompletedFiles,
     int SkippedFiles,
-    long CompletedBytes)
+    long CompletedBytes = 0)
 {
     /// <summary>
     /// Gets logical verified bytes.

@@ -118,7 +118,7 @@ public sealed class AutomaticUpdateInstallWorker : BackgroundService
                     {
                         if (!await serviceUpdate.BeginInstallAsync(update.AvailableVersion, update.PackagePath!, stoppingToken))
                         {
-                            updates.ReportInstallFailure(update, retryable: true, "Установка отложена.");
+                            updates.ReportInstallFailure(update, keepPackage: true, "Установка отложена.");
                             activity.CancelUpdateInstallation();
                             continue;
                         }

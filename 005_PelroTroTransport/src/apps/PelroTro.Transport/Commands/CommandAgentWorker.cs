@@ -152,7 +152,7 @@ public sealed class CommandAgentWorker : BackgroundService
             settings.UpdatePolicy);
 
         var failureBackoff = new FailureBackoffState(
-            baseDelay: delay,
+            minimumDelay: delay,
             logInterval: TimeSpan.FromMinutes(1),
             maximumDelay: TimeSpan.FromMinutes(5));
         CommandResultRequest? pendingResult = null;
@@ -654,12 +654,9 @@ public sealed class CommandAgentWorker : BackgroundService
             return (DeviceCommandResult.Unsupported, "Сервис диагностики не зарегистрирован в приложении.");
         var identity = _identityProvider.GetIdentity();
         var bundle = await service.CreateBundleAsync(new DiagnosticsBundleRequest(
-            Source: "command-agent",
+            Role: "gateway",
             DisplayId: identity.DisplayId,
-            DeviceId: identity.DeviceId,
-            ActiveConnectionLog: null,
-            ControllerLog: null,
-            GatewayLog: null,
+            NodeId: identity.DeviceId,
             Reason: "remote_collect_diagnostics"), cancellationToken);
         return (DeviceCommandResult.Succeeded, $"Диагностический архив создан: {bundle.FilePath}");
     }
@@ -1015,7 +1012,7 @@ public sealed class CommandAgentWorker : BackgroundService
     private async Task<(DeviceCommandResult Result, string Message)> RunNetworkToolsAsync(
         DeviceCommandDto command, string requestJson, CancellationToken cancellationToken)
     {
-        var request = NetworkToolsWire.DeserializeRequest(requestJson)!;
+        var request = NetworkToolsWire.ParseRequest(requestJson);
         if (!TrySessionId(command, out var logicalSession))
             return (DeviceCommandResult.Rejected, "Для работы инструментов нужна действующая рабочая сессия.");
         var targets = NetworkToolsService.ResolveTargets(request);
@@ -1054,7 +1051,7 @@ public sealed class CommandAgentWorker : BackgroundService
         }
 
         var service = _networkTools.Service;
-        if (request.Tool == NetworkToolKind.BackgroundMonitor)
+        if (request.Tool == NetworkToolType.BackgroundMonitor)
         {
             var deviceId = _identityProvider.GetIdentity().DeviceId;
             var snapshot = await _networkTools.Monitors.StartAsync(

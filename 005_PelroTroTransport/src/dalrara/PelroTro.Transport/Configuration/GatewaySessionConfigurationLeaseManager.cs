@@ -355,5 +355,9 @@ public sealed class GatewaySessionConfigurationLeaseManager : IGatewaySessionCon
 
 public sealed partial class GatewayConfigurationLeaseConflictException : InvalidOperationException
 {
+    public GatewayConfigurationLeaseConflictException(string ownerMasterDeviceId)
+        : base("Client configuration is held by another engineer session: " + ownerMasterDeviceId)
+        => OwnerMasterDeviceId = ownerMasterDeviceId;
+
     public string OwnerMasterDeviceId { get; }
 }

@@ -66,6 +66,34 @@ internal sealed class UpdateManifestSourceSelector
         _factory=factory;
     }
 
+    /// <summary>
+    /// Picks the release manifest: the server's role-bound Test channel when this device is
+    /// admitted to it, otherwise the configured public manifest. With <paramref name="requireTestChannel"/>
+    /// a refusal of the Test channel is raised as the server's HTTP error instead of falling back.
+    /// </summary>
+    public async Task<string> SelectAsync(HttpClient http,UpdateOptions updates,ServerConnectionOptions server,
+        CancellationToken cancellationToken,bool requireTestChannel=false)
+    {
+        if(!TryGetRole(updates.ProductName,out var role))
+            throw new InvalidDataException("Update product has no known role.");
+        if(!Uri.TryCreate((server.ServerBaseUrl??"").TrimEnd('/')+"/",UriKind.Absolute,out var origin)||
+            origin.Scheme is not ("https" or "http"))
+        {
+            if(requireTestChannel)
+                throw new InvalidOperationException("Server address is not configured.");
+            return updates.ManifestUrl;
+        }
+        var testManifest=new Uri(origin,$"api/test-updates/v1/{role}/manifest.json");
+        using var request=new HttpRequestMessage(HttpMethod.Head,testManifest);
+        using var response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,cancellationToken).ConfigureAwait(false);
+        if(response.IsSuccessStatusCode)
+            return testManifest.AbsoluteUri;
+        if(requireTestChannel||response.StatusCode is not (System.Net.HttpStatusCode.NotFound or
+               System.Net.HttpStatusCode.Forbidden or System.Net.HttpStatusCode.Unauthorized))
+            response.EnsureSuccessStatusCode();
+        return updates.ManifestUrl;
+    }
+
     private static bool TryGetRole(string? product,out string role)
     {
         role=product switch

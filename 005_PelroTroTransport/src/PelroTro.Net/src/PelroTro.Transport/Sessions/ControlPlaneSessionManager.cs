@@ -85,7 +85,7 @@ public sealed partial class ControlPlaneSessionManager : ISessionManager, IAcces
 
         var response = _resumeCandidate is null
             ? await BeginSessionAsync()
-            : WithAccess(_resumeCandidate.Response);
+            : WithAccess(await _accessLevels.ResumeAsync(_resumeCandidate.SessionId, cancellationToken));
 
         async Task<CreateSessionResponse> BeginSessionAsync()
             => await _controlPlaneClient.CreateSessionAsync(new CreateSessionRequest(
@@ -105,20 +105,20 @@ public sealed partial class ControlPlaneSessionManager : ISessionManager, IAcces
             _accessAttempt?.Existing == true ? _accessAttempt.ReservationId : null
         ), cancellationToken);
 
-        if (response.TransportMode == TransportMode.Udp) {
-            if (response.UdpSession is null) {
+        if (response.SelectedTransport == TransportMode.Udp) {
+            if (response.UdpDataPlane is null) {
                 throw new InvalidOperationException(
                     "Control Plane returned TransportMode=Udp without a UDP session.");
             }
 
             _udpCredentials.Store(
-                response.UdpSession.SessionId,
-                response.UdpSession.SessionToken);
+                response.SessionId,
+                response.UdpDataPlane);
         }
 
         _resumeCandidate = null;
         _accessAttempt = null;
-        CurrentSession = response.ToRemoteAccessSession(DevUserId);
+        CurrentSession = response.ToRemoteAccessSession(siteId, gatewayId, DevUserId);
         return CurrentSession;
     }
 
@@ -134,6 +134,7 @@ public sealed partial class ControlPlaneSessionManager : ISessionManager, IAcces
                 if (CurrentSession.TransportMode == TransportMode.Udp) {
                     _udpCredentials.Remove(CurrentSession.SessionId);
                 }
+                CurrentSession = CurrentSession with { State = SessionState.Ended };
             }
         }
     }

@@ -341,7 +341,7 @@ public sealed class SftpFileTransfer{
      },
      target,
      replaceExisting,
-     progress,
+     new DiagnosticProgress(progress,trace),
      trace,
      ct,
      phase,

@@ -97,7 +97,8 @@ public sealed class DesktopDeviceSession
                 SetState(DesktopDeviceAuthenticationState.Backoff);
                 throw new DesktopDeviceAuthenticationException(
                     "Регистрация приложения временно недоступна; повтор ограничен backoff-политикой.",
-                    retryAfter: registration.RetryAfter);
+                    permanent: false,
+                    retryAfterUtc: registration.RetryAfter);
             }
 
             var attemptStarted = _time.GetTimestamp();

@@ -60,7 +60,7 @@ public sealed class ServerHttpClientFactory : IAuthenticatedUpdateChannelHttpCli
                 loggerFactory.CreateLogger<ServerFailoverHttpMessageHandler>(),
                 authHandler,
                 TimeSpan.FromMilliseconds(Math.Clamp(timeout.TotalMilliseconds / 3, 1_000, 10_000)),
-                reportRegistration: ReportRegistration),
+                registrationObserver: ReportRegistration),
             loggerFactory.CreateLogger<DiagnosticHttpHandler>());
 
         return new HttpClient(handler) { Timeout = timeout };

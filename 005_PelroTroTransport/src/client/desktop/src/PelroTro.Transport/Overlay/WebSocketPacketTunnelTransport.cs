@@ -332,7 +332,7 @@ public sealed class WebSocketPacketTunnelTransport : IPacketTunnelTransport, IDi
                 {
                     throw new DesktopDeviceAuthenticationException(
                         "AUTH_FAILED: overlay WebSocket не получил Device-auth provider.",
-                        wasRetried: true);
+                        permanent: true);
                 }
 
                 var socket = await _deviceWebSockets.ConnectAsync(
