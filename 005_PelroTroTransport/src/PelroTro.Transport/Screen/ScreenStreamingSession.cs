@@ -75,8 +75,9 @@ public static class ScreenStreamingSession
 
                     var started = Stopwatch.GetTimestamp();
                     var frame = source.Capture(token);
-                    var payload = encoder!.Encode(frame, sequence + 1);
-                    if (payload.Length > 0)
+                    // Источник возвращает null, если экран не менялся; кодер - пока копит кадры.
+                    var payload = frame is null ? null : encoder!.Encode(frame, sequence + 1);
+                    if (payload is { Length: > 0 })
                     {
                         sequence++;
                         acknowledgements.Expect(sequence);
