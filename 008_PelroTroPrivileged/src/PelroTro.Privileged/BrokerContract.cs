@@ -62,7 +62,8 @@ public static class BrokerContract
         public T Read<T>()
         {
             if (Error is not null) throw ToException();
-            if (Result is not { } result) throw new InvalidDataException("Privileged reply has no result.");
+            // A JSON null result is a valid answer (network.lan.state without a temporary address).
+            if (Result is not { } result) return default!;
             return result.Deserialize<T>(Json) ?? throw new InvalidDataException("Privileged reply result is empty.");
         }
     }

@@ -127,6 +127,7 @@ public static class AppThemeManager
             tokens.WorkSurfaceGradient,
             new Point(0, 0),
             new Point(1, 1));
+        SetToolbarStyles(resources);
 
         if (save)
         {
@@ -191,6 +192,32 @@ public static class AppThemeManager
         var brush = new SolidColorBrush(ParseColor(color));
         brush.Freeze();
         resources[key] = brush;
+    }
+
+    private static void SetToolbarStyles(ResourceDictionary resources)
+    {
+        // Toolbar buttons take their brushes by reference, so a later palette switch restyles them.
+        resources["ToolbarButton"] = CreateToolbarStyle("SecondaryButtonBackground", "PrimaryText", "BorderBrushSoft", "HoverBackground");
+        resources["PrimaryToolbarButton"] = CreateToolbarStyle("AccentBlue", "OnAccentText", "AccentBlue", "AccentBlueHover");
+    }
+
+    private static Style CreateToolbarStyle(string background, string foreground, string border, string hover)
+    {
+        var style = new Style(typeof(System.Windows.Controls.Button));
+        style.Setters.Add(new Setter(System.Windows.Controls.Control.BackgroundProperty, new DynamicResourceExtension(background)));
+        style.Setters.Add(new Setter(System.Windows.Controls.Control.ForegroundProperty, new DynamicResourceExtension(foreground)));
+        style.Setters.Add(new Setter(System.Windows.Controls.Control.BorderBrushProperty, new DynamicResourceExtension(border)));
+        style.Setters.Add(new Setter(System.Windows.Controls.Control.BorderThicknessProperty, new Thickness(1)));
+        style.Setters.Add(new Setter(System.Windows.Controls.Control.PaddingProperty, new Thickness(10, 4, 10, 4)));
+        style.Setters.Add(new Setter(FrameworkElement.MinHeightProperty, 28d));
+        style.Setters.Add(new Setter(FrameworkElement.CursorProperty, System.Windows.Input.Cursors.Hand));
+        var hoverTrigger = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
+        hoverTrigger.Setters.Add(new Setter(System.Windows.Controls.Control.BackgroundProperty, new DynamicResourceExtension(hover)));
+        style.Triggers.Add(hoverTrigger);
+        var disabledTrigger = new Trigger { Property = UIElement.IsEnabledProperty, Value = false };
+        disabledTrigger.Setters.Add(new Setter(UIElement.OpacityProperty, 0.5));
+        style.Triggers.Add(disabledTrigger);
+        return style;
     }
 
     private static LinearGradientBrush CreateGradient(GradientColors colors, Point start, Point end)

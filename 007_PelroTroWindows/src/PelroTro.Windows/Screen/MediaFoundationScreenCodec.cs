@@ -1,4 +1,4 @@
-using System.Buffers.Binary; using System.Runtime.InteropServices; using System.Text; using PelroTro.Diagnostics.Diagnostics; using PelroTro.Transport.Screen; using PelroTro.Transport.Screen.MediaFoundation; using Vortice.MediaFoundation;
+using System.Buffers.Binary; using System.Runtime.InteropServices; using System.Text; using PelroTro.Diagnostics.Diagnostics; using PelroTro.Transport.Screen; using Vortice.MediaFoundation;
 namespace PelroTro.Windows.Screen;
 public sealed class MediaFoundationScreenEncoder : IScreenVideoEncoder
 {

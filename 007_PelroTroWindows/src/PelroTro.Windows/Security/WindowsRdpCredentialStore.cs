@@ -105,6 +105,85 @@ public sealed class WindowsRdpCredentialStore : IRdpCredentialStore
         }
     }
 
+    public bool TryGet(
+        string serverOrigin,
+        string gatewayId,
+        out RdpCredentials credentials)
+    {
+        credentials = null!;
+        var key = ScopeKey(serverOrigin, gatewayId);
+        byte[]? protectedBytes = null;
+        byte[]? plain = null;
+        byte[]? passwordBytes = null;
+        try
+        {
+            lock (_gate)
+            {
+                var path = FilePath(key);
+                if (!File.Exists(path))
+                {
+                    return false;
+                }
+
+                using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                if (input.Length is 0 or > MaxStoredBytes)
+                {
+                    return false;
+                }
+
+                protectedBytes = new byte[input.Length];
+                input.ReadExactly(protectedBytes);
+            }
+
+            plain = ProtectedData.Unprotect(
+                protectedBytes,
+                Encoding.UTF8.GetBytes(key),
+                DataProtectionScope.CurrentUser);
+            using var reader = new BinaryReader(new MemoryStream(plain, writable: false), Encoding.UTF8);
+            if (reader.ReadInt32() != 1)
+            {
+                return false;
+            }
+
+            var userName = reader.ReadString();
+            var length = reader.ReadInt32();
+            if (length is < 2 or > 2 * 1_280 || length % 2 != 0)
+            {
+                return false;
+            }
+
+            passwordBytes = reader.ReadBytes(length);
+            if (passwordBytes.Length != length || reader.BaseStream.Position != plain.Length)
+            {
+                return false;
+            }
+
+            using var password = new SecureString();
+            for (var index = 0; index < passwordBytes.Length; index += 2)
+            {
+                password.AppendChar((char)(passwordBytes[index] | passwordBytes[index + 1] << 8));
+            }
+
+            credentials = new RdpCredentials(userName, password);
+            return true;
+        }
+        catch (Exception ex) when (
+            ex is IOException or
+                UnauthorizedAccessException or
+                CryptographicException or
+                ArgumentException)
+        {
+            credentials = null!;
+            return false;
+        }
+        finally
+        {
+            if (protectedBytes != null) CryptographicOperations.ZeroMemory(protectedBytes);
+            if (plain != null) CryptographicOperations.ZeroMemory(plain);
+            if (passwordBytes != null) CryptographicOperations.ZeroMemory(passwordBytes);
+        }
+    }
+
     public void Remove(string serverOrigin, string gatewayId)
     {
         var key = ScopeKey(serverOrigin, gatewayId);

@@ -32,7 +32,7 @@ public sealed class DxgiScreenFrameSource : IScreenResizableFrameSource
     public ScreenSurface Surface { get; private set; }
 
     public DxgiScreenFrameSource(PelroTro.Diagnostics.Diagnostics.OperationTrace? trace = null)
-        : this(ScreenStreamOptions.ForProfile(ScreenQualityProfile.Quality, null), trace)
+        : this(ScreenStreamOptions.ForProfile(ScreenQualityProfile.High, null), trace)
     {
     }
 
@@ -110,8 +110,8 @@ public sealed class DxgiScreenFrameSource : IScreenResizableFrameSource
                                 {
                                     var adapterDescription = adapter!.Description1;
                                     long driverVersionValue = 0;
-                                    var driverVersion = adapter!.CheckInterfaceSupport(typeof(IDXGIDevice).GUID, ref driverVersionValue);
-                                    var driverFile = driverVersion.Success
+                                    var driverVersion = adapter!.CheckInterfaceSupport(typeof(IDXGIDevice), out driverVersionValue);
+                                    var driverFile = driverVersion
                                         ? $"{(driverVersionValue >> 48) & 0xFFFF}.{(driverVersionValue >> 32) & 0xFFFF}.{(driverVersionValue >> 16) & 0xFFFF}.{driverVersionValue & 0xFFFF}"
                                         : null;
                                     trace.Event("dxgi.adapter", new
@@ -121,7 +121,8 @@ public sealed class DxgiScreenFrameSource : IScreenResizableFrameSource
                                         rotation = rotation.ToString(), description = adapterDescription.Description,
                                         vendorId = adapterDescription.VendorId, deviceId = adapterDescription.DeviceId,
                                         driverFileVersion = driverFile,
-                                        driverVersionResult = $"0x{driverVersion.Code:X8}",
+                                        // Vortice reports only success; the native call fails with DXGI_ERROR_UNSUPPORTED.
+                                        driverVersionResult = driverVersion ? "0x00000000" : "0x887A0004",
                                         sourceWidth = Surface.SourceWidth, sourceHeight = Surface.SourceHeight,
                                         captureWidth = coordinates.Right - coordinates.Left,
                                         captureHeight = coordinates.Bottom - coordinates.Top
@@ -167,7 +168,7 @@ public sealed class DxgiScreenFrameSource : IScreenResizableFrameSource
             throw new ScreenDesktopUnavailableException(ScreenDesktopState.UnsupportedConfiguration, "Разрешение монитора пока не поддерживается.");
         var sourceWidth = checked((int)capture.Width);
         var sourceHeight = checked((int)capture.Height);
-        return SizeSurface(new ScreenSurface(output.DesktopCoordinates.Left, output.DesktopCoordinates.Top, sourceWidth, sourceHeight), options);
+        return SizeSurface(new ScreenSurface(output.DesktopCoordinates.Left, output.DesktopCoordinates.Top, sourceWidth, sourceHeight, sourceWidth, sourceHeight), options);
     }
 
     internal static (int Width, int Height) GetStreamSize(int sourceWidth, int sourceHeight, int percent, int? maxHeight = null, bool exactGeometry = false)
@@ -381,7 +382,7 @@ public sealed class DxgiScreenFrameSource : IScreenResizableFrameSource
         var fp16 = ReferenceEquals(staging, _fp16Staging);
         if (fp16 && _fp16Converter is null) UpdateFp16WhiteLevel();
         _trace?.Stage("dxgi.map");
-        _context!.Map(staging, 0, MapMode.Read, MapFlags.None, out MappedSubresource mapped).CheckError();
+        _context!.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None, out MappedSubresource mapped).CheckError();
         try
         {
             _trace?.Stage("dxgi.copy-pixels");
