@@ -16,7 +16,6 @@ using PelroTro.Transport.Relay;
 using PelroTro.Transport.Sessions;
 using PelroTro.Transport.Updates;
 using PelroTro.Windows.Clipboard;
-using PelroTro.Windows.Commands;
 using PelroTro.Windows.Identity;
 using PelroTro.Windows.Networking;
 using PelroTro.Windows.Networking.Lan;
@@ -25,6 +24,7 @@ using PelroTro.Windows.Security;
 using PelroTro.Windows.Shell;
 using PelroTro.MasterApp.Connections;
 using PelroTro.MasterApp.ViewModels;
+using PelroTro.Shared.Theming;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -107,6 +107,27 @@ public partial class App : Application
                     PelroTro.Transport.Configuration.ServerEndpointSelector>();
                 services.AddSingleton<PelroTro.Transport.Configuration.IServerHttpClientFactory,
                     PelroTro.Transport.Configuration.ServerHttpClientFactory>();
+                services.AddSingleton(provider =>
+                {
+                    // Device authorization the server HTTP clients sign every request with.
+                    var server = provider.GetRequiredService<IOptions<ServerConnectionOptions>>().Value;
+                    var deviceId = provider.GetRequiredService<IDeviceIdentityProvider>().GetIdentity().DeviceId;
+                    var secrets = new WindowsDesktopDeviceSecretStore(
+                        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelroTro", "credentials", "desktop-device"),
+                        deviceId);
+                    var roles = provider.GetRequiredService<IOptions<EngineerGatewayOptions>>().Value.Enabled
+                        ? new[] { "master", "gateway" }
+                        : new[] { "master" };
+                    return new PelroTro.Transport.Configuration.DesktopDeviceSession(
+                        new Uri(server.ServerBaseUrl),
+                        deviceId,
+                        roles,
+                        secrets.GetSecret,
+                        insecureHttpCompatibilityOrigin: server.InsecureHttpCompatibilityOrigin,
+                        fallbackOrigins: (server.FallbackBaseUrls ?? [])
+                            .Select(url => Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri : null)
+                            .OfType<Uri>());
+                });
                 services.AddHostedService<PelroTro.Transport.Configuration.ServerEndpointRecoveryWorker>();
                 services.AddSingleton<PelroTro.Transport.Configuration.GatewayLocalSettingsStore>();
                 services.AddSingleton<PelroTro.Transport.Configuration.IGatewayLocalSettingsStore>(
@@ -239,6 +260,8 @@ public partial class App : Application
                 services.AddSingleton<IDiagnosticsBundleService, DiagnosticsBundleService>();
                 services.AddSingleton<IMasterConnectionStore, MasterConnectionStore>();
                 services.AddSingleton<MasterMainViewModel>();
+                services.AddSingleton<IObjectDetailsWindowService, ObjectDetailsWindowService>();
+                services.AddSingleton<IClientLanSettingsWindowService, ClientLanSettingsWindowService>();
                 services.AddSingleton<MainWindow>();
             })
             .Build();
@@ -264,6 +287,7 @@ public partial class App : Application
         InstallCrashHandlers();
         try
         {
+            AppThemeManager.Apply(AppThemeManager.LoadSelection(AppThemeScope.Engineer), AppThemeScope.Engineer, save: false);
             _host = BuildHost();
             await _host.StartAsync();
             var logger = _host.Services.GetRequiredService<ILogger<App>>();

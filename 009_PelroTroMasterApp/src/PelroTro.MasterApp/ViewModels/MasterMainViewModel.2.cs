@@ -301,7 +301,7 @@ public sealed partial class MasterMainViewModel : ObservableObject
             var sites = await ControlPlaneRequestRetry.ExecuteAsync(
                 _ => LoadServerSitesAsync(),
                 maxAttempts: 2,
-                requestTimeout: TimeSpan.FromMilliseconds(750));
+                retryDelay: TimeSpan.FromMilliseconds(750));
             var site = sites.FirstOrDefault(site => !string.Equals(site.GatewayId, ThisComputerDeviceId, StringComparison.OrdinalIgnoreCase) &&
                                                     RemoteSiteConnectionPolicy.IsConnectableClient(site) &&
                                                     (NormalizeSearchValue(site.DisplayId) == query ||
@@ -315,7 +315,7 @@ public sealed partial class MasterMainViewModel : ObservableObject
             }
 
             var temporarySite = CreateSiteItem(site);
-            _connectionStore.UpsertFromSite(temporarySite, markSelectedProfile: true);
+            _connectionStore.UpsertFromSite(temporarySite, markOpened: true);
             ConnectionFilter = temporarySite.IsOnline
                 ? ConnectionListFilter.Online
                 : ConnectionListFilter.Offline;
@@ -385,7 +385,7 @@ public sealed partial class MasterMainViewModel : ObservableObject
         if (site is not null)
         {
             SelectedSite = site;
-            _connectionStore.UpsertFromSite(site, markSelectedProfile: true);
+            _connectionStore.UpsertFromSite(site, markOpened: true);
         }
 
         if (SelectedSite is null)

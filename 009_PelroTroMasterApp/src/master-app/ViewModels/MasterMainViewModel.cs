@@ -5,7 +5,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelroTro.Core.Versioning;
-using PelroTro.MasterApp.Services;
 using PelroTro.Protocol.Commands;
 using PelroTro.Transport.Updates;
 using Microsoft.Extensions.Logging;
@@ -89,7 +88,7 @@ public sealed partial class MasterMainViewModel : ObservableObject
         try
         {
             var sites = await _controlPlaneClient.GetSitesAsync();
-            current = sites.FirstOrDefault(item => item.Id == selected.Id);
+            current = sites.FirstOrDefault(item => item.SiteId == selected.Id);
         }
         catch (Exception exception)
         {
@@ -142,7 +141,7 @@ public sealed partial class MasterMainViewModel : ObservableObject
 
         var command = new DeviceCommandDto(
             CommandId: Guid.NewGuid().ToString("N"),
-            DeviceId: current.GatewayId,
+            TargetDeviceId: current.GatewayId,
             Type: DeviceCommandType.ApplyUpdate,
             CreatedAtUtc: DateTimeOffset.UtcNow,
             Arguments: new Dictionary<string, string>
@@ -235,7 +234,7 @@ public sealed partial class MasterMainViewModel : ObservableObject
             {
                 await Task.Delay(TimeSpan.FromSeconds(2));
                 var sites = await _controlPlaneClient.GetSitesAsync();
-                var updated = sites.FirstOrDefault(item => item.Id == selected.Id);
+                var updated = sites.FirstOrDefault(item => item.SiteId == selected.Id);
                 if (updated is not null &&
                     UpdateVersionComparer.TryCompare(updated.AgentVersion, expectedVersion, out var comparison) &&
                     comparison >= 0)

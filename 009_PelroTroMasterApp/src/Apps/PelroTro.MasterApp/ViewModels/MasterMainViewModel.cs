@@ -7,9 +7,6 @@ using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelroTro.MasterApp.Connections;
-using PelroTro.MasterApp.Network;
-using PelroTro.MasterApp.Tunnels;
-using PelroTro.MasterApp.Updates;
 using PelroTro.Diagnostics;
 using PelroTro.Protocol.Commands;
 using PelroTro.Protocol.Control;
@@ -17,7 +14,6 @@ using PelroTro.Protocol.Sessions;
 using PelroTro.Transport.Diagnostics;
 using PelroTro.Transport.Overlay;
 using Microsoft.Extensions.Logging;
-using PelroTro.Core.EventBus;
 
 namespace PelroTro.MasterApp.ViewModels;
 
@@ -338,7 +334,7 @@ public sealed partial class MasterMainViewModel
             return false;
         }
 
-        SaveSelectedConnectionProfile(routeItems, saveClientLan: false);
+        SaveSelectedConnectionProfile(routeItems);
 
         if (!SelectedSite.IsOnline)
         {
@@ -394,7 +390,7 @@ public sealed partial class MasterMainViewModel
                         ? $"{result.Message} Master получил новую подсеть."
                         : $"{result.Message} Client подтвердил маршрут.";
                     _logger.LogInformation("Client configuration accepted. GatewayId={GatewayId}; DisplayId={DisplayId}; Subnet={Subnet}; Result={Result}", targetGatewayId, targetGatewayDisplayId, subnet, result.Result);
-                    SaveSelectedConnectionProfile(routeItems, saveClientLan: false);
+                    SaveSelectedConnectionProfile(routeItems);
                     return true;
                 }
             }

@@ -167,18 +167,18 @@ namespace PelroTro.MasterApp.ViewModels
                         Login: Login,
                         DeviceId: _identity.DeviceId,
                         DisplayId: _identity.DisplayId,
-                        MachineName: _identity.MachineName,
+                        DeviceName: _identity.MachineName,
                         AppVersion: CurrentVersion,
                         Status: _isConnected || _isConnecting ? "online" : "idle",
-                        SessionId: sessionIdAvailable ? parsedSessionId : null,
-                        LastSeenUtc: DateTimeOffset.UtcNow,
+                        CurrentSessionId: sessionIdAvailable ? parsedSessionId : null,
+                        CapturedAtUtc: DateTimeOffset.UtcNow,
                         Metadata: new Dictionary<string, object?>
                         {
                             ["gatewayId"] = _connectedGatewayId ?? SelectedSite?.GatewayId,
                             ["siteId"] = SelectedSite?.Id,
                             ["appRunId"] = AppRunId
                         },
-                        Telemetry: telemetry),
+                        SessionTelemetry: telemetry),
                     CancellationToken.None).ConfigureAwait(true);
 
                 if (sessionIdAvailable && response.CurrentSessionActive == false)

@@ -106,7 +106,7 @@ public sealed partial class MasterMainViewModel : ObservableObject
 
                 if (_clientAccessPasswordStore.TryGet(site.GatewayId, out var savedPassword))
                 {
-                    clientPasswordEntry = new ClientAccessPasswordEntry(savedPassword, RestoredFromProtectedStorage: true);
+                    clientPasswordEntry = new ClientAccessPasswordEntry(savedPassword, Remember: true);
                 }
                 else
                 {
@@ -127,7 +127,7 @@ public sealed partial class MasterMainViewModel : ObservableObject
             }
 
             FooterStatus = "Перед подключением временно применяю профиль этого Engineer на Client...";
-            if (!await SendGatewayConfigCoreAsync(timeoutSeconds: 45, verifyTarget: false, cancellationToken).ConfigureAwait(true))
+            if (!await SendGatewayConfigCoreAsync(confirmationAttempts: 45, waitForServerSync: false, cancellationToken).ConfigureAwait(true))
             {
                 throw new InvalidOperationException($"Client не подтвердил временную сетевую конфигурацию. {GatewayConfigResult}");
             }
@@ -236,7 +236,7 @@ public sealed partial class MasterMainViewModel : ObservableObject
                         ? $"Транспорт активен, но контрольная LAN-цель не ответила: {targetVerification.Message}"
                         : "Подключение активно. Контрольная LAN-цель не настроена.";
             LastError = "";
-            SaveSelectedConnectionProfile(routeTargetOverride: null, setAsStarted: true, site);
+            SaveSelectedConnectionProfile(routes: null, markConnected: true, site);
             SetConnectionState(true, site.GatewayId);
 
             var degradedSession = clientTransport.LanAdapterSelectionRequired
