@@ -5,5 +5,6 @@ public sealed class AccessLevelOptions
 {
     public const string SectionName = "AccessLevels";
 
-    public bool Enabled { get; set; }
+    /// <summary>Server-issued permits (the account's access level, e.g. Free's equipment-IP limit) are enforced.</summary>
+    public bool Enabled { get; set; } = true;
 }
