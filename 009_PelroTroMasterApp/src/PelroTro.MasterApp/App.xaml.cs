@@ -7,20 +7,30 @@ using PelroTro.Diagnostics.Events;
 using PelroTro.Diagnostics.Logging;
 using PelroTro.Diagnostics.Network;
 using PelroTro.Diagnostics.Runtime;
+using PelroTro.Privileged;
+using PelroTro.Transport.Cloud;
 using PelroTro.Transport.Commands;
 using PelroTro.Transport.ControlPlane;
 using PelroTro.Transport.Diagnostics;
 using PelroTro.Transport.Overlay;
 using PelroTro.Transport.PeerToPeer;
+using PelroTro.Transport.Rdp;
 using PelroTro.Transport.Relay;
+using PelroTro.Transport.Screen;
 using PelroTro.Transport.Sessions;
+using PelroTro.Transport.Sftp;
 using PelroTro.Transport.Updates;
 using PelroTro.Windows.Clipboard;
 using PelroTro.Windows.Identity;
 using PelroTro.Windows.Networking;
 using PelroTro.Windows.Networking.Lan;
 using PelroTro.Windows.Networking.Wintun;
+using PelroTro.Windows.Power;
+using PelroTro.Windows.Privileged;
+using PelroTro.Windows.Rdp;
+using PelroTro.Windows.Screen;
 using PelroTro.Windows.Security;
+using PelroTro.Windows.Sftp;
 using PelroTro.Windows.Shell;
 using PelroTro.MasterApp.Connections;
 using PelroTro.MasterApp.ViewModels;
@@ -93,6 +103,9 @@ public partial class App : Application
                 services.Configure<UpdateOptions>(context.Configuration.GetSection("Updates"));
                 services.Configure<UdpDataPlaneOptions>(context.Configuration.GetSection("UdpDataPlane"));
                 services.Configure<RawL3ForwarderOptions>(context.Configuration.GetSection("RawL3Forwarder"));
+                services.Configure<AccessLevelOptions>(context.Configuration.GetSection(AccessLevelOptions.SectionName));
+                services.Configure<RdpOptions>(context.Configuration.GetSection(RdpOptions.SectionName));
+                services.Configure<SftpOptions>(context.Configuration.GetSection(SftpOptions.SectionName));
                 services.AddSingleton<RuntimePathBuilder>();
                 services.AddSingleton<IDeviceIdentityProvider, WindowsDeviceIdentityProvider>();
                 services.AddSingleton<IClipboardService, WpfClipboardService>();
@@ -162,8 +175,9 @@ public partial class App : Application
                     PelroTro.Transport.Diagnostics.DiagnosticTransferStatusStore>();
                 services.AddSingleton<PelroTro.Transport.Diagnostics.IDiagnosticBundleUploadQueue,
                     PelroTro.Transport.Diagnostics.PersistentDiagnosticBundleUploadQueue>();
-                services.AddSingleton<PelroTro.Transport.Diagnostics.IDiagnosticBundleClient,
-                    PelroTro.Transport.Diagnostics.HttpDiagnosticBundleClient>();
+                services.AddSingleton<PelroTro.Transport.Diagnostics.HttpDiagnosticBundleClient>();
+                services.AddSingleton<PelroTro.Transport.Diagnostics.IDiagnosticBundleClient>(provider =>
+                    provider.GetRequiredService<PelroTro.Transport.Diagnostics.HttpDiagnosticBundleClient>());
                 services.AddHostedService<PelroTro.Transport.Diagnostics.DiagnosticBundleUploadWorker>();
                 services.AddSingleton<IUpdatePackageService, UpdatePackageService>();
                 services.AddSingleton<IUpdateStatusStore, UpdateStatusStore>();
@@ -247,8 +261,9 @@ public partial class App : Application
                     PelroTro.Windows.Networking.WinDivert.WinDivertSessionFactory>();
                 services.AddSingleton<PelroTro.Windows.Networking.Lan.ILanNetworkCommandRunner,
                     PelroTro.Windows.Networking.Lan.LanNetworkCommandRunner>();
-                services.AddSingleton<PelroTro.Windows.Networking.Lan.ILanAdapterService,
-                    PelroTro.Windows.Networking.Lan.WindowsLanAdapterService>();
+                services.AddSingleton<PelroTro.Windows.Networking.Lan.WindowsLanAdapterService>();
+                services.AddSingleton<PelroTro.Windows.Networking.Lan.ILanAdapterService>(provider =>
+                    provider.GetRequiredService<PelroTro.Windows.Networking.Lan.WindowsLanAdapterService>());
                 services.AddHostedService<PelroTro.Windows.Networking.Lan.StartupNetworkDiagnosticsWorker>();
                 services.AddSingleton<IRouteManager, WindowsRouteManager>();
                 services.AddSingleton<IWintunRuntimeProbe, WintunRuntimeProbe>();
@@ -262,12 +277,78 @@ public partial class App : Application
                 services.AddSingleton<MasterMainViewModel>();
                 services.AddSingleton<IObjectDetailsWindowService, ObjectDetailsWindowService>();
                 services.AddSingleton<IClientLanSettingsWindowService, ClientLanSettingsWindowService>();
+                services.AddSingleton<PelroTro.Transport.Configuration.DesktopDeviceWebSocketConnector>();
+                services.AddSingleton(provider => new LocalGatewayGuard(provider.GetRequiredService<IDeviceIdentityProvider>().GetIdentity().DeviceId));
+                services.AddSingleton<GatewayAccessPermitStore>();
+                services.AddHostedService<GatewayAccessPermitWorker>();
+                services.AddHostedService<EngineerDiagnosticRequestWorker>();
+                services.AddSingleton<IClientLanManagementService, ClientLanManagementService>();
+                services.AddSingleton<PelroTro.Transport.Configuration.IGatewaySessionConfigurationLeaseManager,
+                    PelroTro.Transport.Configuration.GatewaySessionConfigurationLeaseManager>();
+                services.AddSingleton<PelroTro.Transport.Configuration.IGatewayAccessPolicyStore,
+                    PelroTro.Transport.Configuration.GatewayAccessPolicyStore>();
+                services.AddSingleton<RdpTunnelApi>();
+                services.AddSingleton<IRdpHostProbe, WindowsRdpHostProbe>();
+                services.AddHostedService<GatewayRdpWorker>();
+                services.AddSingleton<SftpTunnelApi>();
+                services.AddSingleton<ISftpHostLauncher, WindowsSftpHostLauncher>();
+                services.AddHostedService<GatewaySftpWorker>();
+                services.AddSingleton<IRdpViewerLauncher, WindowsRdpViewerLauncher>();
+                services.AddSingleton<EngineerRdpService>();
+                services.AddSingleton<EngineerSftpService>();
+                services.AddSingleton<ScreenTunnelApi>();
+                services.AddSingleton<Func<Guid, string, RemoteScreenConnector>>(provider => (sessionId, gatewayId) =>
+                    new RemoteScreenConnector(provider.GetRequiredService<ScreenTunnelApi>(), sessionId, gatewayId,
+                        () => provider.GetRequiredService<ISessionManager>().CurrentSession is { State: PelroTro.Core.Sessions.SessionState.Active } session
+                            && session.Id == sessionId));
+                services.AddSingleton(provider =>
+                {
+                    var server = provider.GetRequiredService<IOptions<ServerConnectionOptions>>().Value;
+                    var origin = new Uri(server.ServerBaseUrl.TrimEnd('/') + "/");
+                    return new EngineerCloudService(origin, new WindowsEngineerAccountTokenStore(origin), null,
+                        server.InsecureHttpCompatibilityOrigin, provider.GetRequiredService<PelroTro.Transport.Configuration.IServerEndpointSelector>());
+                });
+                services.AddSingleton<IEngineerCloudSyncStateStore>(_ => new FileEngineerCloudSyncStateStore(Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelroTro", "engineer-cloud-sync.json")));
+                services.AddSingleton<EngineerCloudSync>();
+                services.AddSingleton(provider => new GatewayOwnershipClient(
+                    provider.GetRequiredService<PelroTro.Transport.Configuration.IServerHttpClientFactory>(),
+                    provider.GetRequiredService<IOptions<ServerConnectionOptions>>().Value,
+                    provider.GetRequiredService<IOptions<AccessLevelOptions>>().Value,
+                    provider.GetRequiredService<PelroTro.Transport.Configuration.DesktopDeviceSession>()));
+                services.AddSingleton(provider => new GatewayNetworkToolsClient(provider.GetRequiredService<ICommandAgentClient>(),
+                    provider.GetRequiredService<IDeviceIdentityProvider>().GetIdentity().DeviceId));
+                services.AddSingleton<IPrivilegedClient>(_ => new NamedPipePrivilegedClient(PrivilegedRole.Engineer));
+                services.AddSingleton<PrivilegedTunnelAdapter>();
+                services.AddSingleton<PrivilegedRouteManager>();
+                services.AddSingleton<PrivilegedLanAdapterService>();
+                services.AddSingleton<IWindowsKeepAwakeManager, PrivilegedKeepAwakeManager>();
+                services.AddSingleton<IDesktopServiceUpdate>(provider =>
+                    ActivatorUtilities.CreateInstance<DesktopServiceUpdate>(provider, PrivilegedRole.Engineer));
                 services.AddSingleton<MainWindow>();
             })
             .Build();
 
     protected override async void OnStartup(StartupEventArgs e)
     {
+        if (LocalScreenStartup.IsRequested(e.Args))
+        {
+            try
+            {
+                AppThemeManager.Apply(AppThemeManager.LoadSelection(AppThemeScope.Engineer), AppThemeScope.Engineer, save: false);
+                MainWindow = new LocalScreenClientWindow(LocalScreenStartup.ParseCode(e.Args));
+                MainWindow.Show();
+            }
+            catch (Exception exception)
+            {
+                ShowStartupFailure("local-screen", exception);
+                Shutdown(-1);
+                return;
+            }
+            base.OnStartup(e);
+            return;
+        }
+
         if (!SingleInstanceApplicationGuard.TryAcquire(SingleInstanceName, out var instanceGuard))
         {
             try
