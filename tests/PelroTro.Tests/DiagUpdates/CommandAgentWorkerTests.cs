@@ -61,6 +61,67 @@ public sealed class CommandAgentWorkerTests
         Assert.Contains(journal.Entries, entry => entry.Message.Contains("Client отвечает", StringComparison.Ordinal));
     }
 
+    [Fact]
+    public async Task BackgroundMonitorStopsWhenItsSessionEndsLocally()
+    {
+        var sessionId = Guid.NewGuid();
+        var cancelled = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var sampled = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var delivered = 0;
+        var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } };
+        var request = NetworkToolsWire.SerializeRequest(new NetworkToolsRequest
+        {
+            Tool = NetworkToolType.BackgroundMonitor, Operation = "monitor", MonitorId = Guid.NewGuid().ToString("N"),
+            Target = "192.0.2.10", IntervalMilliseconds = 1000, DurationSeconds = 600
+        });
+        using var server = new LocalHttpServer(received =>
+        {
+            if (received.Method == "GET" && received.Path == "/api/commands")
+                return LocalHttpServer.Json(new
+                {
+                    commands = Interlocked.Exchange(ref delivered, 1) == 0
+                        ? new[] { new DeviceCommandDto("cmd-m", "device-1", DeviceCommandType.RunNetworkTools, DateTimeOffset.UtcNow,
+                            new Dictionary<string, string> { ["networkToolsRequest"] = request, ["sessionId"] = sessionId.ToString(), ["ownerMasterDeviceId"] = "engineer-1" }) }
+                        : []
+                });
+            if (received.Path == "/api/gateway/sessions")
+                return LocalHttpServer.Json(new[] { new PelroTro.Protocol.Sessions.GatewaySessionDto(sessionId, "site-1",
+                    PelroTro.Core.Sessions.SessionState.Active, default, DateTimeOffset.UtcNow, "device-1", "engineer-1") });
+            if (received.Method == "POST" && received.Path == "/api/commands/result")
+            {
+                var result = JsonSerializer.Deserialize<CommandResultRequest>(received.Body, json)!.Result;
+                if (result == DeviceCommandResult.Accepted) sampled.TrySetResult();
+                if (result == DeviceCommandResult.Cancelled) cancelled.TrySetResult();
+                return new(200, []);
+            }
+            return new(404, []);
+        });
+        using var http = new HttpClient();
+        var serverOptions = Options.Create(new ServerConnectionOptions { ServerBaseUrl = server.BaseUrl });
+        using var permits = new PelroTro.Transport.Sessions.GatewayAccessPermitStore(Options.Create(new AccessLevelOptions { Enabled = false }));
+        using var worker = new CommandAgentWorker(
+            new Identity(), new HttpCommandAgentClient(http, serverOptions), new AllowCommandApprovalService(), new InMemoryEventJournal(),
+            [], [], [], [], [], [new PelroTro.Transport.ControlPlane.HttpControlPlaneClient(http, serverOptions)], [], [], [],
+            new UpdateStatusStore(), new ApplicationActivityState(), [], [], [], new IncomingEngineerActivityStore(),
+            Options.Create(new CommandAgentOptions { PollIntervalSeconds = 2, CommandPolicy = CommandExecutionPolicy.Automatic }),
+            NullLogger<CommandAgentWorker>.Instance, [new PelroTro.Transport.Diagnostics.NetworkToolsService(new ReplyingProbe(), null)], permits);
+
+        await worker.StartAsync(CancellationToken.None);
+        await sampled.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        permits.StopLocally(sessionId);
+        await cancelled.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await worker.StopAsync(CancellationToken.None);
+    }
+
+    private sealed class ReplyingProbe : PelroTro.Transport.Diagnostics.INetworkToolsProbe
+    {
+        public Task<NetworkToolsProbeResult> PingAsync(System.Net.IPAddress address, int timeoutMilliseconds, CancellationToken cancellationToken)
+            => Task.FromResult(new NetworkToolsProbeResult("icmp", null, "reply", 1));
+        public Task<NetworkToolsProbeResult> TcpAsync(System.Net.IPAddress address, int port, int timeoutMilliseconds, CancellationToken cancellationToken)
+            => Task.FromResult(new NetworkToolsProbeResult("tcp", port, "open", 1));
+        public Task<string> ResolveNameAsync(System.Net.IPAddress address, CancellationToken cancellationToken) => Task.FromResult("");
+    }
+
     private sealed class Identity : IDeviceIdentityProvider
     {
         public DeviceIdentity GetIdentity() => new("device-1", "123 456 789", "test-host");

@@ -41,6 +41,26 @@ public class ScreenPublishTests
         Assert.All(sources, source => Assert.True(source.Disposed));
     }
 
+    [Fact]
+    public async Task PublisherEndsWhenViewerLeavesWhileScreenIsUnchanged()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var viewerClient = new TcpClient();
+        var accept = listener.AcceptTcpClientAsync();
+        await viewerClient.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        using var publisherClient = await accept;
+        var viewer = viewerClient.GetStream();
+        var publish = ScreenStreamingSession.PublishAsync(publisherClient.GetStream(), () => new Source(new Queue<Exception?>(), unchanged: true),
+            _ => new Encoder(), null, CancellationToken.None);
+
+        await ScreenWire.WriteAsync(viewer, ScreenWire.Json(ScreenMessageKind.Hello, new ScreenHello(ScreenWire.Version, ScreenCapabilities.View, "H264")), CancellationToken.None);
+        Assert.Equal(ScreenMessageKind.Hello, (await ScreenWire.ReadAsync(viewer, CancellationToken.None)).Kind);
+        viewerClient.Client.Shutdown(SocketShutdown.Send);
+
+        await Assert.ThrowsAsync<EndOfStreamException>(() => publish.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
     private static async Task AckFrameAsync(Stream viewer, long sequence)
     {
         var frame = await ScreenWire.ReadAsync(viewer, CancellationToken.None);
@@ -50,12 +70,12 @@ public class ScreenPublishTests
 
     private static ScreenStatus Status(ScreenPacket packet) => ScreenWire.Parse<ScreenStatus>(packet, ScreenMessageKind.Status);
 
-    private sealed class Source(Queue<Exception?> script) : IScreenFrameSource
+    private sealed class Source(Queue<Exception?> script, bool unchanged = false) : IScreenFrameSource
     {
         public bool Disposed { get; private set; }
         public ScreenSurface Surface { get; } = new(0, 0, 64, 64, 64, 64);
         public ScreenVideoFrame Capture(CancellationToken cancellationToken)
-            => script.Dequeue() is { } failure ? throw failure : new ScreenVideoFrame(64, 64, new byte[64 * 64 * 4]);
+            => unchanged ? null! : script.Dequeue() is { } failure ? throw failure : new ScreenVideoFrame(64, 64, new byte[64 * 64 * 4]);
         public void Dispose() => Disposed = true;
     }
 

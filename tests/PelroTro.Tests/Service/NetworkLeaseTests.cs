@@ -61,6 +61,21 @@ public sealed class NetworkLeaseTests : IDisposable
         Assert.Equal(["route- 10.30.0.0/16", "stop"], _host.Commands);
     }
 
+    [Fact]
+    public async Task Read_returns_the_queued_packets_without_waiting_for_more()
+    {
+        var backend = Backend();
+        var lease = (await Call<NetworkStartedResponse>(backend, "network.start", Engineer,
+            new NetworkStartRequest("10.20.0.0/16", Guid.NewGuid()))).LeaseId;
+        _host.Incoming.Enqueue(new byte[20]);
+        _host.Incoming.Enqueue(new byte[40]);
+
+        var read = await Call<NetworkPacketsResponse>(backend, "network.read", Engineer, new NetworkReadRequest(lease))
+            .WaitAsync(TimeSpan.FromSeconds(3));
+
+        Assert.Equal([20, 40], read.Packets.Select(packet => packet.Length));
+    }
+
     public void Dispose() => Directory.Delete(_state, true);
 
     private sealed class Host : IPrivilegedNetworkAdapterFactory, IWindowsInterfaceConfigurator, ILanAdapterService,
@@ -77,7 +92,14 @@ public sealed class NetworkLeaseTests : IDisposable
         public Task ConfigureAsync(string cidr, CancellationToken cancellationToken = default) => Task.CompletedTask;
         public Task StartAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
         public Task StopAsync(CancellationToken cancellationToken = default) => Record("stop");
-        public ValueTask<byte[]?> ReadPacketAsync(CancellationToken cancellationToken = default) => new((byte[]?)null);
+        public Queue<byte[]> Incoming { get; } = new();
+        public async ValueTask<byte[]?> ReadPacketAsync(CancellationToken cancellationToken = default)
+        {
+            if (Incoming.TryDequeue(out var packet)) return packet;
+            // Like the native adapters: an empty read waits a while for the next packet.
+            await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
+            return null;
+        }
         public Task WritePacketAsync(byte[] packet, CancellationToken cancellationToken = default) => Task.CompletedTask;
         public Task ConfigureAddressAsync(string adapterName, string localAddressCidr, int mtu, CancellationToken cancellationToken = default) => Task.CompletedTask;
         public Task RemoveAddressAsync(string adapterName, string localAddressCidr, CancellationToken cancellationToken = default) => Task.CompletedTask;

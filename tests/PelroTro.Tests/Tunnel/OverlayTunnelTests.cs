@@ -208,6 +208,68 @@ public sealed class OverlayTunnelTests
         listener.Stop();
     }
 
+    [Fact]
+    public async Task GatewayWorkerStartsTheSessionLoopsOnceAPendingPermitStartsWorking()
+    {
+        var working = false;
+        var gatewayId = PelroTro.Tests.Join.GatewayWorkerTests.GatewayId;
+        using var server = new PelroTro.Tests.TransportCore.LocalHttpServer(request => request.PathAndQuery == "/api/gateway/sessions?gatewayId=" + gatewayId
+            ? new(200, GatewaySessions(gatewayId, Volatile.Read(ref working)))
+            : new(404));
+        var transport = new InMemoryPacketTunnelTransport();
+        var pinger = new FakePinger();
+        await transport.SendAsync(new OverlayPacketEnvelope(Session, gatewayId, OverlayPacketDirection.MasterToGateway, 1, EchoRequest(Engineer, Device, [1]), DateTimeOffset.UtcNow));
+        using var worker = new GatewayOverlayWorker(
+            new PelroTro.Transport.ControlPlane.HttpControlPlaneClient(new HttpClient(), Options.Create(new ServerConnectionOptions { ServerBaseUrl = server.BaseUrl })),
+            new PelroTro.Tests.Join.GatewayWorkerTests.Identity(),
+            CreateGateway(transport, pinger, OverlayGatewayMode.PacketBridge, new FakeAdapter()),
+            new UdpSessionCredentialStore(),
+            Options.Create(new OverlayTransportOptions { GatewayMode = OverlayGatewayMode.PacketBridge }),
+            Options.Create(new EngineerGatewayOptions { Enabled = true }),
+            NullLogger<GatewayOverlayWorker>.Instance,
+            new PelroTro.Transport.Sessions.GatewayAccessPermitStore(Options.Create(new AccessLevelOptions { Enabled = true })));
+
+        await worker.StartAsync(default);
+        await PelroTro.Tests.Join.GatewayWorkerTests.Until(() => server.Requests.Count > 0);
+        await Task.Delay(500);
+        Volatile.Write(ref working, true);
+        await PelroTro.Tests.Join.GatewayWorkerTests.Until(() => !pinger.Targets.IsEmpty);
+        await worker.StopAsync(default);
+
+        Assert.Equal(Device, Assert.Single(pinger.Targets));
+    }
+
+    [Fact]
+    public async Task UdpBridgeAnswersADirectedBroadcastFromTheRespondingHost()
+    {
+        using var device = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
+        var port = (ushort)((IPEndPoint)device.Client.LocalEndPoint!).Port;
+        var echo = Task.Run(async () =>
+        {
+            var query = await device.ReceiveAsync();
+            await device.SendAsync(query.Buffer, query.RemoteEndPoint);
+        });
+        using var bridge = new UdpGatewayLanPacketHandler(new RoutePolicyEvaluator(),
+            new GatewayRuntimeConfiguration(Options.Create(new GatewayOptions { PublishedSubnet = "127.0.0.0/8", AllowBroadcastTraffic = true })),
+            Options.Create(new OverlayTransportOptions()), NullLogger<UdpGatewayLanPacketHandler>.Instance);
+
+        await bridge.TryHandleAsync(IpPacketInspector.CreateUdpPacket(Engineer, IPAddress.Parse("127.255.255.255"), 5000, port, [1, 2]), Session);
+        await echo.WaitAsync(TimeSpan.FromSeconds(10));
+        var reply = await Eventually(() => bridge.DrainPendingResponsesAsync(Session));
+
+        Assert.True(IpPacketInspector.TryReadUdpDatagram(Assert.Single(reply), out var datagram));
+        Assert.Equal((IPAddress.Loopback, port, Engineer, (ushort)5000), (datagram.Source, datagram.SourcePort, datagram.Destination, datagram.DestinationPort));
+    }
+
+    private static string GatewaySessions(string gatewayId, bool working)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var permit = new PelroTro.Protocol.Sessions.AccessPermitDto(1, Session.ToString("D"), "engineer-1", gatewayId, now, now.AddMinutes(1), null, 0, [], "Plus", working ? 2 : 1, working);
+        return System.Text.Json.JsonSerializer.Serialize(
+            new[] { new PelroTro.Protocol.Sessions.GatewaySessionDto(Session, "site-1", PelroTro.Core.Sessions.SessionState.Active, PelroTro.Core.Models.TransportMode.Relay, now, gatewayId, "engineer-1", AccessPermit: permit) },
+            new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web) { Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } });
+    }
+
     private static GatewayOverlayPacketHandler CreateGateway(IPacketTunnelTransport transport, IIcmpPingSender pinger, OverlayGatewayMode mode, IL3PacketAdapter adapter)
     {
         var runtime = new GatewayRuntimeConfiguration(Options.Create(new GatewayOptions { PublishedSubnet = "192.168.50.0/24" }));

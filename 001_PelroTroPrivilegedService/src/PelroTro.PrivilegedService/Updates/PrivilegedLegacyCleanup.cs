@@ -78,12 +78,15 @@ internal static class PrivilegedLegacyCleanup
             // cannot redirect the deletion.
             using var ancestors = InstallerMigrationCleanup.LockAncestors(file);
             using var handle = InstallerMigrationCleanup.OpenVerified(file, false, true);
+            long size = RandomAccess.GetLength(handle);
             string sha256;
-            long size;
-            using (var stream = new FileStream(handle, FileAccess.Read, 65536, false))
+            using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
             {
-                size = stream.Length;
-                sha256 = Convert.ToHexStringLower(SHA256.HashData(stream));
+                var buffer = new byte[65536];
+                int read;
+                for (long offset = 0; (read = RandomAccess.Read(handle, buffer, offset)) > 0; offset += read)
+                    hash.AppendData(buffer, 0, read);
+                sha256 = Convert.ToHexStringLower(hash.GetHashAndReset());
             }
 
             if (!publisherFile(relative, sha256, size)) return Outcome.Retained;

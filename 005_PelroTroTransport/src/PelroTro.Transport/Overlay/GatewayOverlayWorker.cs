@@ -118,6 +118,15 @@ public sealed class GatewayOverlayWorker : BackgroundService
                 }
             }
 
+            if (_sessions.TryGetValue(session.SessionId, out var ended)
+                && ended.Lifetime.IsCancellationRequested
+                && _accessPermits?.IsSessionAllowed(session.SessionId) == true)
+            {
+                _sessions.Remove(session.SessionId);
+                await Task.WhenAll(ended.Loops);
+                ended.Lifetime.Dispose();
+            }
+
             if (!_sessions.ContainsKey(session.SessionId))
             {
                 _sessions[session.SessionId] = StartSession(session.SessionId, gatewayId, stoppingToken);

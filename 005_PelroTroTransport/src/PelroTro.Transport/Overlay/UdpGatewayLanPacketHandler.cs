@@ -149,7 +149,7 @@ public sealed class UdpGatewayLanPacketHandler : IGatewayLanPacketHandler, IDisp
 
                 flow.LastActivityUtc = DateTimeOffset.UtcNow;
                 // A reply to a broadcast/multicast query comes from the answering host itself.
-                var source = key.LanAddress.Equals(IPAddress.Broadcast) || UdpDiscoveryClassifier.ClassifyDestination(key.LanAddress, []) == UdpDiscoveryKind.Multicast
+                var source = UdpDiscoveryClassifier.ClassifyDestination(key.LanAddress, GatewayPublishedRoutes.Get(_gatewayRuntimeConfiguration.Current)) != UdpDiscoveryKind.None
                     ? remote.Address
                     : key.LanAddress;
                 var response = IpPacketInspector.CreateUdpPacket(

@@ -99,10 +99,12 @@ public enum ScreenCaptureFailureKind
     Unsupported,
     AccessLost,
     MonitorChange,
-    ProtectedDesktop,
     SessionDisconnected,
     Unknown,
-    UnsupportedFormat
+    UnsupportedFormat,
+
+    /// <summary>The locked or secure desktop: the same wait as <see cref="DesktopUnavailable"/>; transient kinds sort before it.</summary>
+    ProtectedDesktop = DesktopUnavailable
 }
 
 public enum ScreenQualityProfile

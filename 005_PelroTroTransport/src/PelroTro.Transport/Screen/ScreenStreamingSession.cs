@@ -47,6 +47,7 @@ public static class ScreenStreamingSession
             while (true)
             {
                 token.ThrowIfCancellationRequested();
+                if (reader.IsCompleted) await reader.ConfigureAwait(false);
                 try
                 {
                     if (source is null)

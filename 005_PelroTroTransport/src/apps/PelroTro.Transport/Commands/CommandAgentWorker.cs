@@ -1057,7 +1057,7 @@ public sealed class CommandAgentWorker : BackgroundService
             var snapshot = await _networkTools.Monitors.StartAsync(
                 command.CommandId,
                 request,
-                cancellationToken,
+                AccessTokenFor(command),
                 async (result, state, token) => await _client.ReportResultAsync(new CommandResultRequest(
                     command.CommandId,
                     deviceId,
