@@ -213,7 +213,7 @@ public sealed class OverlayTunnelTests
     {
         var working = false;
         var gatewayId = PelroTro.Tests.Join.GatewayWorkerTests.GatewayId;
-        using var server = new PelroTro.Tests.TransportCore.LocalHttpServer(request => request.PathAndQuery == "/api/gateway/sessions?gatewayId=" + gatewayId
+        using var server = new LocalHttpServer(request => request.PathAndQuery == "/api/gateway/sessions?gatewayId=" + gatewayId
             ? new(200, GatewaySessions(gatewayId, Volatile.Read(ref working)))
             : new(404));
         var transport = new InMemoryPacketTunnelTransport();

@@ -1,13 +1,18 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 
-namespace PelroTro.Tests.DiagUpdates;
+namespace PelroTro.Tests;
 
-/// <summary>HTTP listener on 127.0.0.1 answering each request through a test callback.</summary>
+/// <summary>HTTP listener on 127.0.0.1 answering each request through a test callback and recording it.</summary>
 internal sealed class LocalHttpServer : IDisposable
 {
-    internal sealed record Reply(int Status, byte[] Body, string ContentType = "application/json", Dictionary<string, string>? Headers = null);
-    internal sealed record Received(string Method, string Path, Dictionary<string, string?> Headers, byte[] Body);
+    internal sealed record Reply(int Status, byte[] Body, string ContentType = "application/json", Dictionary<string, string>? Headers = null)
+    {
+        public Reply(int status, string json = "", Dictionary<string, string>? headers = null) : this(status, Encoding.UTF8.GetBytes(json), Headers: headers) { }
+    }
+
+    internal sealed record Received(string Method, string Path, string PathAndQuery, Dictionary<string, string> Headers, byte[] Body);
 
     private readonly HttpListener _listener = new();
     private readonly Func<Received, Reply> _handler;
@@ -38,13 +43,14 @@ internal sealed class LocalHttpServer : IDisposable
             catch (Exception) { return; }
             using var body = new MemoryStream();
             await context.Request.InputStream.CopyToAsync(body);
-            var received = new Received(context.Request.HttpMethod, context.Request.Url!.AbsolutePath,
-                context.Request.Headers.AllKeys.ToDictionary(key => key!, key => context.Request.Headers[key], StringComparer.OrdinalIgnoreCase),
+            var url = context.Request.Url!;
+            var received = new Received(context.Request.HttpMethod, url.AbsolutePath, url.PathAndQuery,
+                context.Request.Headers.AllKeys.OfType<string>().ToDictionary(key => key, key => context.Request.Headers[key] ?? "", StringComparer.OrdinalIgnoreCase),
                 body.ToArray());
             lock (Requests) Requests.Add(received);
             Reply reply;
             try { reply = _handler(received); }
-            catch (Exception error) { reply = new(500, System.Text.Encoding.UTF8.GetBytes(error.Message), "text/plain"); }
+            catch (Exception error) { reply = new(500, Encoding.UTF8.GetBytes(error.Message), "text/plain"); }
             context.Response.StatusCode = reply.Status;
             context.Response.ContentType = reply.ContentType;
             foreach (var (name, value) in reply.Headers ?? []) context.Response.Headers[name] = value;
@@ -61,5 +67,6 @@ internal sealed class LocalHttpServer : IDisposable
     {
         _listener.Stop();
         _listener.Close();
+        _loop.Wait(TimeSpan.FromSeconds(2));
     }
 }
