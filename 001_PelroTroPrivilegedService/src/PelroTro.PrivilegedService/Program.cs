@@ -326,11 +326,11 @@ namespace PelroTro.PrivilegedService
             var privilegedRoot = Path.Combine(ProtectedInstallation.Root, "Privileged");
             RequireExistingProtectedDestination(privilegedRoot);
             if (!Directory.Exists(privilegedRoot))
-                ProtectedInstallation.EnsurePrivateDirectory(privilegedRoot);
+                ProtectedInstallation.EnsurePrivateDirectory(privilegedRoot, usersReadAndExecute: true);
             var destination = Path.Combine(privilegedRoot, id);
             RequireExistingProtectedDestination(destination);
             if (!Directory.Exists(destination))
-                ProtectedInstallation.EnsurePrivateDirectory(destination);
+                ProtectedInstallation.EnsurePrivateDirectory(destination, usersReadAndExecute: true);
             var files = EnumeratePayloadFiles(sourceDir);
             foreach (var source in files)
             {

@@ -162,6 +162,8 @@ public partial class App : Application
                 services.AddSingleton<DiagnosticAppRun>();
                 services.AddSingleton<ILocalDiagnosticQueue, LocalDiagnosticQueue>();
                 services.AddSingleton<IDiagnosticEventSink, DiagnosticEventSink>();
+                // Registered after the plain sink: its wrapper marks session actions and its recorder is a snapshot provider.
+                services.AddSessionDiagnostics("engineer");
                 services.AddSingleton<PelroTro.Transport.Diagnostics.IDiagnosticEventClient,
                     PelroTro.Transport.Diagnostics.HttpDiagnosticEventClient>();
                 services.AddSingleton<PelroTro.Transport.Diagnostics.IDiagnosticUploadPolicy,
@@ -296,7 +298,17 @@ public partial class App : Application
                 services.AddSingleton<IRdpViewerLauncher, WindowsRdpViewerLauncher>();
                 services.AddSingleton<EngineerRdpService>();
                 services.AddSingleton<EngineerSftpService>();
-                services.AddSingleton<ScreenTunnelApi>();
+                services.AddSingleton(provider =>
+                {
+                    // Screen needs TLS; on the plain-HTTP compatibility origin it is carried through the Portal's carrier.
+                    var server = provider.GetRequiredService<IOptions<ServerConnectionOptions>>().Value;
+                    return new ScreenTunnelApi(
+                        provider.GetRequiredService<PelroTro.Transport.Configuration.IServerHttpClientFactory>(),
+                        provider.GetRequiredService<PelroTro.Transport.Configuration.IServerEndpointSelector>(),
+                        provider.GetRequiredService<PelroTro.Transport.Configuration.DesktopDeviceWebSocketConnector>(),
+                        ScreenHttpCarrier.TryCreate(server.ServerBaseUrl, server.InsecureHttpCompatibilityOrigin,
+                            provider.GetRequiredService<PelroTro.Transport.Configuration.DesktopDeviceSession>()));
+                });
                 services.AddSingleton<Func<Guid, string, RemoteScreenConnector>>(provider => (sessionId, gatewayId) =>
                     new RemoteScreenConnector(provider.GetRequiredService<ScreenTunnelApi>(), sessionId, gatewayId,
                         () => provider.GetRequiredService<ISessionManager>().CurrentSession is { State: PelroTro.Core.Sessions.SessionState.Active } session
@@ -319,10 +331,6 @@ public partial class App : Application
                 services.AddSingleton(provider => new GatewayNetworkToolsClient(provider.GetRequiredService<ICommandAgentClient>(),
                     provider.GetRequiredService<IDeviceIdentityProvider>().GetIdentity().DeviceId));
                 services.AddSingleton<IPrivilegedClient>(_ => new NamedPipePrivilegedClient(PrivilegedRole.Engineer));
-                services.AddSingleton<PrivilegedTunnelAdapter>();
-                services.AddSingleton<PrivilegedRouteManager>();
-                services.AddSingleton<PrivilegedLanAdapterService>();
-                services.AddSingleton<IWindowsKeepAwakeManager, PrivilegedKeepAwakeManager>();
                 services.AddSingleton<IDesktopServiceUpdate>(provider =>
                     ActivatorUtilities.CreateInstance<DesktopServiceUpdate>(provider, PrivilegedRole.Engineer));
                 services.AddSingleton<MainWindow>();

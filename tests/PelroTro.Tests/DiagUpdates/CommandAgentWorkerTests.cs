@@ -17,48 +17,126 @@ public sealed class CommandAgentWorkerTests
     [Fact]
     public async Task PingFetchedFromTheServerIsAnsweredWithASuccessResult()
     {
-        var results = new TaskCompletionSource<LocalHttpServer.Received>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var delivered = 0;
-        using var server = new LocalHttpServer(request =>
-        {
-            if (request.Method == "GET" && request.Path == "/api/commands")
-                return LocalHttpServer.Json(new
-                {
-                    commands = Interlocked.Exchange(ref delivered, 1) == 0
-                        ? new[] { new { commandId = "cmd-1", targetDeviceId = "device-1", type = nameof(DeviceCommandType.Ping), createdAtUtc = DateTimeOffset.UtcNow } }
-                        : []
-                });
-            if (request.Method == "POST" && request.Path == "/api/commands/result")
-            {
-                results.TrySetResult(request);
-                return new(200, []);
-            }
-            return new(404, []);
-        });
-        using var http = new HttpClient();
         var journal = new InMemoryEventJournal();
-        using var worker = new CommandAgentWorker(
-            new Identity(),
-            new HttpCommandAgentClient(http, Options.Create(new ServerConnectionOptions { ServerBaseUrl = server.BaseUrl })),
-            new AllowCommandApprovalService(),
-            journal,
-            [], [], [], [], [], [], [], [], [],
-            new UpdateStatusStore(),
-            new ApplicationActivityState(),
-            [], [], [],
-            new IncomingEngineerActivityStore(),
-            Options.Create(new CommandAgentOptions { PollIntervalSeconds = 2 }),
-            NullLogger<CommandAgentWorker>.Instance);
+        using var agent = new OneCommandServer(new("cmd-1", "device-1", DeviceCommandType.Ping, DateTimeOffset.UtcNow));
 
-        await worker.StartAsync(CancellationToken.None);
-        var posted = await results.Task.WaitAsync(TimeSpan.FromSeconds(20));
-        await worker.StopAsync(CancellationToken.None);
+        var result = await agent.RunAsync(journal: journal);
 
-        var result = JsonSerializer.Deserialize<CommandResultRequest>(posted.Body,
-            new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } })!;
         Assert.Equal(("cmd-1", "device-1", DeviceCommandResult.Succeeded, "Client отвечает и принимает команды."),
             (result.CommandId, result.DeviceId, result.Result, result.Message));
         Assert.Contains(journal.Entries, entry => entry.Message.Contains("Client отвечает", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task RestartIsScheduledOnceTheRestartResultIsReported()
+    {
+        using var agent = new OneCommandServer(new("cmd-r", "device-1", DeviceCommandType.RestartClient, DateTimeOffset.UtcNow));
+        var restart = new FollowUp(agent);
+
+        var result = await agent.RunAsync(restart.Called.Task, restartServices: [restart]);
+
+        Assert.Equal(DeviceCommandResult.Succeeded, result.Result);
+        Assert.Equal(1, await restart.Called.Task);
+    }
+
+    [Fact]
+    public async Task ForcedUpdateShutsTheAppDownOnceItsResultIsReported()
+    {
+        using var agent = new OneCommandServer(new("cmd-u", "device-1", DeviceCommandType.ApplyUpdate, DateTimeOffset.UtcNow,
+            new Dictionary<string, string> { [RemoteUpdateCommandPolicy.InstallImmediatelyArgument] = "true" }));
+        var lifetime = new FollowUp(agent);
+        var installer = new Installer();
+
+        var result = await agent.RunAsync(lifetime.Called.Task, updates: [new PreparedUpdate()], installers: [installer], lifetimes: [lifetime]);
+
+        Assert.Equal(DeviceCommandResult.Succeeded, result.Result);
+        Assert.Equal("/updates/2.0.0/package", installer.Started);
+        Assert.Equal(1, await lifetime.Called.Task);
+    }
+
+    /// <summary>Serves one command to the agent and records the results it posts.</summary>
+    private sealed class OneCommandServer : IDisposable
+    {
+        private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } };
+        private readonly LocalHttpServer _server;
+        private readonly TaskCompletionSource<CommandResultRequest> _posted = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        private int _delivered;
+        private int _results;
+
+        public OneCommandServer(DeviceCommandDto command)
+        {
+            _server = new LocalHttpServer(request =>
+            {
+                if (request.Method == "GET" && request.Path == "/api/commands")
+                    return new(200, JsonSerializer.Serialize(new { commands = Interlocked.Exchange(ref _delivered, 1) == 0 ? new[] { command } : [] }, Json));
+                if (request.Method == "POST" && request.Path == "/api/commands/result")
+                {
+                    Interlocked.Increment(ref _results);
+                    _posted.TrySetResult(JsonSerializer.Deserialize<CommandResultRequest>(request.Body, Json)!);
+                    return new(200, []);
+                }
+                return new(404, []);
+            });
+        }
+
+        public int ResultsPosted => Volatile.Read(ref _results);
+
+        public async Task<CommandResultRequest> RunAsync(
+            Task? until = null,
+            InMemoryEventJournal? journal = null,
+            IUpdatePackageService[]? updates = null,
+            IUpdateInstallerService[]? installers = null,
+            IUpdateApplicationLifetime[]? lifetimes = null,
+            IApplicationRestartService[]? restartServices = null)
+        {
+            using var http = new HttpClient();
+            using var worker = new CommandAgentWorker(
+                new Identity(),
+                new HttpCommandAgentClient(http, Options.Create(new ServerConnectionOptions { ServerBaseUrl = _server.BaseUrl })),
+                new AllowCommandApprovalService(),
+                journal ?? new InMemoryEventJournal(),
+                [], [], [], [], [], [], updates ?? [], installers ?? [], lifetimes ?? [],
+                new UpdateStatusStore(),
+                new ApplicationActivityState(),
+                [], restartServices ?? [], [],
+                new IncomingEngineerActivityStore(),
+                Options.Create(new CommandAgentOptions { PollIntervalSeconds = 2 }),
+                NullLogger<CommandAgentWorker>.Instance);
+
+            await worker.StartAsync(CancellationToken.None);
+            var posted = await _posted.Task.WaitAsync(TimeSpan.FromSeconds(20));
+            await (until ?? Task.CompletedTask).WaitAsync(TimeSpan.FromSeconds(10));
+            await worker.StopAsync(CancellationToken.None);
+            return posted;
+        }
+
+        public void Dispose() => _server.Dispose();
+    }
+
+    /// <summary>Restart service and update lifetime alike: records how many results the server had when it was called.</summary>
+    private sealed class FollowUp(OneCommandServer server) : IApplicationRestartService, IUpdateApplicationLifetime
+    {
+        public TaskCompletionSource<int> Called { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public bool IsAvailable => true;
+        public void ScheduleRestart(TimeSpan delay) => Called.TrySetResult(server.ResultsPosted);
+        public void RequestShutdownForUpdate() => Called.TrySetResult(server.ResultsPosted);
+    }
+
+    private sealed class PreparedUpdate : IUpdatePackageService
+    {
+        public Task<UpdateCheckResult> CheckAndPrepareAsync(CancellationToken cancellationToken = default) => CheckAndPrepareAsync(true, cancellationToken);
+        public Task<UpdateCheckResult> CheckAndPrepareAsync(bool allowDownload, CancellationToken cancellationToken = default) =>
+            Task.FromResult(new UpdateCheckResult(true, true, "1.0.0", "2.0.0", "ready", "/updates/2.0.0/package"));
+    }
+
+    private sealed class Installer : IUpdateInstallerService
+    {
+        public string? Started { get; private set; }
+        public Task StartInstallAsync(string packageDirectory, CancellationToken cancellationToken = default)
+        {
+            Started = packageDirectory;
+            return Task.CompletedTask;
+        }
     }
 
     [Fact]

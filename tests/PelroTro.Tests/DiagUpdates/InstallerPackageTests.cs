@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using PelroTro.Core.Configuration;
@@ -45,12 +46,15 @@ public sealed class InstallerPackageTests
     [Theory]
     [InlineData("")]
     [InlineData("package")]
-    public async Task UpdatePackageIsDownloadedVerifiedAndPreparedForTheInstaller(string tamper)
+    public async Task UpdateCheckWithTheShippedSettingsDownloadsAndVerifiesANewerRelease(string tamper)
     {
-        using var server = Serve(tamper);
+        using var server = Serve(tamper, "PelroTro Engineer", "dev", "99.0.0");
+        // appsettings.json as shipped, its server (this machine) at the test server's port.
+        var shipped = new ConfigurationBuilder().AddJsonStream(new MemoryStream(Encoding.UTF8.GetBytes(
+            File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")).Replace("http://127.0.0.1:8080", server.BaseUrl)))).Build();
         var status = new UpdateStatusStore();
-        using var service = new UpdatePackageService(Options.Create(Updates(server)),
-            Options.Create(new ServerConnectionOptions { ServerBaseUrl = server.BaseUrl, InsecureHttpCompatibilityOrigin = server.BaseUrl }),
+        using var service = new UpdatePackageService(Options.Create(shipped.GetSection("Updates").Get<UpdateOptions>()!),
+            Options.Create(shipped.GetSection("ServerConnection").Get<ServerConnectionOptions>()!),
             new UpdatePolicyTests.Factory(), status, NullLogger<UpdatePackageService>.Instance, null,
             _key.ExportSubjectPublicKeyInfoPem(), Directory.CreateTempSubdirectory().FullName, Directory.CreateTempSubdirectory().FullName);
 
@@ -62,7 +66,7 @@ public sealed class InstallerPackageTests
         }
         var result = await service.CheckAndPrepareAsync(allowDownload: true);
 
-        Assert.Equal((true, true, "1.2.4.0"), (result.UpdateAvailable, result.PackagePrepared, result.AvailableVersion));
+        Assert.Equal((true, true, "99.0.0"), (result.UpdateAvailable, result.PackagePrepared, result.AvailableVersion));
         Assert.Equal("new build", await File.ReadAllTextAsync(Path.Combine(result.PackagePath!, "PelroTro.exe")));
         var prepared = Directory.GetParent(result.PackagePath!)!.FullName;
         Assert.Equal(_package, await File.ReadAllBytesAsync(Path.Combine(prepared, "package.zip")));
@@ -70,25 +74,25 @@ public sealed class InstallerPackageTests
         Assert.Null(status.Snapshot.Progress);
     }
 
-    private LocalHttpServer Serve(string tamper)
+    private LocalHttpServer Serve(string tamper, string product = "PelroTro Gateway", string channel = "stable", string version = "1.2.4.0")
     {
         string? baseUrl = null;
         byte[]? manifest = null, signature = null;
         var server = new LocalHttpServer(request =>
         {
-            manifest ??= Manifest(baseUrl!);
+            manifest ??= Manifest(baseUrl!, product, channel, version);
             signature ??= Sign(manifest, tamper == "key");
             var served = tamper == "manifest" ? Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(manifest).Replace("stable", "Stable")) : manifest;
             var installer = (byte[])_installer.Clone();
             if (tamper == "installer") installer[100] ^= 0x01;
             var package = (byte[])_package.Clone();
             if (tamper == "package") package[40] ^= 0x01;
-            return request.Path switch
+            return (request.Path.StartsWith("/releases/", StringComparison.Ordinal) ? Path.GetFileName(request.Path) : "") switch
             {
-                "/releases/stable/manifest.json" => new(200, served),
-                "/releases/stable/manifest.json.sig" => new(200, signature, "text/plain"),
-                "/releases/stable/setup.exe" => new(200, installer, "application/octet-stream"),
-                "/releases/stable/package.zip" => new(200, package, "application/zip"),
+                "manifest.json" => new(200, served),
+                "manifest.json.sig" => new(200, signature, "text/plain"),
+                "setup.exe" => new(200, installer, "application/octet-stream"),
+                "package.zip" => new(200, package, "application/zip"),
                 _ => new(404, [])
             };
         });
@@ -117,11 +121,11 @@ public sealed class InstallerPackageTests
         return memory.ToArray();
     }
 
-    private byte[] Manifest(string baseUrl) => JsonSerializer.SerializeToUtf8Bytes(new
+    private byte[] Manifest(string baseUrl, string product, string channel, string version) => JsonSerializer.SerializeToUtf8Bytes(new
     {
-        product = "PelroTro Gateway",
-        channel = "stable",
-        version = "1.2.4.0",
+        product,
+        channel,
+        version,
         packageUrl = baseUrl + "/releases/stable/package.zip",
         sha256 = Convert.ToHexString(SHA256.HashData(_package)),
         sizeBytes = _package.Length,

@@ -270,15 +270,81 @@ public sealed class OverlayTunnelTests
             new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web) { Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } });
     }
 
-    private static GatewayOverlayPacketHandler CreateGateway(IPacketTunnelTransport transport, IIcmpPingSender pinger, OverlayGatewayMode mode, IL3PacketAdapter adapter)
+    [Fact]
+    public async Task GatewayWorkerFallsBackToPacketBridgeWhenTheL3AdapterCannotStart()
     {
-        var runtime = new GatewayRuntimeConfiguration(Options.Create(new GatewayOptions { PublishedSubnet = "192.168.50.0/24" }));
+        using var device = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var port = (ushort)((IPEndPoint)device.Client.LocalEndPoint!).Port;
+        var echo = Task.Run(async () =>
+        {
+            var query = await device.ReceiveAsync();
+            await device.SendAsync(query.Buffer, query.RemoteEndPoint);
+        });
+        var gatewayId = PelroTro.Tests.Join.GatewayWorkerTests.GatewayId;
+        using var server = new LocalHttpServer(_ => new(200, GatewaySessions(gatewayId, true)));
+        var transport = new InMemoryPacketTunnelTransport();
+        var adapter = new FakeAdapter { StartFailure = "Wintun недоступен" };
+        await transport.SendAsync(new OverlayPacketEnvelope(Session, gatewayId, OverlayPacketDirection.MasterToGateway, 1,
+            IpPacketInspector.CreateUdpPacket(Engineer, IPAddress.Loopback, 5000, port, [1, 2]), DateTimeOffset.UtcNow));
+        using var worker = new GatewayOverlayWorker(
+            new PelroTro.Transport.ControlPlane.HttpControlPlaneClient(new HttpClient(), Options.Create(new ServerConnectionOptions { ServerBaseUrl = server.BaseUrl })),
+            new PelroTro.Tests.Join.GatewayWorkerTests.Identity(),
+            CreateGateway(transport, new FakePinger(), OverlayGatewayMode.TransparentL3, adapter, "127.0.0.0/8"),
+            new UdpSessionCredentialStore(),
+            Options.Create(new OverlayTransportOptions()),
+            Options.Create(new EngineerGatewayOptions { Enabled = true }),
+            NullLogger<GatewayOverlayWorker>.Instance);
+
+        await worker.StartAsync(default);
+        var reply = await Eventually(() => transport.ReceiveAsync(Session, gatewayId, OverlayPacketDirection.GatewayToMaster));
+        await worker.StopAsync(default);
+        await echo.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Empty(adapter.Written);
+        Assert.True(IpPacketInspector.TryReadUdpDatagram(Assert.Single(reply).Payload, out var datagram));
+        Assert.Equal((IPAddress.Loopback, port), (datagram.Source, datagram.SourcePort));
+        Assert.Equal([1, 2], datagram.Payload);
+    }
+
+    [Fact]
+    public async Task EndingOneGatewaySessionLeavesAnotherSessionsTcpFlowOpen()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+        var transport = new InMemoryPacketTunnelTransport();
+        var gateway = CreateGateway(transport, new FakePinger(), OverlayGatewayMode.PacketBridge, new FakeAdapter(), "127.0.0.0/8");
+        Guid first = Guid.NewGuid(), second = Guid.NewGuid();
+        async Task<TcpSegmentInfo> Exchange(Guid session, uint seq, uint ack, byte flags, byte[]? data = null)
+        {
+            await transport.SendAsync(new(session, GatewayId, OverlayPacketDirection.MasterToGateway, 1,
+                IpPacketInspector.CreateTcpPacket(Engineer, IPAddress.Loopback, 40000, port, seq, ack, flags, data), DateTimeOffset.UtcNow));
+            await gateway.ProcessMasterPacketsAsync(session, GatewayId);
+            var replies = await transport.ReceiveAsync(session, GatewayId, OverlayPacketDirection.GatewayToMaster);
+            Assert.True(IpPacketInspector.TryReadTcpSegment(Assert.Single(replies).Payload, out var segment));
+            return segment;
+        }
+
+        var firstSynAck = await Exchange(first, 100, 0, IpPacketInspector.TcpFlagSyn);
+        var secondSynAck = await Exchange(second, 100, 0, IpPacketInspector.TcpFlagSyn);
+        await gateway.CloseSessionAsync(first, GatewayId, "session ended on server");
+
+        Assert.False((await Exchange(second, 101, secondSynAck.SequenceNumber + 1, IpPacketInspector.TcpFlagAck, [1])).IsRst);
+        Assert.True((await Exchange(first, 101, firstSynAck.SequenceNumber + 1, IpPacketInspector.TcpFlagAck, [1])).IsRst);
+        listener.Stop();
+    }
+
+    private static GatewayOverlayPacketHandler CreateGateway(IPacketTunnelTransport transport, IIcmpPingSender pinger, OverlayGatewayMode mode, IL3PacketAdapter adapter, string subnet = "192.168.50.0/24")
+    {
+        var runtime = new GatewayRuntimeConfiguration(Options.Create(new GatewayOptions { PublishedSubnet = subnet }));
         var overlay = Options.Create(new OverlayTransportOptions { GatewayMode = mode });
         var policy = new RoutePolicyEvaluator();
         var icmp = new IcmpGatewayLanPacketHandler(pinger, policy, runtime, overlay, NullLogger<IcmpGatewayLanPacketHandler>.Instance);
-        var handlers = new CompositeGatewayLanPacketHandler([icmp]);
+        var handlers = new CompositeGatewayLanPacketHandler(icmp,
+            new TcpGatewayLanPacketHandler(policy, runtime, new OverlayDiagnostics(), NullLogger<TcpGatewayLanPacketHandler>.Instance),
+            new UdpGatewayLanPacketHandler(policy, runtime, overlay, NullLogger<UdpGatewayLanPacketHandler>.Instance));
         var pipeline = new GatewayOverlayPacketPipeline(adapter, handlers, policy, runtime, overlay, NullLogger<GatewayOverlayPacketPipeline>.Instance);
-        return new GatewayOverlayPacketHandler(transport, pipeline, adapter, NullLogger<GatewayOverlayPacketHandler>.Instance);
+        return new GatewayOverlayPacketHandler(transport, pipeline, adapter, handlers, runtime, NullLogger<GatewayOverlayPacketHandler>.Instance);
     }
 
     private static OverlayPacketEnvelope Envelope(byte[] packet, OverlayPacketDirection direction = OverlayPacketDirection.MasterToGateway) =>
@@ -322,7 +388,9 @@ public sealed class OverlayTunnelTests
         public Task<PacketTunnelStatus> GetStatusAsync(CancellationToken cancellationToken = default) =>
             Task.FromResult(new PacketTunnelStatus(true, "test", ""));
         public Task ConfigureAsync(string adapterAddress, string publishedSubnet, CancellationToken cancellationToken = default) => Task.CompletedTask;
-        public Task StartAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public string? StartFailure { get; init; }
+        public Task StartAsync(CancellationToken cancellationToken = default) =>
+            StartFailure is null ? Task.CompletedTask : throw new InvalidOperationException(StartFailure);
         public Task StopAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
         public ValueTask<byte[]?> ReadPacketAsync(CancellationToken cancellationToken = default) =>
             ValueTask.FromResult(Outgoing.TryDequeue(out var packet) ? packet : null);

@@ -75,16 +75,19 @@ internal static class ProtectedInstallation
         }
     }
 
-    /// <summary>Creates the folder with a protected SYSTEM/Administrators-only ACL, or verifies the existing one.</summary>
-    internal static void EnsurePrivateDirectory(string path)
+    /// <summary>
+    /// Creates the folder with a protected ACL that only SYSTEM/Administrators may change (users may
+    /// read and execute where <paramref name="usersReadAndExecute"/> says so), or verifies the existing one.
+    /// </summary>
+    internal static void EnsurePrivateDirectory(string path, bool usersReadAndExecute = false)
     {
         var full = RequireLocal(path);
         RejectReparse(full);
         if (!Directory.Exists(full))
         {
             var parent = Path.GetDirectoryName(full);
-            if (parent is not null && !Directory.Exists(parent)) EnsurePrivateDirectory(parent);
-            new DirectoryInfo(full).Create(PrivateSecurity());
+            if (parent is not null && !Directory.Exists(parent)) EnsurePrivateDirectory(parent, usersReadAndExecute);
+            new DirectoryInfo(full).Create(PrivateSecurity(usersReadAndExecute));
         }
 
         RejectReparse(full);
@@ -101,7 +104,7 @@ internal static class ProtectedInstallation
         return full;
     }
 
-    private static DirectorySecurity PrivateSecurity()
+    private static DirectorySecurity PrivateSecurity(bool usersReadAndExecute)
     {
         var security = new DirectorySecurity();
         security.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
@@ -114,6 +117,10 @@ internal static class ProtectedInstallation
             security.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl,
                 InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None,
                 AccessControlType.Allow));
+        if (usersReadAndExecute)
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+                FileSystemRights.ReadAndExecute, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
+                PropagationFlags.None, AccessControlType.Allow));
         return security;
     }
 

@@ -58,4 +58,12 @@ public sealed class CompositeGatewayLanPacketHandler : IGatewayLanPacketHandler
             handler.ResetState(reason);
         }
     }
+
+    public void ResetSession(Guid sessionId, string reason)
+    {
+        foreach (var handler in _handlers)
+        {
+            handler.ResetSession(sessionId, reason);
+        }
+    }
 }

@@ -1,4 +1,6 @@
+using PelroTro.Core.Configuration;
 using PelroTro.Protocol.Overlay;
+using PelroTro.Transport.Configuration;
 using PelroTro.Transport.Sessions;
 using Microsoft.Extensions.Logging;
 
@@ -14,6 +16,8 @@ public sealed class GatewayOverlayPacketHandler
     private readonly IPacketTunnelTransport _transport;
     private readonly GatewayOverlayPacketPipeline _pipeline;
     private readonly IL3PacketAdapter _adapter;
+    private readonly IGatewayLanPacketHandler _lanPacketHandler;
+    private readonly IGatewayRuntimeConfiguration _gatewayRuntimeConfiguration;
     private readonly ILogger<GatewayOverlayPacketHandler> _logger;
     private readonly GatewayAccessPermitStore? _accessPermits;
     private long _sequence;
@@ -22,14 +26,37 @@ public sealed class GatewayOverlayPacketHandler
         IPacketTunnelTransport transport,
         GatewayOverlayPacketPipeline pipeline,
         IL3PacketAdapter adapter,
+        IGatewayLanPacketHandler lanPacketHandler,
+        IGatewayRuntimeConfiguration gatewayRuntimeConfiguration,
         ILogger<GatewayOverlayPacketHandler> logger,
         GatewayAccessPermitStore? accessPermits = null)
     {
         _transport = transport;
         _pipeline = pipeline;
         _adapter = adapter;
+        _lanPacketHandler = lanPacketHandler;
+        _gatewayRuntimeConfiguration = gatewayRuntimeConfiguration;
         _logger = logger;
         _accessPermits = accessPermits;
+    }
+
+    /// <summary>
+    /// Brings the Gateway L3 adapter up for the published subnet; where it can't, the pipeline
+    /// falls back to PacketBridge and the TCP/UDP/ICMP LAN handlers carry the packets.
+    /// </summary>
+    public async Task StartL3AdapterAsync(CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            var subnet = GatewayPublishedRoutes.Get(_gatewayRuntimeConfiguration.Current).FirstOrDefault() ?? "";
+            await _adapter.ConfigureAsync(string.Empty, subnet, cancellationToken);
+            await _adapter.StartAsync(cancellationToken);
+            _pipeline.ResetPacketBridgeFallback();
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            _pipeline.EnablePacketBridgeFallback(exception.Message);
+        }
     }
 
     /// <summary>Receives one batch from the engineer, hands it to the LAN and returns the responses.</summary>
@@ -90,7 +117,7 @@ public sealed class GatewayOverlayPacketHandler
 
     public async Task CloseSessionAsync(Guid sessionId, string gatewayId, string reason)
     {
-        _pipeline.ResetState(reason);
+        _lanPacketHandler.ResetSession(sessionId, reason);
         try
         {
             await _transport.CloseSessionAsync(sessionId, gatewayId);

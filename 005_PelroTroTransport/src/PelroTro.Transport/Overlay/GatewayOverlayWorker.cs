@@ -129,6 +129,11 @@ public sealed class GatewayOverlayWorker : BackgroundService
 
             if (!_sessions.ContainsKey(session.SessionId))
             {
+                if (_overlayOptions.Value.GatewayMode == OverlayGatewayMode.TransparentL3)
+                {
+                    await _handler.StartL3AdapterAsync(stoppingToken);
+                }
+
                 _sessions[session.SessionId] = StartSession(session.SessionId, gatewayId, stoppingToken);
                 _logger.LogInformation(
                     "Gateway overlay session started. SessionId={SessionId}; Engineer={Engineer}",

@@ -32,6 +32,11 @@ public interface IGatewayLanPacketHandler
     void ResetState(string reason)
     {
     }
+
+    /// <summary>Closes the flows and clears the queued responses of one session only.</summary>
+    void ResetSession(Guid sessionId, string reason)
+    {
+    }
 }
 
 public sealed class IcmpGatewayLanPacketHandler : IGatewayLanPacketHandler

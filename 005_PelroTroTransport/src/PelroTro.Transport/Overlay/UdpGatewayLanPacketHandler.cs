@@ -108,15 +108,27 @@ public sealed class UdpGatewayLanPacketHandler : IGatewayLanPacketHandler, IDisp
         return Task.FromResult<IReadOnlyList<byte[]>>(responses);
     }
 
-    public void ResetState(string reason)
+    public void ResetState(string reason) => Reset(null, reason);
+
+    public void ResetSession(Guid sessionId, string reason) => Reset(sessionId, reason);
+
+    private void Reset(Guid? sessionId, string reason)
     {
-        foreach (var key in _flows.Keys.ToArray())
+        foreach (var key in _flows.Keys.Where(key => sessionId is null || key.SessionId == sessionId).ToArray())
         {
             CloseFlow(key);
         }
 
-        _pending.Clear();
-        _logger.LogInformation("UDP LAN bridge state reset. Reason={Reason}", reason);
+        if (sessionId is { } session)
+        {
+            _pending.TryRemove(session, out _);
+        }
+        else
+        {
+            _pending.Clear();
+        }
+
+        _logger.LogInformation("UDP LAN bridge state reset. Session={SessionId}; Reason={Reason}", sessionId, reason);
     }
 
     public void Dispose() => ResetState("dispose");

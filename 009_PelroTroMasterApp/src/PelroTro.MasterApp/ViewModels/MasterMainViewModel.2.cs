@@ -261,6 +261,15 @@ public sealed partial class MasterMainViewModel : ObservableObject
             return;
         }
 
+        if (_updateStatusStore.Snapshot.RequiresInstaller)
+        {
+            // The installer is handed off by AutomaticUpdateInstallWorker, which then closes the app.
+            UpdateStatus = _updateStatusStore.RequestInstall(_preparedUpdatePackagePath)
+                ? "Приложение закроется и запустит установщик обновления."
+                : "Подготовленное обновление изменилось. Проверьте обновление ещё раз.";
+            return;
+        }
+
         UpdateStatus = "Приложение закроется, обновится и запустится заново.";
         await _updateInstallerService.StartInstallAsync(_preparedUpdatePackagePath);
         Application.Current.Dispatcher.BeginInvoke(() => Application.Current.Shutdown());

@@ -355,7 +355,6 @@ public sealed class CommandAgentWorker : BackgroundService
             try
             {
                 await _client.ReportResultAsync(result, token);
-                return;
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
@@ -377,7 +376,21 @@ public sealed class CommandAgentWorker : BackgroundService
                 {
                     throw;
                 }
+
+                continue;
             }
+
+            // The result is with the server: only now may the app restart or shut down for the update.
+            if (_updateShutdowns.TryRemove(result.CommandId, out _))
+            {
+                _updateApplicationLifetimes.FirstOrDefault()?.RequestShutdownForUpdate();
+            }
+            else if (type == DeviceCommandType.RestartApplication && result.Result == DeviceCommandResult.Succeeded)
+            {
+                _applicationRestartServices.FirstOrDefault()?.ScheduleRestart(TimeSpan.FromSeconds(1));
+            }
+
+            return;
         }
 
         throw new OperationCanceledException(token);
