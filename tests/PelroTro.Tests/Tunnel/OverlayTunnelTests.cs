@@ -219,14 +219,7 @@ public sealed class OverlayTunnelTests
         var transport = new InMemoryPacketTunnelTransport();
         var pinger = new FakePinger();
         await transport.SendAsync(new OverlayPacketEnvelope(Session, gatewayId, OverlayPacketDirection.MasterToGateway, 1, EchoRequest(Engineer, Device, [1]), DateTimeOffset.UtcNow));
-        using var worker = new GatewayOverlayWorker(
-            new PelroTro.Transport.ControlPlane.HttpControlPlaneClient(new HttpClient(), Options.Create(new ServerConnectionOptions { ServerBaseUrl = server.BaseUrl })),
-            new PelroTro.Tests.Join.GatewayWorkerTests.Identity(),
-            CreateGateway(transport, pinger, OverlayGatewayMode.PacketBridge, new FakeAdapter()),
-            new UdpSessionCredentialStore(),
-            Options.Create(new OverlayTransportOptions { GatewayMode = OverlayGatewayMode.PacketBridge }),
-            Options.Create(new EngineerGatewayOptions { Enabled = true }),
-            NullLogger<GatewayOverlayWorker>.Instance,
+        using var worker = Worker(server, CreateGateway(transport, pinger, OverlayGatewayMode.PacketBridge, new FakeAdapter()), OverlayGatewayMode.PacketBridge,
             new PelroTro.Transport.Sessions.GatewayAccessPermitStore(Options.Create(new AccessLevelOptions { Enabled = true })));
 
         await worker.StartAsync(default);
@@ -242,13 +235,8 @@ public sealed class OverlayTunnelTests
     [Fact]
     public async Task UdpBridgeAnswersADirectedBroadcastFromTheRespondingHost()
     {
-        using var device = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
-        var port = (ushort)((IPEndPoint)device.Client.LocalEndPoint!).Port;
-        var echo = Task.Run(async () =>
-        {
-            var query = await device.ReceiveAsync();
-            await device.SendAsync(query.Buffer, query.RemoteEndPoint);
-        });
+        var (device, port, echo) = UdpEchoDevice(IPAddress.Any);
+        using var _ = device;
         using var bridge = new UdpGatewayLanPacketHandler(new RoutePolicyEvaluator(),
             new GatewayRuntimeConfiguration(Options.Create(new GatewayOptions { PublishedSubnet = "127.0.0.0/8", AllowBroadcastTraffic = true })),
             Options.Create(new OverlayTransportOptions()), NullLogger<UdpGatewayLanPacketHandler>.Instance);
@@ -273,27 +261,15 @@ public sealed class OverlayTunnelTests
     [Fact]
     public async Task GatewayWorkerFallsBackToPacketBridgeWhenTheL3AdapterCannotStart()
     {
-        using var device = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var port = (ushort)((IPEndPoint)device.Client.LocalEndPoint!).Port;
-        var echo = Task.Run(async () =>
-        {
-            var query = await device.ReceiveAsync();
-            await device.SendAsync(query.Buffer, query.RemoteEndPoint);
-        });
+        var (device, port, echo) = UdpEchoDevice(IPAddress.Loopback);
+        using var _ = device;
         var gatewayId = PelroTro.Tests.Join.GatewayWorkerTests.GatewayId;
         using var server = new LocalHttpServer(_ => new(200, GatewaySessions(gatewayId, true)));
         var transport = new InMemoryPacketTunnelTransport();
         var adapter = new FakeAdapter { StartFailure = "Wintun недоступен" };
         await transport.SendAsync(new OverlayPacketEnvelope(Session, gatewayId, OverlayPacketDirection.MasterToGateway, 1,
             IpPacketInspector.CreateUdpPacket(Engineer, IPAddress.Loopback, 5000, port, [1, 2]), DateTimeOffset.UtcNow));
-        using var worker = new GatewayOverlayWorker(
-            new PelroTro.Transport.ControlPlane.HttpControlPlaneClient(new HttpClient(), Options.Create(new ServerConnectionOptions { ServerBaseUrl = server.BaseUrl })),
-            new PelroTro.Tests.Join.GatewayWorkerTests.Identity(),
-            CreateGateway(transport, new FakePinger(), OverlayGatewayMode.TransparentL3, adapter, "127.0.0.0/8"),
-            new UdpSessionCredentialStore(),
-            Options.Create(new OverlayTransportOptions()),
-            Options.Create(new EngineerGatewayOptions { Enabled = true }),
-            NullLogger<GatewayOverlayWorker>.Instance);
+        using var worker = Worker(server, CreateGateway(transport, new FakePinger(), OverlayGatewayMode.TransparentL3, adapter, "127.0.0.0/8"), OverlayGatewayMode.TransparentL3);
 
         await worker.StartAsync(default);
         var reply = await Eventually(() => transport.ReceiveAsync(Session, gatewayId, OverlayPacketDirection.GatewayToMaster));
@@ -332,6 +308,29 @@ public sealed class OverlayTunnelTests
         Assert.False((await Exchange(second, 101, secondSynAck.SequenceNumber + 1, IpPacketInspector.TcpFlagAck, [1])).IsRst);
         Assert.True((await Exchange(first, 101, firstSynAck.SequenceNumber + 1, IpPacketInspector.TcpFlagAck, [1])).IsRst);
         listener.Stop();
+    }
+
+    private static GatewayOverlayWorker Worker(LocalHttpServer server, GatewayOverlayPacketHandler gateway, OverlayGatewayMode mode,
+        PelroTro.Transport.Sessions.GatewayAccessPermitStore? permits = null) => new(
+        new PelroTro.Transport.ControlPlane.HttpControlPlaneClient(new HttpClient(), Options.Create(new ServerConnectionOptions { ServerBaseUrl = server.BaseUrl })),
+        new PelroTro.Tests.Join.GatewayWorkerTests.Identity(),
+        gateway,
+        new UdpSessionCredentialStore(),
+        Options.Create(new OverlayTransportOptions { GatewayMode = mode }),
+        Options.Create(new EngineerGatewayOptions { Enabled = true }),
+        NullLogger<GatewayOverlayWorker>.Instance,
+        permits);
+
+    /// <summary>A LAN device that echoes one UDP datagram back to its sender.</summary>
+    private static (UdpClient Device, ushort Port, Task Echo) UdpEchoDevice(IPAddress address)
+    {
+        var device = new UdpClient(new IPEndPoint(address, 0));
+        var echo = Task.Run(async () =>
+        {
+            var query = await device.ReceiveAsync();
+            await device.SendAsync(query.Buffer, query.RemoteEndPoint);
+        });
+        return (device, (ushort)((IPEndPoint)device.Client.LocalEndPoint!).Port, echo);
     }
 
     private static GatewayOverlayPacketHandler CreateGateway(IPacketTunnelTransport transport, IIcmpPingSender pinger, OverlayGatewayMode mode, IL3PacketAdapter adapter, string subnet = "192.168.50.0/24")
