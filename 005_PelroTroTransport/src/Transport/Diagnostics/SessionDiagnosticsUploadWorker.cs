@@ -1,16 +1,22 @@
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using PelroTro.Core.Sessions;
+using PelroTro.Transport.Overlay;
+using PelroTro.Transport.Sessions;
 
 namespace PelroTro.Transport.Diagnostics;
 
 /// <summary>
 /// Moves the recorder's pending observations to the disk store, then delivers stored batches
 /// oldest first. A batch leaves the store only when the server accepted or refused it for good.
+/// Beside that it samples the current session about once a second.
 /// </summary>
 public sealed class SessionDiagnosticsUploadWorker(
     SessionDiagnosticsRecorder recorder,
     SessionDiagnosticsStore store,
     SessionDiagnosticsHttpClient client,
+    ISessionManager sessions,
+    UdpPacketTunnelTransport transport,
     ILogger<SessionDiagnosticsUploadWorker> logger) : BackgroundService
 {
     private static readonly TimeSpan Interval = TimeSpan.FromSeconds(5);
@@ -18,6 +24,7 @@ public sealed class SessionDiagnosticsUploadWorker(
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         if (!recorder.Enabled) return;
+        _ = ObserveAsync(stoppingToken);
         var delay = Interval;
         while (!stoppingToken.IsCancellationRequested)
         {
@@ -35,6 +42,18 @@ public sealed class SessionDiagnosticsUploadWorker(
                 delay = TimeSpan.FromSeconds(30);
             }
         }
+    }
+
+    /// <summary>An active session is sampled with its transport counters; none writes the recorder's "disconnected" sample.</summary>
+    private async Task ObserveAsync(CancellationToken token)
+    {
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
+        do
+        {
+            var id = sessions.CurrentSession is { State: SessionState.Active } session ? session.Id : (Guid?)null;
+            recorder.Observe(id, id is { } active ? transport.GetDiagnosticSnapshot(active) : null);
+        }
+        while (await timer.WaitForNextTickAsync(token));
     }
 
     private void Persist()
