@@ -85,14 +85,20 @@ public sealed class RdpBridgeTests : IAsyncDisposable
         }
     }
 
-    private async Task<(TcpClient App, NetworkStream Bridge)> TcpPairAsync()
+    /// <summary>Both ends of one TCP connection on 127.0.0.1.</summary>
+    internal static async Task<(TcpClient Client, TcpClient Server)> LoopbackPairAsync()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var client = new TcpClient();
         var accept = listener.AcceptTcpClientAsync();
         await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-        var server = await accept;
+        return (client, await accept);
+    }
+
+    private async Task<(TcpClient App, NetworkStream Bridge)> TcpPairAsync()
+    {
+        var (client, server) = await LoopbackPairAsync();
         _owned.Add(client);
         _owned.Add(server);
         return (client, server.GetStream());

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Sockets;
 using PelroTro.Transport.Screen;
 using Xunit;
@@ -10,12 +9,9 @@ public class ScreenPublishTests
     [Fact]
     public async Task PublisherStreamsAckedFramesRecreatesLostCaptureAndStopsOnUnavailableDesktop()
     {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        using var viewerClient = new TcpClient();
-        var accept = listener.AcceptTcpClientAsync();
-        await viewerClient.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-        using var publisherClient = await accept;
+        var pair = await RdpBridgeTests.LoopbackPairAsync();
+        using var viewerClient = pair.Client;
+        using var publisherClient = pair.Server;
         var viewer = viewerClient.GetStream();
         var script = new Queue<Exception?>([null, new ScreenDesktopUnavailableException(ScreenDesktopState.LockedOrSecure, "lost", null, ScreenCaptureFailureKind.AccessLost),
             null, new ScreenDesktopUnavailableException(ScreenDesktopState.LockedOrSecure, "locked")]);
@@ -44,12 +40,9 @@ public class ScreenPublishTests
     [Fact]
     public async Task PublisherEndsWhenViewerLeavesWhileScreenIsUnchanged()
     {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        using var viewerClient = new TcpClient();
-        var accept = listener.AcceptTcpClientAsync();
-        await viewerClient.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-        using var publisherClient = await accept;
+        var pair = await RdpBridgeTests.LoopbackPairAsync();
+        using var viewerClient = pair.Client;
+        using var publisherClient = pair.Server;
         var viewer = viewerClient.GetStream();
         var publish = ScreenStreamingSession.PublishAsync(publisherClient.GetStream(), () => new Source(new Queue<Exception?>(), unchanged: true),
             _ => new Encoder(), null, CancellationToken.None);
