@@ -12,7 +12,7 @@ namespace PelroTro.PrivilegedService.Updates;
 /// Removes the program files of the caller's legacy per-user installation
 /// (<c>%LOCALAPPDATA%\Programs\PelroTro\Engineer|Client</c>) after the move to the protected Program Files layout.
 /// Only files whose path, SHA-256 and size are in the signed release inventory of the installed product are
-/// deleted; everything else (settings, user data, unknown files) is retained. Files in use are deleted at reboot.
+/// deleted; everything else (settings, user data, unknown files) is retained. Verified files in use are deleted at reboot.
 /// </summary>
 internal static class PrivilegedLegacyCleanup
 {
@@ -72,6 +72,7 @@ internal static class PrivilegedLegacyCleanup
     private static Outcome CleanFile(string root, string file, Func<string, string, long, bool> publisherFile)
     {
         var relative = Path.GetRelativePath(root, file);
+        var verified = false;
         try
         {
             // Pin the folders and open the file itself without following links, so that a swapped junction
@@ -89,13 +90,13 @@ internal static class PrivilegedLegacyCleanup
                 sha256 = Convert.ToHexStringLower(hash.GetHashAndReset());
             }
 
-            if (!publisherFile(relative, sha256, size)) return Outcome.Retained;
+            if (!(verified = publisherFile(relative, sha256, size))) return Outcome.Retained;
             var disposition = new FileDispositionInfo { DeleteFile = true };
             if (!SetFileInformationByHandle(handle, 4, ref disposition, (uint)Marshal.SizeOf<FileDispositionInfo>()))
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             return Outcome.Deleted;
         }
-        catch (Win32Exception error) when (error.NativeErrorCode is ErrorSharingViolation or ErrorLockViolation)
+        catch (Win32Exception error) when (verified && error.NativeErrorCode is ErrorSharingViolation or ErrorLockViolation)
         {
             return MoveFileEx(file, null, MoveFileDelayUntilReboot) ? Outcome.Pending : Outcome.Retained;
         }
