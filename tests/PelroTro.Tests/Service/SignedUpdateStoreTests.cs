@@ -84,6 +84,24 @@ public sealed class SignedUpdateStoreTests : IDisposable
         Assert.Empty(Directory.EnumerateFileSystemEntries(Staging));
     }
 
+    [Fact]
+    public async Task Restart_after_an_interrupted_rollback_puts_the_previous_version_back()
+    {
+        var manifest = Manifest(Convert.ToHexString(SHA256.HashData(_package)), _package.Length);
+        var store = Store();
+        var prepared = await store.StageAsync("engineer", new Version(1, 0, 0, 0), manifest, Sign(_publisher, manifest), new MemoryStream(_package));
+        var installed = Path.Combine(_root, "install", "Engineer");
+        Directory.CreateDirectory(installed);
+        File.WriteAllText(Path.Combine(installed, "PelroTro.MasterApp.exe"), "1.0");
+        store.Apply(prepared);
+        // The service stopped after the rollback moved the new version aside and before the old one was moved back.
+        Directory.Move(installed, Path.Combine(_root, "install", ".engineer-failed-" + prepared.Id));
+
+        Assert.Equal(["engineer"], Store().RecoverInterruptedUpdates());
+        Assert.Equal("1.0", File.ReadAllText(Path.Combine(installed, "PelroTro.MasterApp.exe")));
+        Assert.Empty(Directory.EnumerateDirectories(Path.Combine(_root, "install"), ".engineer-*"));
+    }
+
     public void Dispose()
     {
         _publisher.Dispose();

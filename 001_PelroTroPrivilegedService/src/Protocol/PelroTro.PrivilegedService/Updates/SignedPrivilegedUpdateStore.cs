@@ -97,11 +97,12 @@ public sealed class SignedPrivilegedUpdateStore
                     requireStopped?.Invoke(journal.Role);
                     var failed = Path.Combine(_installationRoot, "." + journal.Role + "-failed-" + id);
                     EnsureNoReparsePoints(failed);
-                    if (Directory.Exists(failed))
+                    var resumedExchange = Directory.Exists(failed);
+                    if (resumedExchange && Directory.Exists(target))
                         throw new InvalidDataException(
                             "Protected update recovery exchange path is occupied.");
-                    var movedReplacement = Directory.Exists(target);
-                    if (movedReplacement) Directory.Move(target, failed);
+                    var movedReplacement = resumedExchange || Directory.Exists(target);
+                    if (movedReplacement && !resumedExchange) Directory.Move(target, failed);
                     try { Directory.Move(backup, target); }
                     catch
                     {
