@@ -69,6 +69,11 @@ public sealed class EngineerCloudTests : IDisposable
             put.RootElement.GetProperty("profile").GetRawText(), new JsonSerializerOptions(JsonSerializerDefaults.Web))));
     }
 
+    [Fact]
+    public void Route_without_a_note_is_valid_in_a_cloud_profile()
+        => Profile("Инженер", new EngineerCloudClient("100200300", "Котельная", false,
+            [new EngineerCloudRoute("192.168.1.0/24", null)], false, null, null)).Validate();
+
     private static EngineerCloudService Cloud(LocalHttpServer server, IEngineerAccountTokenStore tokens)
     {
         var options = Options.Create(new ServerConnectionOptions { ServerBaseUrl = server.BaseUrl, InsecureHttpCompatibilityOrigin = server.BaseUrl });

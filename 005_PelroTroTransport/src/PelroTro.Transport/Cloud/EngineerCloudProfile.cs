@@ -25,7 +25,7 @@ public sealed record EngineerCloudProfile(int Version, string EngineerName, stri
                 var parts = route?.Destination?.Split('/');
                 if (parts is not { Length: 2 } || !IPAddress.TryParse(parts[0], out var ip) ||
                     ip.AddressFamily != AddressFamily.InterNetwork || !int.TryParse(parts[1], out var prefix)
-                    || prefix is < 0 or > 32 || route?.Note is null || route.Note.Length > 500)
+                    || prefix is < 0 or > 32 || route?.Note is { Length: > 500 })
                     throw new InvalidDataException("Недопустимый маршрут в облачном профиле.");
             }
         }
