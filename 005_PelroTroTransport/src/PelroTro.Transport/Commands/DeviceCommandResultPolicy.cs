@@ -4,5 +4,5 @@ namespace PelroTro.Transport.Commands;
 
 public static class DeviceCommandResultPolicy
 {
-    public static bool IsTerminal(DeviceCommandResult result) => result is DeviceCommandResult.Succeeded or DeviceCommandResult.Rejected or DeviceCommandResult.TimedOut or DeviceCommandResult.Cancelled;
+    public static bool IsTerminal(DeviceCommandResult result) => result is DeviceCommandResult.Succeeded or DeviceCommandResult.Failed or DeviceCommandResult.Rejected or DeviceCommandResult.TimedOut or DeviceCommandResult.Cancelled;
 }
