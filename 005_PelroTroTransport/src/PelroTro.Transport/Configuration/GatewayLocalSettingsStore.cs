@@ -50,14 +50,14 @@ public sealed class GatewayLocalSettingsStore : IGatewayLocalSettingsStore, IPos
 
         lock (_syncRoot)
         {
-            var settings = update(LoadCore()) ??
+            var settings = update(LoadCore(rethrowReadErrors: true)) ??
                 throw new InvalidOperationException("Gateway settings update returned null.");
             SaveCore(settings);
             return settings;
         }
     }
 
-    private GatewayLocalSettings LoadCore()
+    private GatewayLocalSettings LoadCore(bool rethrowReadErrors = false)
     {
         try
         {
@@ -65,7 +65,7 @@ public sealed class GatewayLocalSettingsStore : IGatewayLocalSettingsStore, IPos
             return Sanitize(JsonSerializer.Deserialize<GatewayLocalSettings>(File.ReadAllText(SettingsPath), JsonOptions) ??
                             new GatewayLocalSettings());
         }
-        catch
+        catch (Exception ex) when (!rethrowReadErrors || ex is not (IOException or UnauthorizedAccessException))
         {
             return new GatewayLocalSettings();
         }
