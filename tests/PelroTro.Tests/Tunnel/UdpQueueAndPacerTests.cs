@@ -83,5 +83,10 @@ public sealed class UdpQueueAndPacerTests
         pacer.SetRate(2000);
         Assert.Equal(2000, pacer.CurrentBytesPerSecond);
         Assert.Equal(TimeSpan.FromMilliseconds(50), pacer.Reserve(100, Now.AddSeconds(1.1)));
+
+        // A second sender inside a reserved wait queues behind it.
+        var queued = new TokenBucketPacer(bytesPerSecond: 1000, burstBytes: 1000);
+        Assert.Equal(TimeSpan.FromMilliseconds(500), queued.Reserve(1500, Now));
+        Assert.Equal(TimeSpan.FromMilliseconds(1000), queued.Reserve(500, Now));
     }
 }

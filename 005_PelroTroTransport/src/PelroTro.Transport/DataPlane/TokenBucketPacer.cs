@@ -26,7 +26,10 @@ public sealed class TokenBucketPacer
 
             var elapsedSeconds = Math.Max(0, (now - _updatedAtUtc).TotalSeconds);
             _tokens = Math.Min(_burst, _tokens + (elapsedSeconds * _rate));
-            _updatedAtUtc = now;
+            if (now > _updatedAtUtc)
+            {
+                _updatedAtUtc = now;
+            }
 
             if (_tokens >= bytes)
             {
@@ -36,7 +39,7 @@ public sealed class TokenBucketPacer
 
             var missing = bytes - _tokens;
             _tokens = 0;
-            var wait = TimeSpan.FromSeconds(missing / _rate);
+            var wait = (_updatedAtUtc - now) + TimeSpan.FromSeconds(missing / _rate);
             _updatedAtUtc = now + wait;
             return wait;
         }
