@@ -40,7 +40,14 @@ public sealed class DiagnosticUploadWorker : BackgroundService
         {
             var decision = uploadPolicy.Evaluate();
             await Task.Delay(decision.Interval, stoppingToken);
-            await UploadNextAsync(decision, stoppingToken);
+            try
+            {
+                await UploadNextAsync(decision, stoppingToken);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                logger.LogWarning(ex, "Could not read pending diagnostic events from local queue.");
+            }
         }
     }
 
