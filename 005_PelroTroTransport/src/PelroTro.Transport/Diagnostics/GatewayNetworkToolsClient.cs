@@ -20,18 +20,24 @@ public sealed class GatewayNetworkToolsClient(ICommandAgentClient commands, stri
         ensureSession();
         var command = CreateCommand(gatewayId, sessionId, request);
         await commands.CreateCommandAsync(command, operationCts.Token);
-        while (!operationCts.IsCancellationRequested)
+        try
         {
-            ensureSession();
-            var row = (await commands.ListResultsAsync(1, operationCts.Token)).Where(row => row.CommandId == command.CommandId
-                && row.DeviceId == gatewayId).MaxBy(row => row.CompletedAtUtc);
-            if (row != null)
+            while (!operationCts.IsCancellationRequested)
             {
-                var result = NetworkToolsWire.ParseResult(row.ResultJson);
-                snapshot(result);
-                if (row.ResultStatus is "succeeded" or "failed") return result;
+                ensureSession();
+                var row = (await commands.ListResultsAsync(1, operationCts.Token)).Where(row => row.CommandId == command.CommandId
+                    && row.DeviceId == gatewayId).MaxBy(row => row.CompletedAtUtc);
+                if (row != null)
+                {
+                    var result = NetworkToolsWire.ParseResult(row.ResultJson);
+                    snapshot(result);
+                    if (row.ResultStatus is "succeeded" or "failed") return result;
+                }
+                await _delay(TimeSpan.FromSeconds(1), operationCts.Token);
             }
-            await _delay(TimeSpan.FromSeconds(1), operationCts.Token);
+        }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
         }
         cancellationToken.ThrowIfCancellationRequested();
         throw new TimeoutException($"{(request.Tool == NetworkToolType.Pathping ? "Pathping" : "Tracert")} через spare master не вернул результат.");
