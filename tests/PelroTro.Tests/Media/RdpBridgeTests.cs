@@ -58,6 +58,27 @@ public sealed class RdpBridgeTests : IAsyncDisposable
     }
 
     [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task OneSideClosing_EndsTheBridgeWhileTheOtherStaysOpen(bool remoteCloses)
+    {
+        var (app, bridgeStream) = await TcpPairAsync();
+        var (bridgeSocket, peer) = await WebSocketPairAsync();
+        var bridge = RdpStreamBridge.RunAsync(bridgeStream, bridgeSocket, CancellationToken.None);
+
+        if (remoteCloses)
+        {
+            await peer.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+        }
+        else
+        {
+            app.Client.Shutdown(SocketShutdown.Send);
+        }
+
+        await bridge.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
+    [Theory]
     [InlineData(false)]
     [InlineData(true)]
     public async Task CancellationReportsInitiatorAndRevocationEndsQuietly(bool revoked)

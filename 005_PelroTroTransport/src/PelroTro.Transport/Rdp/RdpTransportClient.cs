@@ -148,7 +148,7 @@ public static class RdpStreamBridge
             while (true)
             {
                 stage = "tcp.read";
-                var count = await stream.ReadAsync(buffer.AsMemory(), token).ConfigureAwait(false);
+                var count = await stream.ReadAsync(buffer.AsMemory(), upstreamToken).ConfigureAwait(false);
                 if (count == 0) { trace?.Event("bridge.tcp.eof"); if (emitCloseAttribution) trace?.Event("tcp.read.eof", new { initiator = "LOCAL_INITIATED", stage = "tcp.read", acknowledgment = (int?)null }); return new BridgeStop(localEofInitiator, CloseMode.Orderly, "tcp.eof"); }
                 stage = "ws.send"; var sendWaitStarted = Stopwatch.GetTimestamp();
                 await socket.SendAsync(buffer.AsMemory(0, count), WebSocketMessageType.Binary, true, token).ConfigureAwait(false);
@@ -164,6 +164,10 @@ public static class RdpStreamBridge
                     last = Stopwatch.GetTimestamp();
                 }
             }
+        }
+        catch (OperationCanceledException) when (upstreamToken.IsCancellationRequested && !token.IsCancellationRequested)
+        {
+            return new BridgeStop(CloseInitiator.Unknown, CloseMode.Orderly, stage);
         }
         catch (Exception error)
         {
@@ -189,7 +193,7 @@ public static class RdpStreamBridge
             while (true)
             {
                 stage = "ws.receive";
-                var result = await socket.ReceiveAsync(buffer.AsMemory(), token).ConfigureAwait(false);
+                var result = await socket.ReceiveAsync(buffer.AsMemory(), upstreamToken).ConfigureAwait(false);
                 if (result.MessageType == WebSocketMessageType.Close) { trace?.Event("bridge.ws.close", new { CloseStatus = (int?)socket.CloseStatus }); if (emitCloseAttribution) trace?.Event("websocket.close.received", new { initiator = "REMOTE_OBSERVED", acknowledgment = (int?)socket.CloseStatus, stage = "ws.receive" }); return new BridgeStop(CloseInitiator.RemotePeer, CloseMode.Orderly, "ws.close"); }
                 if (result.MessageType != WebSocketMessageType.Binary || (frameBytes += result.Count) > FrameSize) throw new IOException("Некорректный пакет RDP.");
                 if (result.EndOfMessage) frameBytes = 0;
@@ -203,6 +207,10 @@ public static class RdpStreamBridge
                 lastActivityUtc = DateTimeOffset.UtcNow;
                 if (packets == 1 || Stopwatch.GetElapsedTime(last).TotalSeconds >= 10) { if (packets == 1) trace?.Succeeded("bridge.receive"); trace?.Event("bridge.received", new { bytes, packets, terminal = false }); last = Stopwatch.GetTimestamp(); }
             }
+        }
+        catch (OperationCanceledException) when (upstreamToken.IsCancellationRequested && !token.IsCancellationRequested)
+        {
+            return new BridgeStop(CloseInitiator.Unknown, CloseMode.Orderly, stage);
         }
         catch (Exception error)
         {
