@@ -52,6 +52,7 @@ public sealed class BoundedScreenInputQueue
             if (_completed) return false;
             if (command.IsCoalescible && _items.Count > 0 && _items[^1].Command.IsCoalescible)
             {
+                _items[^1].Completion?.TrySetResult(false);
                 _items[^1] = new QueuedScreenInput(command, completion);
                 DroppedMoves++;
                 return true;
