@@ -78,12 +78,12 @@ public static class AutomaticLanConfigurationSelector
             score += 100;
         }
 
-        if (adapter.Type.Contains("Ethernet", StringComparison.OrdinalIgnoreCase))
+        if (adapter.Type?.Contains("Ethernet", StringComparison.OrdinalIgnoreCase) == true)
         {
             score += 30;
         }
 
-        if (adapter.Name.Equals("Ethernet", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(adapter.Name, "Ethernet", StringComparison.OrdinalIgnoreCase))
         {
             score += 20;
         }
