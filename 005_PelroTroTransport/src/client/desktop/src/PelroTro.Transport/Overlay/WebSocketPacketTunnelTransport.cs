@@ -404,7 +404,10 @@ public sealed class WebSocketPacketTunnelTransport : IPacketTunnelTransport, IDi
             }
             finally
             {
-                ResetSocket();
+                if (ReferenceEquals(_socket, socket))
+                {
+                    ResetSocket();
+                }
             }
         }
 
