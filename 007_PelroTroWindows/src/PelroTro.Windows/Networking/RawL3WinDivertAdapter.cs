@@ -382,10 +382,27 @@ public sealed class RawL3WinDivertAdapter : IBatchPacketTunnelAdapter, ISessionA
         {
             _lastError = ex.Message;
             _logger.LogWarning(ex, "WinDivert receive loop stopped");
+            _ = Task.Run(() => StopAfterFailureAsync(session));
         }
         finally
         {
             _incoming.Writer.TryComplete();
+        }
+    }
+
+    private async Task StopAfterFailureAsync(WinDivertSession failed)
+    {
+        await _gate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            if (ReferenceEquals(_session, failed))
+            {
+                await StopCoreAsync().ConfigureAwait(false);
+            }
+        }
+        finally
+        {
+            _gate.Release();
         }
     }
 
