@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Threading;
 using PelroTro.Core.Configuration;
 using PelroTro.Core.Identity;
 using PelroTro.Core.Routing;
@@ -409,7 +410,7 @@ public partial class App : Application
         base.OnStartup(e);
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (_host is not null)
         {
@@ -423,10 +424,10 @@ public partial class App : Application
                 var main = _host.Services.GetService<MasterMainViewModel>();
                 if (main is not null)
                 {
-                    await main.ShutdownAsync(shutdownCts.Token);
+                    WaitOnDispatcher(main.ShutdownAsync(shutdownCts.Token));
                 }
                 using var stopCts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-                await _host.StopAsync(stopCts.Token);
+                WaitOnDispatcher(_host.StopAsync(stopCts.Token));
             }
             catch (OperationCanceledException)
             {
@@ -441,6 +442,15 @@ public partial class App : Application
         _singleInstance?.Dispose();
 
         base.OnExit(e);
+    }
+
+    /// <summary>Keeps the dispatcher running until <paramref name="task"/> ends, so its continuations on this thread still run.</summary>
+    private static void WaitOnDispatcher(Task task)
+    {
+        var frame = new DispatcherFrame();
+        task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+        Dispatcher.PushFrame(frame);
+        task.GetAwaiter().GetResult();
     }
 
     private void ActivateMainWindow()
