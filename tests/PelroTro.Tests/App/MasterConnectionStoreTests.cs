@@ -87,12 +87,15 @@ public sealed class MasterConnectionStoreTests : IDisposable
     }
 
     [Fact]
-    public void DamagedFile_IsReadAsEmptyList()
+    public void DamagedFile_IsReadAsEmptyList_AndKeptAsideFromTheNextSave()
     {
         Directory.CreateDirectory(_root);
         File.WriteAllText(Path.Combine(_root, "master-connections.json"), "{ not json");
 
         Assert.Empty(NewStore().Load());
         Assert.Null(NewStore().FindByGatewayId(""));
+
+        NewStore().UpsertFromSite(AppTestData.Item(AppTestData.Site()));
+        Assert.Equal("{ not json", File.ReadAllText(Path.Combine(_root, "master-connections.json.damaged")));
     }
 }

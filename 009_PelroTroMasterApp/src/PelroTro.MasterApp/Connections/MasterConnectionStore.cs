@@ -129,8 +129,9 @@ public sealed class MasterConnectionStore : IMasterConnectionStore
             var document = JsonSerializer.Deserialize<MasterConnectionDocument>(File.ReadAllText(StorePath), JsonOptions);
             _profiles = document?.Connections ?? [];
         }
-        catch
+        catch (JsonException)
         {
+            File.Copy(StorePath, StorePath + ".damaged", overwrite: true);
             _profiles = [];
         }
     }
