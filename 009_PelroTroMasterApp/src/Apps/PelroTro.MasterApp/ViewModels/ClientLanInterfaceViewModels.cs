@@ -54,7 +54,7 @@ public sealed class ClientLanAdapterItemViewModel : ObservableObject
     public string TypeText =>
         IsSystem
             ? "Виртуальный / системный"
-            : Adapter.Type.Contains("Wireless", StringComparison.OrdinalIgnoreCase)
+            : Adapter.Type?.Contains("Wireless", StringComparison.OrdinalIgnoreCase) == true
                 ? "Wi-Fi"
                 : "Физический LAN";
 
