@@ -1,8 +1,0 @@
-namespace PelroTro.Diagnostics.Diagnostics;
-
-public interface INativeDiagnosticError
-{
-    int NativeResult { get; }
-
-    string NativeCall { get; }
-}
