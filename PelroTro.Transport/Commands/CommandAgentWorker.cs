@@ -1080,7 +1080,7 @@ public sealed class CommandAgentWorker : BackgroundService
             return (DeviceCommandResult.Succeeded, NetworkToolsWire.SerializeResult(snapshot));
         }
         var result = request.Mode == NetworkToolsExecutionMode.Background
-            ? NetworkToolsService.Start(command.CommandId, request).Snapshot
+            ? NetworkToolsService.Start(command.CommandId, request, AccessTokenFor(command)).Snapshot
             : await service.RunAsync(request, cancellationToken);
         return (DeviceCommandResult.Succeeded, NetworkToolsWire.SerializeResult(result));
     }

@@ -191,6 +191,21 @@ public sealed class CommandAgentWorkerTests
         await worker.StopAsync(CancellationToken.None);
     }
 
+    [Fact]
+    public async Task BackgroundNetworkToolsJobStopsWhenItsSessionAccessHasEnded()
+    {
+        using var access = new CancellationTokenSource();
+        access.Cancel();
+
+        var job = PelroTro.Transport.Diagnostics.NetworkToolsService.Start(Guid.NewGuid().ToString("N"), new NetworkToolsRequest
+        {
+            Target = "127.0.0.1-254", Operation = "ping", Mode = NetworkToolsExecutionMode.Background
+        }, access.Token);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => job.Completion.WaitAsync(TimeSpan.FromSeconds(20)));
+        Assert.Equal(0, job.Snapshot.CheckedHostCount);
+    }
+
     private sealed class ReplyingProbe : PelroTro.Transport.Diagnostics.INetworkToolsProbe
     {
         public Task<NetworkToolsProbeResult> PingAsync(System.Net.IPAddress address, int timeoutMilliseconds, CancellationToken cancellationToken)
