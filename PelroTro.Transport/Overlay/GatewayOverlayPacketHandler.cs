@@ -1,4 +1,8 @@
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Net;
 using PelroTro.Core.Configuration;
+using PelroTro.Core.Routing;
 using PelroTro.Protocol.Overlay;
 using PelroTro.Transport.Configuration;
 using PelroTro.Transport.Sessions;
@@ -20,6 +24,8 @@ public sealed class GatewayOverlayPacketHandler
     private readonly IGatewayRuntimeConfiguration _gatewayRuntimeConfiguration;
     private readonly ILogger<GatewayOverlayPacketHandler> _logger;
     private readonly GatewayAccessPermitStore? _accessPermits;
+    // The session that last sent on each LAN flow: the one L3 adapter captures the replies of every session.
+    private readonly ConcurrentDictionary<(IPAddress Equipment, byte Protocol, int EquipmentPort, int EngineerPort), Guid> _lanFlows = new();
     private long _sequence;
 
     public GatewayOverlayPacketHandler(
@@ -67,6 +73,8 @@ public sealed class GatewayOverlayPacketHandler
         CancellationToken cancellationToken = default)
     {
         var packets = await _transport.ReceiveAsync(sessionId, gatewayId, OverlayPacketDirection.MasterToGateway, cancellationToken);
+        foreach (var packet in packets)
+            if (LanFlow(packet.Payload, toEquipment: true) is { } flow) _lanFlows[flow] = sessionId;
         var responses = new List<byte[]>();
         if (packets.Count > 0)
         {
@@ -93,7 +101,7 @@ public sealed class GatewayOverlayPacketHandler
         return responses.Count;
     }
 
-    /// <summary>Forwards one packet captured by the Gateway L3 adapter to the engineer.</summary>
+    /// <summary>Forwards one packet captured by the Gateway L3 adapter to the engineer whose flow it answers.</summary>
     /// <returns>False when the adapter had no packet.</returns>
     public async Task<bool> ForwardLanPacketAsync(
         Guid sessionId,
@@ -106,6 +114,7 @@ public sealed class GatewayOverlayPacketHandler
             return false;
         }
 
+        if (LanFlow(packet, toEquipment: false) is { } flow && _lanFlows.TryGetValue(flow, out var owner)) sessionId = owner;
         if (_accessPermits?.IsPacketAllowed(sessionId, packet, false) == false)
         {
             return true;
@@ -118,6 +127,7 @@ public sealed class GatewayOverlayPacketHandler
     public async Task CloseSessionAsync(Guid sessionId, string gatewayId, string reason)
     {
         _lanPacketHandler.ResetSession(sessionId, reason);
+        foreach (var flow in _lanFlows.Where(item => item.Value == sessionId).ToArray()) _lanFlows.TryRemove(flow);
         try
         {
             await _transport.CloseSessionAsync(sessionId, gatewayId);
@@ -126,6 +136,17 @@ public sealed class GatewayOverlayPacketHandler
         {
             _logger.LogWarning(exception, "Gateway overlay session close failed. SessionId={SessionId}", sessionId);
         }
+    }
+
+    // Equipment address, protocol, equipment port and engineer port (the echo identifier for ICMP).
+    private static (IPAddress, byte, int, int)? LanFlow(byte[] packet, bool toEquipment)
+    {
+        if (!IpPacketInspector.TryReadIpv4(packet, out var info) || packet.Length < info.HeaderLength + 8) return null;
+        var transport = packet.AsSpan(info.HeaderLength);
+        int source = BinaryPrimitives.ReadUInt16BigEndian(transport), destination = BinaryPrimitives.ReadUInt16BigEndian(transport[2..]);
+        if (info.Protocol == IpPacketInspector.IcmpProtocol)
+            return (toEquipment ? info.Destination : info.Source, info.Protocol, 0, BinaryPrimitives.ReadUInt16BigEndian(transport[4..]));
+        return toEquipment ? (info.Destination, info.Protocol, destination, source) : (info.Source, info.Protocol, source, destination);
     }
 
     private Task SendToMasterAsync(Guid sessionId, string gatewayId, IReadOnlyList<byte[]> packets, CancellationToken cancellationToken)

@@ -310,6 +310,26 @@ public sealed class OverlayTunnelTests
         listener.Stop();
     }
 
+    [Fact]
+    public async Task LanReplyCapturedInTransparentL3GoesToTheSessionThatOpenedTheFlow()
+    {
+        var transport = new InMemoryPacketTunnelTransport();
+        var lanAdapter = new FakeAdapter();
+        var gateway = CreateGateway(transport, new FakePinger(), OverlayGatewayMode.TransparentL3, lanAdapter);
+        Guid first = Guid.NewGuid(), second = Guid.NewGuid();
+        await transport.SendAsync(new(second, GatewayId, OverlayPacketDirection.MasterToGateway, 1,
+            IpPacketInspector.CreateTcpPacket(Engineer, Device, 40001, 80, 100, 0, IpPacketInspector.TcpFlagSyn), DateTimeOffset.UtcNow));
+        await gateway.ProcessMasterPacketsAsync(second, GatewayId);
+        lanAdapter.Outgoing.Enqueue(IpPacketInspector.CreateTcpPacket(Device, Engineer, 80, 40001, 500, 101,
+            IpPacketInspector.TcpFlagSyn | IpPacketInspector.TcpFlagAck));
+
+        // The first session's LAN loop happens to read the reply from the shared adapter.
+        Assert.True(await gateway.ForwardLanPacketAsync(first, GatewayId));
+
+        Assert.Empty(await transport.ReceiveAsync(first, GatewayId, OverlayPacketDirection.GatewayToMaster));
+        Assert.Single(await transport.ReceiveAsync(second, GatewayId, OverlayPacketDirection.GatewayToMaster));
+    }
+
     private static GatewayOverlayWorker Worker(LocalHttpServer server, GatewayOverlayPacketHandler gateway, OverlayGatewayMode mode,
         PelroTro.Transport.Sessions.GatewayAccessPermitStore? permits = null) => new(
         new PelroTro.Transport.ControlPlane.HttpControlPlaneClient(new HttpClient(), Options.Create(new ServerConnectionOptions { ServerBaseUrl = server.BaseUrl })),
