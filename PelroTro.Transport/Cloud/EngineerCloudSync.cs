@@ -72,6 +72,8 @@ public sealed class EngineerCloudSync
         if (!isCurrent() || !canApply()) return new("deferred", "Данные сохранены локально. Синхронизация продолжится после подключения.", 0);
         if (!Equivalent(merged, envelope.Profile))
         {
+            try { envelope = await cloud.SaveAsync(merged, envelope.Revision, cancellationToken); }
+            catch (EngineerCloudRevisionConflictException) { return new("conflict", "Объекты изменены на другом компьютере. Следующая синхронизация сравнит обе версии.", 0); }
             if (baseline is null && !switchedAccount)
             {
                 var learned = state.Baselines.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
@@ -79,8 +81,6 @@ public sealed class EngineerCloudSync
                 state = state with { LastAccountId = accountId, Baselines = learned };
                 _store.Save(state);
             }
-            try { envelope = await cloud.SaveAsync(merged, envelope.Revision, cancellationToken); }
-            catch (EngineerCloudRevisionConflictException) { return new("conflict", "Объекты изменены на другом компьютере. Следующая синхронизация сравнит обе версии.", 0); }
         }
         if (!isCurrent() || !canApply()) return new("deferred", "Синхронизация отложена: текущие подключения и данные не изменены.", 0);
         if (!Equivalent(local, export())) return new("conflict", "Объекты изменены на этом компьютере во время синхронизации. Локальная и облачная версии сохранены; выберите нужную копию.", 0);

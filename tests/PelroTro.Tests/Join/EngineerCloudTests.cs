@@ -70,6 +70,31 @@ public sealed class EngineerCloudTests : IDisposable
     }
 
     [Fact]
+    public async Task Objects_whose_first_upload_was_refused_are_kept_by_the_next_sync()
+    {
+        var remote = Profile("Инженер", Client("200300400", "Котельная"));
+        var refused = 0;
+        using var server = new LocalHttpServer(request => (request.Method, request.Path) switch
+        {
+            ("GET", "/portal/api/cloud-profile") => LocalHttpServer.Json(new { revision = 3, updated = 1, profile = remote }),
+            ("PUT", "/portal/api/cloud-profile") when Interlocked.Increment(ref refused) == 1 => new(409),
+            ("PUT", "/portal/api/cloud-profile") => new(200, $"{{\"revision\":4,\"updated\":2,\"profile\":{JsonDocument.Parse(request.Body).RootElement.GetProperty("profile").GetRawText()}}}"),
+            _ => new(404)
+        });
+        var tokens = new TransientEngineerAccountTokenStore();
+        tokens.Save(new EngineerAccountSession("engineer", Token, AccountId));
+        using var cloud = Cloud(server, tokens);
+        var sync = new EngineerCloudSync(new FileEngineerCloudSyncStateStore(Path.Combine(_root, "engineer-cloud-sync.json")));
+        var local = Profile("Инженер", Client("100200300", "Насосная"));
+        Task<EngineerCloudSyncResult> Sync() => sync.SynchronizeAsync(AccountId, "engineer", cloud, () => local,
+            merged => { local = merged; return Task.CompletedTask; }, () => true, () => true);
+
+        Assert.Equal("conflict", (await Sync()).State);
+        Assert.Equal("synchronized", (await Sync()).State);
+        Assert.Equal(new[] { "100200300", "200300400" }, local.Clients.Select(c => c.DisplayId));
+    }
+
+    [Fact]
     public void Route_without_a_note_is_valid_in_a_cloud_profile()
         => Profile("Инженер", new EngineerCloudClient("100200300", "Котельная", false,
             [new EngineerCloudRoute("192.168.1.0/24", null)], false, null, null)).Validate();
