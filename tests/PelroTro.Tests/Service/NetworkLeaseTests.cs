@@ -62,6 +62,17 @@ public sealed class NetworkLeaseTests : IDisposable
     }
 
     [Fact]
+    public async Task Started_adapter_is_stopped_when_its_status_cannot_be_read()
+    {
+        _host.StatusFailure = "адаптер не отвечает";
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Call<NetworkStartedResponse>(Backend(), "network.start",
+            Engineer, new NetworkStartRequest("10.20.0.0/16", Guid.NewGuid())));
+
+        Assert.Equal(["stop"], _host.Commands);
+    }
+
+    [Fact]
     public async Task Read_returns_the_queued_packets_without_waiting_for_more()
     {
         var backend = Backend();
@@ -87,8 +98,10 @@ public sealed class NetworkLeaseTests : IDisposable
             role == PrivilegedRole.Client ? this : throw new UnauthorizedAccessException();
         public void UpdateGatewayConfiguration(IPacketTunnelAdapter adapter, NetworkStartRequest request) { }
         public Task<bool> IsAvailableAsync(CancellationToken cancellationToken = default) => Task.FromResult(true);
+        public string? StatusFailure { get; set; }
         public Task<TunnelAdapterStatus> GetStatusAsync(CancellationToken cancellationToken = default) =>
-            Task.FromResult(new TunnelAdapterStatus(true, "PelroTro L3", "100.64.0.2/30", "up"));
+            StatusFailure is null ? Task.FromResult(new TunnelAdapterStatus(true, "PelroTro L3", "100.64.0.2/30", "up"))
+                : throw new InvalidOperationException(StatusFailure);
         public Task ConfigureAsync(string cidr, CancellationToken cancellationToken = default) => Task.CompletedTask;
         public Task StartAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
         public Task StopAsync(CancellationToken cancellationToken = default) => Record("stop");
