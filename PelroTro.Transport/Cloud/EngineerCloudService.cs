@@ -184,11 +184,11 @@ public sealed class EngineerCloudService : IDisposable, IEngineerCloudProfileCli
             version = SessionVersion;
         }
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
-        using var response = await _client
-            .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
-            .ConfigureAwait(false);
         try
         {
+            using var response = await _client
+                .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
+                .ConfigureAwait(false);
             CheckAccountSession(session, version, cancellationToken);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {

@@ -37,6 +37,22 @@ public sealed class EngineerCloudTests : IDisposable
     }
 
     [Fact]
+    public async Task Account_level_is_hidden_with_a_plain_message_once_the_server_stops_answering()
+    {
+        var server = new LocalHttpServer(_ => LocalHttpServer.Json(new { accountId = AccountId, login = "engineer", displayName = "", level = "Plus" }));
+        var tokens = new TransientEngineerAccountTokenStore();
+        tokens.Save(new EngineerAccountSession("engineer", Token, AccountId));
+        using var cloud = Cloud(server, tokens);
+        Assert.Equal("Plus", (await cloud.RefreshAccountPresentationAsync()).Level);
+        server.Dispose();
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => cloud.RefreshAccountPresentationAsync());
+
+        Assert.StartsWith("Маршрут статусов не отвечает.", error.Message);
+        Assert.Null(cloud.AccountPresentation!.Level);
+    }
+
+    [Fact]
     public async Task First_sync_on_a_computer_merges_local_and_cloud_objects_uploads_and_imports_them()
     {
         var remote = Profile("Инженер", Client("200300400", "Котельная"));
