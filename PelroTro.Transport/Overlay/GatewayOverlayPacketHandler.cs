@@ -73,8 +73,9 @@ public sealed class GatewayOverlayPacketHandler
         CancellationToken cancellationToken = default)
     {
         var packets = await _transport.ReceiveAsync(sessionId, gatewayId, OverlayPacketDirection.MasterToGateway, cancellationToken);
-        foreach (var packet in packets)
-            if (LanFlow(packet.Payload, toEquipment: true) is { } flow) _lanFlows[flow] = sessionId;
+        if (_pipeline.UseTransparentL3)
+            foreach (var packet in packets)
+                if (LanFlow(packet.Payload, toEquipment: true) is { } flow) _lanFlows[flow] = sessionId;
         var responses = new List<byte[]>();
         if (packets.Count > 0)
         {

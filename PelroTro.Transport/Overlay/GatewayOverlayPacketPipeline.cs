@@ -211,7 +211,7 @@ public sealed class GatewayOverlayPacketPipeline
         Interlocked.Exchange(ref _packetBridgeFallbackActive, 0);
     }
 
-    private bool UseTransparentL3 => overlayOptions.Value.GatewayMode == OverlayGatewayMode.TransparentL3 && !IsPacketBridgeFallbackActive;
+    internal bool UseTransparentL3 => overlayOptions.Value.GatewayMode == OverlayGatewayMode.TransparentL3 && !IsPacketBridgeFallbackActive;
 
     private void LogTransparentModeOnce()
     {
